@@ -1,0 +1,55 @@
+// The start: what BepInEx 5 does for this package, shortly, on a game folder given as the argument.
+using System;
+using System.IO;
+using BepInEx;
+using BepInEx.Logging;
+
+namespace Example
+{
+    public static class Loader
+    {
+        /// <summary>Lays out the game folder where missing and sets BepInEx's paths to it.</summary>
+        public static void SetPaths(string gameRoot)
+        {
+            Paths.GameRootPath = Path.GetFullPath(gameRoot);
+            Paths.BepInExRootPath = Path.Combine(Paths.GameRootPath, "BepInEx");
+            Paths.PluginPath = Path.Combine(Paths.BepInExRootPath, "plugins");
+            Paths.ManagedPath = Path.Combine(Paths.GameRootPath, "Game_Data", "Managed");
+            foreach (var folder in new[] { "core", "patchers", "plugins", "config", "cache" })
+                Directory.CreateDirectory(Path.Combine(Paths.BepInExRootPath, folder));
+            Directory.CreateDirectory(Paths.ManagedPath);
+        }
+
+        /// <summary>The preloader: LorriMex's Initialize, then its Patch for each of its TargetDLLs.</summary>
+        public static void Preload()
+        {
+            LorriMex.Preloader.Initialize();
+            foreach (var name in LorriMex.Preloader.TargetDLLs)
+            {
+                using (var assembly = Mono.Cecil.AssemblyDefinition.ReadAssembly(Path.Combine(Paths.ManagedPath, name)))
+                    LorriMex.Preloader.Patch(assembly);
+            }
+        }
+
+        public static void Start(string gameRoot)
+        {
+            SetPaths(gameRoot);
+            Preload();
+        }
+    }
+
+    static class Program
+    {
+        static int Main(string[] args)
+        {
+            if (args.Length != 1)
+            {
+                Console.Error.WriteLine("usage: dotnet run --project example -- <game folder>");
+                return 2;
+            }
+            BepInEx.Logging.Logger.LogReceived += delegate(object sender, LogEventArgs line) { Console.WriteLine(line); };
+            Loader.Start(args[0]);
+            return 0;
+        }
+    }
+}
