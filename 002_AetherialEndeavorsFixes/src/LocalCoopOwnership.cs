@@ -240,15 +240,15 @@ namespace AetherialEndeavorsFixes
                 prefix: Hook("AllowViewerDetails"));
         }
 
-        private static bool AllowViewerDetails(ItemDetailsDisplay __instance)
+        private static bool AllowViewerDetails(ItemDetailsDisplay __0)
         {
-            if (!__instance || !__instance.LocalCharacter) return false;
-            ItemDisplay item = (ItemDisplay)viewerItem.GetValue(__instance);
+            if (!__0 || !__0.LocalCharacter) return false;
+            ItemDisplay item = (ItemDisplay)viewerItem.GetValue(__0);
             if (!item || !item.RefItem) return false;
             object manager = viewerInstance.Invoke(null, null);
             System.Collections.IDictionary sections =
                 (System.Collections.IDictionary)viewerSections.Invoke(manager, null);
-            return sections.Contains(__instance);
+            return sections.Contains(__0);
         }
 
         /// <summary>
