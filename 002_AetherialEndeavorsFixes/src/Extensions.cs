@@ -69,6 +69,20 @@ namespace AetherialEndeavorsFixes {
 			foreach(var call in calls) { call.opcode=OpCodes.Call; call.operand=AccessTools.Method(typeof(ReportedBergGuards),"QuestID"); }
 			return code;
 		}
+		/// <summary>
+		/// This takes the place of the Ranger Hermit's merchant lookup with the same one-value stack
+		/// shape. A missing or destroyed NPC yields no merchant instead of throwing.
+		/// </summary>
+		private static Merchant HermitMerchant(Component owner) { return owner?owner.GetComponentInChildren<Merchant>():null; }
+		private static IEnumerable<CodeInstruction> RangerMerchant(IEnumerable<CodeInstruction> instructions) {
+			var code=instructions.ToList();
+			var lookup=AccessTools.Method(typeof(Component),"GetComponentInChildren",Type.EmptyTypes,new[]{typeof(Merchant)});
+			var calls=code.Where(c=>c.Calls(lookup)).ToArray();
+			// Exactly one merchant lookup must be present; any other layout leaves the method untouched.
+			if(calls.Length!=1) throw new InvalidOperationException("Ranger Hermit merchant layout changed.");
+			calls[0].opcode=OpCodes.Call; calls[0].operand=AccessTools.Method(typeof(ReportedBergGuards),"HermitMerchant");
+			return code;
+		}
 	}
 
 	internal static class MassaAlbaCompatibility {
