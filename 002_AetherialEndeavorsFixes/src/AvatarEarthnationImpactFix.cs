@@ -18,7 +18,7 @@ namespace AetherialEndeavorsFixes {
     static Type skillType, affectStatType;
 
     internal static void Install(string plugins, string managed, ManualLogSource logger) {
-      var definition = Path.Combine(plugins, "AvatarModder-Avatar_SKilltrees_DE/SideLoader/Items/-84007_Earthnation_DE/-84007_Earthnation_DE.xml");
+      var definition = Path.Combine(plugins, "Example_Author-Avatar_SKilltrees_DE/SideLoader/Items/-84007_Earthnation_DE/-84007_Earthnation_DE.xml");
       if (!File.Exists(definition)) return;
       var harmony = new Harmony("Torletra.AetherialEndeavorsFixes.AvatarEarthnationImpact");
       try {

@@ -23,7 +23,7 @@ namespace AetherialEndeavorsFixes
                 return;
             }
 
-            LocalCoopOwnership.InstallPlugin("com.modmaker.crusaderclass",
+            LocalCoopOwnership.InstallPlugin("com.ehaugw.crusaderclass",
                 "dc4f1dedbc77f5dbb6a72c855e5af5510e2c68516d2d58c1cebaece9c20243cb", (assembly, harmony) =>
             {
                 // GetType(..., true) throws if the type is missing. The enum check matters because

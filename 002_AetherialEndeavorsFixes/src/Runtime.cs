@@ -16,7 +16,7 @@ namespace AetherialEndeavorsFixes
     /// </summary>
     internal static class SharedRecipeCoop
     {
-        internal const string PluginId = "fenverio.sharedrecipes";
+        internal const string PluginId = "bluedom.sharedrecipes";
         /// <summary>
         /// The event code and protocol tag must match on every peer. Events with another code or
         /// tag are ignored.

@@ -21,8 +21,8 @@ namespace AetherialEndeavorsFixes
     /// </summary>
     internal static class SplitScreenCompatibility
     {
-        private const string AimPlugin = "aimauthor.holdtoaimbows";
-        private const string BankPlugin = "com.bankauthor.bankofaurai";
+        private const string AimPlugin = "zenethian.holdtoaimbows";
+        private const string BankPlugin = "com.spencer4792.bankofaurai";
         private const string AimHash = "d6cd2d6ef7408c69d9ce7fc4c77ed2310e327dc504f7dbf52a01f8d52e992e26";
         private const string BankHash = "c66fed85b1eb3d64dab255c949cf4604de02e33bb64c619e11dac31c9bfb8c88";
         private const string BankWithoutPlacementHash = "f3137ef623fad0d893cd52d6999fddf5f14aa50bd188278286ff68743094f924";

@@ -24,7 +24,7 @@ namespace AetherialEndeavorsFixes
         internal static void Install(string plugins, string managed, ManualLogSource logger)
         {
             string path = Path.Combine(plugins,
-                "ModAuthorB-Warlock_Skill_Tree/SideLoader/Items/Unholy Resilience/Unholy Resilience.xml");
+                "Brightvale-Warlock_Skill_Tree/SideLoader/Items/Unholy Resilience/Unholy Resilience.xml");
             // No Harmony instance is created when the warlock pack is absent.
             if (!File.Exists(path)) return;
             const string expected = "77e4474636f846579ffc25ecd9e6a5e41277fa56b0b29323240c2ddcfc99a1eb";
