@@ -1,0 +1,151 @@
+// Stand-in for the SideLoader mod: the plugin, its packs, references and the templates (statuses, effects, recipes, characters, items, tags, skill trees, drop tables) with the members this package uses.
+using System.Collections.Generic;
+using BepInEx;
+using SideLoader.SLPacks;
+using UnityEngine;
+
+namespace SideLoader
+{
+    [BepInPlugin("com.sinai.SideLoader", "SideLoader", "1.0.0")]
+    public class SL : BaseUnityPlugin { }
+
+    public class SLPack { public string Name { get; set; } }
+
+    public static class References
+    {
+        public static readonly Dictionary<string, StatusEffect> RPM_STATUS_EFFECTS = new Dictionary<string, StatusEffect>();
+        public static readonly Dictionary<int, EffectPreset> RPM_EFFECT_PRESETS = new Dictionary<int, EffectPreset>();
+    }
+
+    public enum EditBehaviours { NONE = 0, Override = 1, OverrideMergeAdd = 2 }
+
+    /// <summary>A template loaded from a pack's file.</summary>
+    public abstract class ContentTemplate
+    {
+        public string SerializedSLPackName { get; set; }
+        public string SerializedFilename { get; set; }
+    }
+
+    public class SL_StatusEffect : ContentTemplate
+    {
+        public string TargetStatusIdentifier, StatusIdentifier, Name, Description, AmplifiedStatusIdentifier;
+        public int NewStatusID;
+        public float? Lifespan, RefreshRate, BuildupRecoverySpeed, DelayedDestroyTime;
+        public bool? Purgeable, IgnoreBarrier, IgnoreBuildupIfApplied, RemoveRequiredStatus, NormalizeDamageDisplay, DisplayedInHUD, IsHidden, IsMalusEffect, PlayFXOnActivation, PlaySpecialFXOnStop;
+        public int? Priority;
+        public StatusEffect.ActionsOnHit? ActionOnHit;
+        public StatusEffect.FamilyModes? FamilyMode;
+        public SL_StatusEffectFamily BindFamily;
+        public StatusEffect.FXInstantiationTypes? VFXInstantiationType;
+        public GlobalAudioManager.Sounds? SpecialSFX;
+        public EditBehaviours EffectBehaviour;
+        public SL_EffectTransform[] Effects;
+    }
+
+    public class SL_StatusEffectFamily
+    {
+        public string UID, Name;
+        public StatusEffectFamily.StackBehaviors StackBehaviour;
+        public int MaxStackCount;
+        public StatusEffectFamily.LengthTypes LengthType;
+    }
+
+    public class SL_EffectTransform
+    {
+        public string TransformName;
+        public SL_Effect[] Effects;
+    }
+
+    public abstract class SL_Effect { public Effect.SyncTypes SyncType; }
+
+    public class SL_PunctualDamage : SL_Effect { public List<SL_Damage> Damage, Damages_AI; }
+
+    public class SL_Damage
+    {
+        public float Damage;
+        public DamageType.Types Type;
+    }
+
+    public class SL_Recipe : ContentTemplate
+    {
+        public class Ingredient
+        {
+            public RecipeIngredient.ActionTypes Type;
+            public int? Ingredient_ItemID;
+            public string SelectorValue;
+        }
+        public class ItemQty
+        {
+            public int ItemID;
+            public int Quantity;
+        }
+        public string UID;
+        public Recipe.CraftingType StationType;
+        public List<Ingredient> Ingredients = new List<Ingredient>();
+        public List<ItemQty> Results = new List<ItemQty>();
+        public void Internal_ApplyRecipe() { }
+    }
+
+    public class SL_Character
+    {
+        public string UID;
+        public Character Spawn(Vector3 position, Vector3 rotation, string characterUID, string extraRpcData) { return null; }
+    }
+
+    public class SL_Item
+    {
+        public void ApplyIconsFromFolder(SLPack pack, string folder, Item item) { }
+    }
+
+    public static class CustomItemVisuals
+    {
+        public static void SetSpriteLink(Item item, Sprite sprite, bool skillTree) { }
+    }
+
+    public static class CustomTags { public static Tag GetTag(string name, bool logging) { return Tag.None; } }
+
+    public class SL_TagDefinition
+    {
+        public string TagName, OptionalTagUID;
+        public void CreateTag() { }
+    }
+
+    public class SL_SkillTree
+    {
+        public string UID, SigilIconName;
+        public Sprite Sigil;
+        public void CreateSchool() { }
+    }
+
+    public class SL_ItemSource { public string IdentifierName; }
+
+    public class SL_DropTableAddition : SL_ItemSource
+    {
+        public List<string> SelectorTargets = new List<string>();
+        public List<string> DropTableUIDsToAdd = new List<string>();
+        public void GenerateItems(Transform container) { }
+    }
+
+    public class SL_DropTable { public static readonly Dictionary<string, SL_DropTable> s_registeredTables = new Dictionary<string, SL_DropTable>(); }
+}
+
+namespace SideLoader.SLPacks
+{
+    public abstract class SLPackCategory { }
+
+    public static class SLPackManager { public static void LoadPackCategory(List<SLPack> packs, SLPackCategory category) { } }
+}
+
+namespace SideLoader.SLPacks.Categories
+{
+    public class StatusCategory : SLPackCategory
+    {
+        public List<SL_StatusEffect> Internal_AllCurrentTemplates = new List<SL_StatusEffect>();
+        public void ApplyTemplate(SL_StatusEffect template) { }
+    }
+
+    public class Texture2DCategory : SLPackCategory
+    {
+        public void LoadTexture(SLPack pack, Dictionary<string, Texture2D> cache, string directory, string filePath, bool addGlobal) { }
+    }
+}

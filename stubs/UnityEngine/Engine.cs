@@ -1,0 +1,126 @@
+// Stand-in for UnityEngine's engine services and asset types: Time, Application, Resources, textures, cameras, canvases, lights, colliders, renderers, particles, animation and audio.
+using System;
+
+namespace UnityEngine
+{
+    public class Time
+    {
+        public static float time { get; set; }
+        public static float realtimeSinceStartup { get; set; }
+        public static int frameCount { get; set; }
+        public static float timeScale { get; set; } = 1;
+    }
+
+    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+
+    public class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+    }
+
+    public class Resources
+    {
+        /// <summary>Nothing is shipped in the stand-in's resources.</summary>
+        public static T Load<T>(string path) where T : Object { return null; }
+    }
+
+    public class Texture : Object
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+    }
+
+    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4 }
+
+    public class Texture2D : Texture
+    {
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; }
+    }
+
+    public class Sprite : Object
+    {
+        public Texture2D texture { get; set; }
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) { return new Sprite { texture = texture }; }
+    }
+
+    public static class ImageConversion
+    {
+        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable) { return data != null && data.Length > 0; }
+    }
+
+    public class Camera : Behaviour
+    {
+        public Rect pixelRect { get; set; }
+        public int pixelHeight { get { return (int)pixelRect.height; } }
+        public int targetDisplay { get; set; }
+    }
+
+    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+
+    public sealed class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; }
+        public Camera worldCamera { get; set; }
+        public Canvas rootCanvas { get { return transform.parent ? transform.parent.GetComponentInParent<Canvas>() ?? this : this; } }
+        public Rect pixelRect { get; set; }
+        public int targetDisplay { get; set; }
+        public int sortingOrder { get; set; }
+        public float referencePixelsPerUnit { get; set; }
+        public float planeDistance { get; set; }
+    }
+
+    public class RectTransformUtility
+    {
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) { return worldPoint; }
+        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint) { worldPoint = screenPoint; return true; }
+    }
+
+    public class Light : Behaviour { }
+
+    public class Collider : Component { public bool enabled { get; set; } = true; }
+
+    public class Renderer : Component { }
+    public class MeshRenderer : Renderer { }
+    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
+    public class MeshFilter : Component { public Mesh sharedMesh { get; set; } public Mesh mesh { get; set; } }
+    public class Mesh : Object { }
+
+    public enum ParticleSystemShapeType { Sphere = 0, Mesh = 6, MeshRenderer = 13, SkinnedMeshRenderer = 14 }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
+
+    public class ParticleSystem : Component
+    {
+        public struct ShapeModule
+        {
+            internal ParticleSystem system;
+            public ParticleSystemShapeType shapeType { get { return system.shapeType; } set { system.shapeType = value; } }
+            public MeshRenderer meshRenderer { get { return system.meshRenderer; } set { system.meshRenderer = value; } }
+            public SkinnedMeshRenderer skinnedMeshRenderer { get { return system.skinnedMeshRenderer; } set { system.skinnedMeshRenderer = value; } }
+        }
+        ParticleSystemShapeType shapeType; MeshRenderer meshRenderer; SkinnedMeshRenderer skinnedMeshRenderer;
+        /// <summary>As in Unity, the module is a handle: what is set through a copy reaches the system.</summary>
+        public ShapeModule shape { get { return new ShapeModule { system = this }; } }
+        public bool isPlaying { get; private set; }
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { isPlaying = false; }
+        public void Play(bool withChildren) { isPlaying = true; }
+    }
+
+    public enum SendMessageOptions { RequireReceiver = 0, DontRequireReceiver = 1 }
+
+    public class AnimationEvent
+    {
+        public float time { get; set; }
+        public string functionName { get; set; }
+        public int intParameter { get; set; }
+        public float floatParameter { get; set; }
+        public string stringParameter { get; set; }
+        public Object objectReferenceParameter { get; set; }
+        public SendMessageOptions messageOptions { get; set; }
+    }
+
+    public class AnimationClip : Object { public AnimationEvent[] events { get; set; } }
+
+    public class AudioClip : Object { }
+    public class AudioSource : Behaviour { public AudioClip clip { get; set; } }
+}
