@@ -1,8 +1,12 @@
 // The start: what BepInEx 5 does for this package, shortly, on a game folder given as the argument.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using BepInEx;
+using BepInEx.Bootstrap;
 using BepInEx.Logging;
+using UnityEngine;
 
 namespace Example
 {
@@ -31,10 +35,30 @@ namespace Example
             }
         }
 
+        /// <summary>The chainloader: puts the stand-in game assembly into Managed where missing, registers each plugin in
+        /// Chainloader.PluginInfos and adds it to a game object (Awake), then calls each plugin's Start.</summary>
+        public static void LoadPlugins()
+        {
+            var game = Path.Combine(Paths.ManagedPath, "Assembly-CSharp.dll");
+            if (!File.Exists(game)) File.Copy(typeof(Character).Assembly.Location, game);
+            var manager = new GameObject("BepInEx_Manager");
+            var plugins = new List<BaseUnityPlugin>();
+            foreach (var type in new[] { typeof(SideLoader.SL), typeof(AetherialEndeavorsFixes.RuntimePlugin) })
+            {
+                var metadata = (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin));
+                var info = new PluginInfo { Location = type.Assembly.Location };
+                Chainloader.PluginInfos[metadata.GUID] = info;
+                plugins.Add(info.Instance = (BaseUnityPlugin)manager.AddComponent(type));
+            }
+            foreach (var plugin in plugins)
+                plugin.GetType().GetMethod("Start", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(plugin, null);
+        }
+
         public static void Start(string gameRoot)
         {
             SetPaths(gameRoot);
             Preload();
+            LoadPlugins();
         }
     }
 

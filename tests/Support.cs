@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BepInEx.Logging;
 
 namespace Tests
@@ -33,5 +34,23 @@ namespace Tests
         }
 
         public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
+    }
+
+    /// <summary>The plugin start (the example's Start on a new game folder), run once per test process, since Harmony
+    /// patches and the fixes' static state live as long as the process.</summary>
+    public static class PluginStart
+    {
+        static readonly Lazy<string[]> lines = new Lazy<string[]>(() =>
+        {
+            using (var game = new TempFolder())
+            using (var log = new LogCapture())
+            {
+                Example.Loader.Start(game.Path);
+                return log.Lines.ToArray();
+            }
+        });
+
+        /// <summary>Runs the start if it has not run yet; returns the log lines it printed.</summary>
+        public static string[] Ensure() { return lines.Value; }
     }
 }
