@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using MethodAttributes = Mono.Cecil.MethodAttributes;
+using FieldAttributes = Mono.Cecil.FieldAttributes;
+using TypeAttributes = Mono.Cecil.TypeAttributes;
 using System.Runtime.Loader;
 using LorriMex;
 using Mono.Cecil;
@@ -226,11 +230,18 @@ namespace Tests
         /// <summary>The target in a context of its own, beside the engine and game above.</summary>
         static AssemblyLoadContext Load(byte[] target)
         {
-            var context = new AssemblyLoadContext(null, true);
+            var context = new Isolated();
             context.LoadFromStream(new MemoryStream(UnityBytes));
             context.LoadFromStream(new MemoryStream(GameBytes));
             context.LoadFromStream(new MemoryStream(target));
             return context;
+        }
+
+        /// <summary>Binds references to the assemblies loaded into it, not to the stand-ins beside the tests.</summary>
+        sealed class Isolated : AssemblyLoadContext
+        {
+            public Isolated() : base(null, true) { }
+            protected override Assembly Load(AssemblyName name) => Assemblies.FirstOrDefault(a => a.GetName().Name == name.Name);
         }
 
         static Type T(AssemblyLoadContext context, string name) => context.Assemblies.Select(a => a.GetType(name)).Single(t => t != null);

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.ExceptionServices;
+using System.Reflection;
 using System.Linq;
 using BepInEx.Logging;
 
@@ -52,5 +54,25 @@ namespace Tests
 
         /// <summary>Runs the start if it has not run yet; returns the log lines it printed.</summary>
         public static string[] Ensure() { return lines.Value; }
+    }
+
+    /// <summary>Reaches the plugin's internal classes by name, for tests that begin behind a fix's gate.</summary>
+    public static class Fix
+    {
+        const BindingFlags Static = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+        public static Type Type(string name) { return typeof(AetherialEndeavorsFixes.RuntimePlugin).Assembly.GetType("AetherialEndeavorsFixes." + name, true); }
+
+        /// <summary>Calls a static method picked by name and argument count; an exception it throws is rethrown as is.</summary>
+        public static object Call(string type, string method, params object[] args)
+        {
+            var target = Type(type).GetMethods(Static).Single(m => m.Name == method && m.GetParameters().Length == args.Length);
+            try { return target.Invoke(null, args); }
+            catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
+        }
+
+        public static object Get(string type, string field) { return Type(type).GetField(field, Static).GetValue(null); }
+
+        public static void Set(string type, string field, object value) { Type(type).GetField(field, Static).SetValue(null, value); }
     }
 }
