@@ -14,7 +14,7 @@ public struct UID
 public class Tag
 {
     public static readonly Tag None = new Tag();
-    public string TagName { get; set; }
+    public string TagName;
     public UID UID { get; set; }
 }
 

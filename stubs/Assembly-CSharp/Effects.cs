@@ -17,7 +17,7 @@ public class Effect : MonoBehaviour
     public Item ParentItem { get; set; }
 }
 
-public class AddStatusEffect : Effect { public StatusEffect Status { get; set; } }
+public class AddStatusEffect : Effect { public StatusEffect Status; }
 
 public class RemoveStatusEffect : Effect
 {
@@ -26,7 +26,7 @@ public class RemoveStatusEffect : Effect
     public StatusEffect StatusEffect { get; set; }
 }
 
-public class AddStatusEffectRandom : Effect
+public class AddStatusEffectRandom : AddStatusEffect
 {
     public StatusEffect[] Statuses { get; set; }
     public VFXSystem[] VfxSystems;
@@ -137,6 +137,7 @@ public class StatusEffect : MonoBehaviour
     Transform m_fxTrans;
     StatusData.EffectData[] m_totalData;
     public string IdentifierName { get; set; }
+    public string StatusName { get; set; }
     public StatusEffect AmplifiedStatus { get; set; }
     public StatusData StatusData { get; set; }
     public UID UID { get; set; }

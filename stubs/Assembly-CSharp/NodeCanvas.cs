@@ -1,4 +1,5 @@
 // Stand-in for NodeCanvas (shipped inside the game): graphs, nodes, tasks, dialogue trees and behaviour trees.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -19,6 +20,25 @@ namespace NodeCanvas.Framework
         public bool isRunning { get; set; }
         public bool isPaused { get; set; }
         public void Stop(bool success) { isRunning = false; }
+        public Blackboard localBlackboard { get; } = new Blackboard();
+
+        /// <summary>Connects source to target at the given connection indices (-1: at the end).</summary>
+        public Connection ConnectNodes(Node source, Node target, int sourceIndex, int targetIndex)
+        {
+            var connection = new Connection { sourceNode = source, targetNode = target };
+            source.outConnections.Insert(sourceIndex < 0 ? source.outConnections.Count : sourceIndex, connection);
+            target.inConnections.Insert(targetIndex < 0 ? target.inConnections.Count : targetIndex, connection);
+            return connection;
+        }
+    }
+
+    public class Variable { public string name; public Type varType; public object value; }
+
+    public class Blackboard : IBlackboard
+    {
+        public Dictionary<string, Variable> variables { get; } = new Dictionary<string, Variable>();
+        public Variable AddVariable(string name, Type type) { return variables[name] = new Variable { name = name, varType = type }; }
+        public T GetValue<T>(string name) { Variable variable; return variables.TryGetValue(name, out variable) && variable.value is T ? (T)variable.value : default(T); }
     }
 
     public abstract class Node
@@ -28,10 +48,12 @@ namespace NodeCanvas.Framework
         public List<Connection> outConnections { get; set; } = new List<Connection>();
     }
 
-    public abstract class Connection { public Node targetNode { get; set; } }
+    public class Connection { public Node sourceNode { get; set; } public Node targetNode { get; set; } }
 
     public abstract class GraphOwner : MonoBehaviour
     {
+        public enum EnableAction { EnableBehaviour = 0, DoNothing = 1 }
+        public EnableAction enableAction;
         public Graph graph { get; set; }
         public bool isRunning { get { return graph && graph.isRunning; } }
         public bool isPaused { get { return graph && graph.isPaused; } }

@@ -7,9 +7,19 @@ using UnityEngine;
 namespace SideLoader
 {
     [BepInPlugin("com.sinai.SideLoader", "SideLoader", "1.0.0")]
-    public class SL : BaseUnityPlugin { }
+    public class SL : BaseUnityPlugin
+    {
+        public static readonly Dictionary<string, SLPack> Packs = new Dictionary<string, SLPack>();
+        public static SLPack GetSLPack(string name) { SLPack pack; return name != null && Packs.TryGetValue(name, out pack) ? pack : null; }
+        public static void LogWarning(string message) { }
+    }
 
-    public class SLPack { public string Name { get; set; } }
+    public class SLPack
+    {
+        public string Name { get; set; }
+        public Dictionary<string, Texture2D> Texture2D = new Dictionary<string, Texture2D>();
+        public AssetBundle LoadAssetBundle(string path) { return AssetBundle.LoadFromFile(path); }
+    }
 
     public static class References
     {
@@ -112,7 +122,7 @@ namespace SideLoader
 
     public class SL_SkillTree
     {
-        public string UID, SigilIconName;
+        public string UID, SigilIconName, SLPackName;
         public Sprite Sigil;
         public void CreateSchool() { }
     }

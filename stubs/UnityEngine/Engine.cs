@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's engine services and asset types: Time, Application, Resources, textures, cameras, canvases, lights, colliders, renderers, particles, animation and audio.
+// Stand-in for UnityEngine's engine services and asset types: Time, Application, Resources, textures, asset bundles, cameras, canvases, lights, colliders, renderers, particles, animation and audio.
 using System;
 
 namespace UnityEngine
@@ -36,6 +36,12 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; }
+    }
+
+    /// <summary>A bundle for each existing file; a missing file gives null.</summary>
+    public class AssetBundle : Object
+    {
+        public static AssetBundle LoadFromFile(string path) { return System.IO.File.Exists(path) ? new AssetBundle { name = System.IO.Path.GetFileNameWithoutExtension(path) } : null; }
     }
 
     public class Sprite : Object
@@ -79,6 +85,7 @@ namespace UnityEngine
     public class Light : Behaviour { }
 
     public class Collider : Component { public bool enabled { get; set; } = true; }
+    public class CapsuleCollider : Collider { }
 
     public class Renderer : Component { }
     public class MeshRenderer : Renderer { }
