@@ -22,6 +22,10 @@ namespace Tests
     /// </summary>
     public class TemplateRepairsTests
     {
+        /// <summary>The repaired targets are named and shaped like SideLoader: the plugin must find the
+        /// stand-in SideLoader first, so it starts before any of them is loaded.</summary>
+        public TemplateRepairsTests() { PluginStart.Ensure(); }
+
         [Fact]
         public void SideLoaderContentRunsThroughEveryTemplate()
         {
