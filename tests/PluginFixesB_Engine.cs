@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using BepInEx.Logging;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The join, quick-slot, save-path, scene-retention and Runic Barrier fixes, behind their gates.</summary>
+    public class PluginFixesB_Engine
+    {
+        static List<CodeInstruction> Run(string type, string method, params object[] args) { return ((IEnumerable<CodeInstruction>)Fix.Call(type, method, args)).ToList(); }
+
+        static CodeInstruction I(OpCode op, object operand = null) { return new CodeInstruction(op, operand); }
+
+        [Fact]
+        public void JoinTimeoutClockSitesReadRealTime()
+        {
+            var state = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("JoinState"), AssemblyBuilderAccess.Run).DefineDynamicModule("JoinState").DefineType("State");
+            state.DefineField("<requestTime>5__4", typeof(float), FieldAttributes.Public);
+            var stamp = state.CreateType().GetField("<requestTime>5__4");
+            var time = AccessTools.PropertyGetter(typeof(Time), "time");
+            var start = new[] { I(OpCodes.Ldarg_0), I(OpCodes.Call, time), I(OpCodes.Stfld, stamp) };
+            var check = new[] { I(OpCodes.Call, time), I(OpCodes.Ldarg_0), I(OpCodes.Ldfld, stamp), I(OpCodes.Sub), I(OpCodes.Ldc_R4, 30f), I(OpCodes.Clt) };
+
+            var code = Run("JoinSynchronizationFix", "Transpile", start.Concat(check).ToList());
+            Assert.Equal(new[] { 1, 3 }, Enumerable.Range(0, code.Count).Where(i => code[i].operand is MethodInfo));
+            Assert.All(new[] { code[1], code[3] }, i => Assert.Equal(AccessTools.PropertyGetter(typeof(Time), "realtimeSinceStartup"), i.operand));
+            Assert.Throws<InvalidOperationException>(() => Run("JoinSynchronizationFix", "Transpile", start.ToList()));
+        }
+
+        [Fact]
+        public void SavedQuickSlotOutsideTheArrayIsSkippedWithOneWarning()
+        {
+            var get = AccessTools.Method(typeof(CharacterQuickSlotManager), "GetQuickSlot");
+            var code = Run("QuickSlotLoadFix", "Transpile", new List<CodeInstruction> { I(OpCodes.Callvirt, get) });
+            var available = (MethodInfo)code[0].operand;
+            var manager = FixesB.New<CharacterQuickSlotManager>();
+            var slots = new[] { FixesB.New<QuickSlot>(), FixesB.New<QuickSlot>(), FixesB.New<QuickSlot>() };
+            FixesB.SetField(manager, "m_quickSlots", slots);
+            Fix.Set("QuickSlotLoadFix", "slots", typeof(CharacterQuickSlotManager).GetField("m_quickSlots", BindingFlags.Instance | BindingFlags.NonPublic));
+            Fix.Set("QuickSlotLoadFix", "log", new ManualLogSource("B"));
+            try
+            {
+                using (var log = new LogCapture())
+                {
+                    Assert.Null(available.Invoke(null, new object[] { manager, 5 }));
+                    Assert.Null(available.Invoke(null, new object[] { manager, 5 }));
+                    Assert.Single(log.Lines, line => line.Contains("Skipped unavailable saved quick-slot index 5 (current count 3)"));
+                }
+                Assert.Same(slots[1], available.Invoke(null, new object[] { manager, 1 }));
+            }
+            finally { Fix.Set("QuickSlotLoadFix", "slots", null); Fix.Set("QuickSlotLoadFix", "log", null); }
+        }
+
+        [Fact]
+        public void RapidSaveStampSkipsTheCurrentAndExistingSnapshots()
+        {
+            var format = AccessTools.Method(typeof(DateTime), "ToString", new[] { typeof(string) });
+            var path = AccessTools.Field(typeof(SaveInstance), "InstancePath");
+            var code = Run("SaveSnapshotPathFix", "UseUniqueTimestamp", new List<CodeInstruction> {
+                I(OpCodes.Ldarg_0), I(OpCodes.Ldloca_S, 0), I(OpCodes.Ldstr, "yyyyMMddHHmmss"), I(OpCodes.Call, format), I(OpCodes.Stfld, path), I(OpCodes.Ret) });
+            Assert.Equal(OpCodes.Ldarg_0, code[3].opcode);
+            var next = (MethodInfo)code[4].operand;
+
+            var id = Guid.NewGuid().ToString("N");
+            var holder = new CharacterSaveInstanceHolder();
+            FixesB.SetField(holder, "m_currentSaveInstance", new SaveInstance { SaveID = id, InstancePath = "20240101101507" });
+            Fix.Set("SaveSnapshotPathFix", "current", AccessTools.Field(typeof(CharacterSaveInstanceHolder), "m_currentSaveInstance"));
+            var saves = Path.Combine(SaveManager.GetSavePath(), "Save_" + id);
+            Directory.CreateDirectory(Path.Combine(saves, "20240101101508"));
+            try { Assert.Equal("20240101101509", next.Invoke(null, new object[] { new DateTime(2024, 1, 1, 10, 15, 7, 400), "yyyyMMddHHmmss", holder })); }
+            finally { Directory.Delete(saves, true); Fix.Set("SaveSnapshotPathFix", "current", null); }
+        }
+
+        [Fact]
+        public void PositioningMadeByCombatInitIsDestroyedWithItsAI()
+        {
+            var field = AccessTools.Field(typeof(AISCombatMelee), "m_positioningModule");
+            var generic = typeof(ScriptableObject).GetMethods().Single(m => m.Name == "CreateInstance" && m.IsGenericMethod).MakeGenericMethod(typeof(AIPositioning));
+            var byType = AccessTools.Method(typeof(ScriptableObject), "CreateInstance", new[] { typeof(Type) });
+            var code = Run("SceneRetentionFix", "TrackNativeFactories", new List<CodeInstruction> {
+                I(OpCodes.Ldarg_0), I(OpCodes.Call, generic), I(OpCodes.Stfld, field),
+                I(OpCodes.Ldarg_0), I(OpCodes.Call, byType), I(OpCodes.Isinst, typeof(AIPositioning)), I(OpCodes.Stfld, field), I(OpCodes.Ret) });
+            Assert.Equal(16, code.Count);
+            Assert.All(new[] { 3, 11 }, i => Assert.Equal(new[] { OpCodes.Ldarg_0, OpCodes.Ldarg_0, OpCodes.Ldfld, OpCodes.Call }, code.Skip(i).Take(4).Select(c => c.opcode)));
+
+            var ai = FixesB.New<CharacterAI>();
+            var state = FixesB.New<AISCombatMelee>();
+            FixesB.SetField(state, "m_characterAI", ai);
+            var positioning = ScriptableObject.CreateInstance<AIPositioning>();
+            ((MethodInfo)code[6].operand).Invoke(null, new object[] { state, positioning });
+            Fix.Call("SceneRetentionFix", "ReleaseDestroyedAI", ai);
+            Assert.False(positioning);
+        }
+
+        [Fact]
+        public void RunicBarrierRefreshKeepsOneGroupAndRollsBackAFailedOne()
+        {
+            var refresh = Fix.Type("RunicBarrierEffects").GetMethod("Refresh", BindingFlags.Static | BindingFlags.NonPublic).MakeGenericMethod(typeof(string));
+            var owned = new List<string> { "old1", "old2" };
+            Func<string[]> groups = () => owned.ToArray();
+            Action<string> remove = group => owned.Remove(group);
+            Assert.Equal("new", refresh.Invoke(null, new object[] { groups, (Func<string>)(() => { owned.Add("new"); return "new"; }), remove }));
+            Assert.Equal(new[] { "new" }, owned);
+
+            Func<string> fail = () => { owned.Add("half"); throw new InvalidOperationException(); };
+            var error = Assert.Throws<TargetInvocationException>(() => refresh.Invoke(null, new object[] { groups, fail, remove }));
+            Assert.IsType<InvalidOperationException>(error.InnerException);
+            Assert.Equal(new[] { "new" }, owned);
+
+            var xml = "<SL_AttackSkill><Target_ItemID>8100220</Target_ItemID><New_ItemID>8100220</New_ItemID><EffectTransforms><SL_EffectTransform><TransformName>{0}</TransformName></SL_EffectTransform></EffectTransforms></SL_AttackSkill>";
+            Fix.Call("RunicBarrierCompatibility", "ValidateDefinition", string.Format(xml, "RunicBarrier"));
+            Assert.Throws<InvalidOperationException>(() => Fix.Call("RunicBarrierCompatibility", "ValidateDefinition", string.Format(xml, "Other")));
+        }
+    }
+}
