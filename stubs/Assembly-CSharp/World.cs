@@ -101,7 +101,8 @@ public class DefeatScenariosManager : MonoBehaviour
 public class DefeatScenariosContainer : MonoBehaviour
 {
     RandomTable m_eventChances;
-    public void LoadEventSaveData(string data) { }
+    public string LoadedData { get; private set; }
+    public void LoadEventSaveData(string data) { LoadedData = data; }
 }
 
 public class RandomTable { List<float> m_chances = new List<float>(); }

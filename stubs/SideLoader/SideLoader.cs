@@ -1,4 +1,5 @@
 // Stand-in for the SideLoader mod: the plugin, its packs, references and the templates (statuses, effects, recipes, characters, items, tags, skill trees, drop tables) with the members this package uses.
+using System;
 using System.Collections.Generic;
 using BepInEx;
 using SideLoader.SLPacks;
@@ -7,9 +8,13 @@ using UnityEngine;
 namespace SideLoader
 {
     [BepInPlugin("com.sinai.SideLoader", "SideLoader", "1.0.0")]
-    public class SL : BaseUnityPlugin { }
+    public class SL : BaseUnityPlugin { public static event Action OnGameplayResumedAfterLoading; }
 
-    public class SLPack { public string Name { get; set; } }
+    public class SLPack
+    {
+        public string Name { get; set; }
+        public Dictionary<string, Texture2D> Texture2D = new Dictionary<string, Texture2D>();
+    }
 
     public static class References
     {
@@ -94,6 +99,9 @@ namespace SideLoader
 
     public class SL_Item
     {
+        public int New_ItemID, Target_ItemID;
+        public string Name;
+        public SL_EffectTransform[] EffectTransforms;
         public void ApplyIconsFromFolder(SLPack pack, string folder, Item item) { }
     }
 
@@ -112,9 +120,35 @@ namespace SideLoader
 
     public class SL_SkillTree
     {
-        public string UID, SigilIconName;
+        public string UID, Name, SigilIconName, SLPackName;
         public Sprite Sigil;
+        public List<SL_SkillRow> SkillRows = new List<SL_SkillRow>();
         public void CreateSchool() { }
+    }
+
+    public class SL_Skill : SL_Item { }
+
+    public class SL_AddBoonEffect : SL_Effect { public string StatusEffect, AmplifiedEffect; }
+
+    public class SL_AffectStat : SL_Effect
+    {
+        public string Stat_Tag;
+        public float AffectQuantity, Duration;
+        public bool IsModifier;
+        public string[] Tags;
+    }
+
+    public class SL_SkillRow
+    {
+        public int RowIndex;
+        public List<SL_SkillSlot> Slots = new List<SL_SkillSlot>();
+    }
+
+    public class SL_SkillSlot
+    {
+        public int ColumnIndex, SkillID, SilverCost;
+        public bool Breakthrough;
+        public Vector2 RequiredSkillSlot;
     }
 
     public class SL_ItemSource { public string IdentifierName; }

@@ -9,7 +9,7 @@ namespace UnityEngine.UI
 
     public class Text : Graphic { public string text { get; set; } }
 
-    public class InputField : MonoBehaviour { }
+    public class InputField : MonoBehaviour { public string text { get; set; } }
 
     public class CanvasScaler : MonoBehaviour
     {
