@@ -41,15 +41,22 @@ namespace Tests
             AccessTools.Field(typeof(SEScreenSpaceShadows), "sun").SetValue(effect, sun);
             AccessTools.Field(typeof(SEScreenSpaceShadows), "sunInitialized").SetValue(effect, true);
             var ambience = new GameObject("amb").AddComponent<AmbienceSound>();
-            UnityEngine.Object.Destroy(sun); UnityEngine.Object.Destroy(ambience);
             Action render = () => AccessTools.Method(typeof(SEScreenSpaceShadows), "OnPreRender").Invoke(effect, null);
             Action loaded = () => AccessTools.Method(typeof(AmbienceSound), "OnSoundLoaded").Invoke(ambience, null);
             using (var log = new LogCapture())
             {
-                render(); loaded();
-                Assert.True(effect.enabled);
                 Fix.Set("DonorSceneFixes", "Enabled", true); Fix.Set("DonorSceneFixes", "reportedAudio", false);
-                try { render(); loaded(); loaded(); }
+                try
+                {
+                    render(); loaded();
+                    Assert.True(effect.enabled);
+                    UnityEngine.Object.Destroy(sun); UnityEngine.Object.Destroy(ambience);
+                    Fix.Set("DonorSceneFixes", "Enabled", false);
+                    render(); loaded();
+                    Assert.True(effect.enabled);
+                    Fix.Set("DonorSceneFixes", "Enabled", true);
+                    render(); loaded(); loaded();
+                }
                 finally { Fix.Set("DonorSceneFixes", "Enabled", false); }
                 Assert.False(effect.enabled);
                 Assert.Single(log.Lines, l => l.Contains("disabled an orphaned shadow effect"));

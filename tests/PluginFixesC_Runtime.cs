@@ -175,6 +175,18 @@ namespace Tests
         }
 
         [Fact]
+        public void BankConversationStartsOnlyForAnIdleLocalPlayer()
+        {
+            var controller = new GameObject("bank").AddComponent<NodeCanvas.DialogueTrees.DialogueTreeController>();
+            controller.graph = ScriptableObject.CreateInstance<NodeCanvas.DialogueTrees.DialogueTreeExt>();
+            var player = new GameObject("p").AddComponent<Character>();
+            player.IsLocalPlayer = true;
+            Assert.True((bool)Fix.Call("SplitScreenCompatibility", "AllowBankConversation", controller, player));
+            controller.graph.isRunning = true;
+            Assert.False((bool)Fix.Call("SplitScreenCompatibility", "AllowBankConversation", controller, player));
+        }
+
+        [Fact]
         public void ReturnedVisualGoesBackToItsSourceItemsPool()
         {
             var item = new GameObject("item").AddComponent<Item>();

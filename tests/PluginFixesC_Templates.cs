@@ -32,6 +32,26 @@ namespace Tests
         }
 
         [Fact]
+        public void TortureSkillAcceptsAPoisonVariant()
+        {
+            var skill = new GameObject("torture").AddComponent<Skill>();
+            var condition = new GameObject("condition").AddComponent<StatusEffectCondition>();
+            condition.transform.SetParent(skill.transform, false);
+            condition.StatusEffectPrefab = new GameObject("p").AddComponent<StatusEffect>();
+            condition.StatusEffectPrefab.IdentifierName = "Poisoned";
+            var target = new GameObject("t").AddComponent<Character>();
+            target.StatusEffectMngr = target.gameObject.AddComponent<StatusEffectManager>();
+            var plague = new GameObject("s").AddComponent<StatusEffect>();
+            plague.IdentifierName = "Plague";
+            target.StatusEffectMngr.AddStatusEffect(plague, null);
+            var after = Fix.Type("AvatarBoonReferenceFix").GetMethod("AfterMarternPoisonCheck", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            System.Func<bool> check = () => { var args = new object[] { condition, target, false }; after.Invoke(null, args); return (bool)args[2]; };
+            Assert.False(check());
+            skill.ItemID = -84018;
+            Assert.True(check());
+        }
+
+        [Fact]
         public void FeatherweightLosesOnlyItsNoneTag()
         {
             var stat = new SL_AffectStat { Stat_Tag = "Detectability", AffectQuantity = -10, IsModifier = true, Duration = -1, Tags = new[] { "None" } };
