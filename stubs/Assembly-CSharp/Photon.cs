@@ -1,4 +1,5 @@
 // Stand-in for the Photon networking types compiled into the game: PhotonNetwork, players, rooms, views and event options.
+using System.Collections.Generic;
 using UnityEngine;
 
 public static class PhotonNetwork
@@ -13,8 +14,10 @@ public static class PhotonNetwork
     public static PhotonPlayer masterClient { get; set; }
     public static PhotonPlayer player { get; set; }
     public static PhotonPlayer[] playerList { get; set; } = new PhotonPlayer[0];
-    /// <summary>There is no network: nothing is sent.</summary>
-    public static bool RaiseEvent(byte eventCode, object eventContent, bool sendReliable, RaiseEventOptions options) { return false; }
+    /// <summary>Events raised in a room, as { code, content, options }; there is no network, so none arrives.</summary>
+    public static readonly List<object[]> RaisedEvents = new List<object[]>();
+    /// <summary>Outside a room nothing is sent.</summary>
+    public static bool RaiseEvent(byte eventCode, object eventContent, bool sendReliable, RaiseEventOptions options) { if (!inRoom) return false; RaisedEvents.Add(new object[] { eventCode, eventContent, options }); return true; }
 }
 
 public class PhotonPlayer

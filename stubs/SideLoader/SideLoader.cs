@@ -1,5 +1,7 @@
 // Stand-in for the SideLoader mod: the plugin, its packs, references and the templates (statuses, effects, recipes, characters, items, tags, skill trees, drop tables) with the members this package uses.
+using System;
 using System.Collections.Generic;
+using System.Xml.Serialization;
 using BepInEx;
 using SideLoader.SLPacks;
 using UnityEngine;
@@ -54,9 +56,22 @@ namespace SideLoader
     {
         public string TransformName;
         public SL_Effect[] Effects;
+        /// <summary>Adds a child named TransformName under the parent.</summary>
+        public Transform ApplyToTransform(Transform parent, EditBehaviours behaviour) { var t = new GameObject(TransformName).transform; t.SetParent(parent, false); return t; }
     }
 
     public abstract class SL_Effect { public Effect.SyncTypes SyncType; }
+
+    public class SL_AffectStat : SL_Effect
+    {
+        public string Stat_Tag;
+        public float AffectQuantity, Duration;
+        public bool IsModifier;
+    }
+
+    public class SL_AffectHealthParentOwner : SL_Effect { }
+
+    public static class Serializer { public static XmlSerializer GetXmlSerializer(Type type) { return new XmlSerializer(type); } }
 
     public class SL_PunctualDamage : SL_Effect { public List<SL_Damage> Damage, Damages_AI; }
 
@@ -95,7 +110,14 @@ namespace SideLoader
     public class SL_Item
     {
         public void ApplyIconsFromFolder(SLPack pack, string folder, Item item) { }
+        public int Target_ItemID, New_ItemID;
+        public string SLPackName, Name;
+        public SL_EffectTransform[] EffectTransforms;
     }
+
+    public class SL_Skill : SL_Item { }
+
+    public class SL_AttackSkill : SL_Skill { }
 
     public static class CustomItemVisuals
     {
