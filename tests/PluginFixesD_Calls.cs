@@ -63,14 +63,16 @@ namespace Tests
             Assert.Throws<InvalidOperationException>(() => Rewrite("NpcWeaponDropNameFix", "Transpile", Read(OpCodes.Callvirt, name).Concat(Read(OpCodes.Ldfld, cached)).ToArray()));
 
             var key = AccessTools.Field(typeof(Character), "m_nameLocKey");
-            Fix.Set("NpcWeaponDropNameFix", "nameKey", key);
-            Fix.Set("NpcWeaponDropNameFix", "itemCache", cached);
             var golem = new GameObject("golem").AddComponent<Character>();
             golem.Name = "Guardian  of the Compass";
             key.SetValue(golem, "Golem_Basic2");
-            Assert.Equal("Guardian of the Compass", Fix.Call("NpcWeaponDropNameFix", "DropMatchName", golem));
             var stats = new GameObject("drop").AddComponent<ItemStats>();
-            Assert.Same(stats.gameObject.AddComponent<Item>(), Fix.Call("NpcWeaponDropNameFix", "DropCheckItem", stats));
+            var item = stats.gameObject.AddComponent<Item>();
+            FixD.With("NpcWeaponDropNameFix", () =>
+            {
+                Assert.Equal("Guardian of the Compass", Fix.Call("NpcWeaponDropNameFix", "DropMatchName", golem));
+                Assert.Same(item, Fix.Call("NpcWeaponDropNameFix", "DropCheckItem", stats));
+            }, ("nameKey", key), ("itemCache", cached));
         }
 
         [Fact]

@@ -31,28 +31,21 @@ namespace Tests
         public void ViewerDetailsRunOnlyForARegisteredDisplayWithAnItem()
         {
             var itemDisplay = AccessTools.Field(typeof(ItemDetailsDisplay), "itemDisplay");
-            Fix.Set("LocalCoopOwnership", "viewerItem", itemDisplay);
-            Fix.Set("LocalCoopOwnership", "viewerInstance", AccessTools.PropertyGetter(typeof(ViewerSections), "Instance"));
-            Fix.Set("LocalCoopOwnership", "viewerSections", AccessTools.PropertyGetter(typeof(ViewerSections), "DictionaryDisplaySections"));
+            var details = new GameObject("details").AddComponent<ItemDetailsDisplay>();
+            details.LocalCharacter = new GameObject("player").AddComponent<Character>();
+            var shown = new GameObject("shown").AddComponent<ItemDisplay>();
+            shown.RefItem = new GameObject("item").AddComponent<Item>();
+            itemDisplay.SetValue(details, shown);
+            ViewerSections.Instance.DictionaryDisplaySections[details] = null;
             var harmony = new Harmony("Tests.FixesD.Viewer");
-            try
+            FixD.With("LocalCoopOwnership", () =>
             {
                 harmony.Patch(AccessTools.Method(typeof(ViewerPatch), "Postfix"), prefix: new HarmonyMethod(Fix.Type("LocalCoopOwnership"), "AllowViewerDetails"));
-                var details = new GameObject("details").AddComponent<ItemDetailsDisplay>();
-                details.LocalCharacter = new GameObject("player").AddComponent<Character>();
-                var shown = new GameObject("shown").AddComponent<ItemDisplay>();
-                shown.RefItem = new GameObject("item").AddComponent<Item>();
-                itemDisplay.SetValue(details, shown);
-                ViewerSections.Instance.DictionaryDisplaySections[details] = null;
-                ViewerPatch.Postfix(details);
-                ViewerPatch.Postfix(null);
-                Assert.Equal(1, ViewerPatch.Runs);
-            }
-            finally
-            {
-                harmony.UnpatchSelf();
-                foreach (var field in new[] { "viewerItem", "viewerInstance", "viewerSections" }) Fix.Set("LocalCoopOwnership", field, null);
-            }
+                try { ViewerPatch.Postfix(details); ViewerPatch.Postfix(null); }
+                finally { harmony.UnpatchSelf(); }
+            }, ("viewerItem", itemDisplay), ("viewerInstance", AccessTools.PropertyGetter(typeof(ViewerSections), "Instance")),
+                ("viewerSections", AccessTools.PropertyGetter(typeof(ViewerSections), "DictionaryDisplaySections")));
+            Assert.Equal(1, ViewerPatch.Runs);
         }
 
         void Tooltip(Item item, out string text) { text = null; }

@@ -15,6 +15,18 @@ using Xunit;
 
 namespace Tests
 {
+    /// <summary>Sets a fix's static fields for a test's body, then puts the earlier values back.</summary>
+    static class FixD
+    {
+        public static void With(string type, Action body, params (string Field, object Value)[] fields)
+        {
+            var old = fields.Select(f => Fix.Get(type, f.Field)).ToArray();
+            foreach (var f in fields) Fix.Set(type, f.Field, f.Value);
+            try { body(); }
+            finally { for (var i = 0; i < fields.Length; i++) Fix.Set(type, fields[i].Field, old[i]); }
+        }
+    }
+
     /// <summary>Scene and encounter fixes, each called behind its game-hash gate.</summary>
     public class PluginFixesD_Scenes
     {
@@ -49,16 +61,15 @@ namespace Tests
         [Fact]
         public void ShellHorrorMovesFromDontDestroyOnLoadIntoTheDungeon()
         {
-            Fix.Set("AbrassarShellHorrorLifetimeFix", "log", Log);
             var persistent = new Scene { name = "DontDestroyOnLoad", isLoaded = true, handle = -1 };
             var spawned = Put<Character>(Horror + "_2", persistent);
             var other = Put<Character>(Horror + "X", persistent);
-            InScene("Abrassar_Dungeon4", () =>
+            FixD.With("AbrassarShellHorrorLifetimeFix", () => InScene("Abrassar_Dungeon4", () =>
             {
                 Fix.Call("AbrassarShellHorrorLifetimeFix", "OwnEncounterInScene", spawned);
                 Fix.Call("AbrassarShellHorrorLifetimeFix", "OwnEncounterInScene", other);
                 Assert.Equal(SceneManager.GetActiveScene(), spawned.gameObject.scene);
-            });
+            }), ("log", Log));
             Assert.Equal(persistent, other.gameObject.scene);
         }
 
@@ -67,9 +78,11 @@ namespace Tests
         {
             var apply = AccessTools.Method(typeof(CharacterStats), "ApplyCoopStats");
             var delayed = AccessTools.Field(typeof(CharacterStats), "m_delayedApplyCoopStats");
-            Fix.Set("ShellHorrorCoopStatsFix", "apply", apply);
-            Fix.Set("ShellHorrorCoopStatsFix", "delayed", delayed);
-            Fix.Set("ShellHorrorCoopStatsFix", "log", Log);
+            FixD.With("ShellHorrorCoopStatsFix", () => GuardAndDefer(apply, delayed), ("apply", apply), ("delayed", delayed), ("log", Log));
+        }
+
+        static void GuardAndDefer(MethodInfo apply, FieldInfo delayed)
+        {
             var il = new DynamicMethod("m", null, new[] { typeof(CharacterStats) }).GetILGenerator();
             List<CodeInstruction> Guard(params OpCode[] tail) => ((IEnumerable<CodeInstruction>)Fix.Call("ShellHorrorCoopStatsFix", "GuardApplyCall",
                 new[] { new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Call, apply) }.Concat(tail.Select(o => new CodeInstruction(o))), il)).ToList();
@@ -132,7 +145,6 @@ namespace Tests
         [Fact]
         public void FootprintDialogueEndsWithSuccessAtItsTerminalNode()
         {
-            Fix.Set("HeroicPeacemakerFootprintsFix", "log", Log);
             var prime = new ConditionNode();
             var quest = new ActionNode { action = new SendQuestEvent { QuestEventRef = new QuestEventReference { EventUID = "Ec3rzMnmxkKGFuPC1bkr7Q" } } };
             var statement = new StatementNodeExt { statement = new Statement { meta = "Clue_HK_HeroPeace_02" } };
@@ -146,9 +158,12 @@ namespace Tests
             terminal.graph = graph;
 
             object[] elsewhere = { terminal, Status.Running }, here = { terminal, Status.Running };
-            InScene("Other", () => Assert.True((bool)Fix.Call("HeroicPeacemakerFootprintsFix", "FinishFootprintClue", elsewhere)));
-            Assert.True(graph.isRunning);
-            InScene("Abrassar", () => Assert.False((bool)Fix.Call("HeroicPeacemakerFootprintsFix", "FinishFootprintClue", here)));
+            FixD.With("HeroicPeacemakerFootprintsFix", () =>
+            {
+                InScene("Other", () => Assert.True((bool)Fix.Call("HeroicPeacemakerFootprintsFix", "FinishFootprintClue", elsewhere)));
+                Assert.True(graph.isRunning);
+                InScene("Abrassar", () => Assert.False((bool)Fix.Call("HeroicPeacemakerFootprintsFix", "FinishFootprintClue", here)));
+            }, ("log", Log));
             Assert.Equal(Status.Success, here[1]);
             Assert.False(graph.isRunning);
         }

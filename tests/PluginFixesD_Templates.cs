@@ -23,7 +23,6 @@ namespace Tests
         [Fact]
         public void WarlockProtectionBonusIsRetaggedOnce()
         {
-            Fix.Set("WarlockProtectionFix", "skillType", typeof(SL_Skill));
             var stat = new SL_AffectStat { Stat_Tag = "Protection", AffectQuantity = 3f, Duration = -1f };
             var skill = new SL_Skill
             {
@@ -31,9 +30,11 @@ namespace Tests
                 EffectTransforms = new[] { new SL_EffectTransform { TransformName = "Passive",
                     Effects = new SL_Effect[] { new SL_AffectStat(), stat, new SL_AffectStat(), new SL_AffectStat(), new SL_AffectHealthParentOwner() } } }
             };
-            Assert.True((bool)Fix.Call("WarlockProtectionFix", "TryRepair", skill));
+            var repaired = new List<object>();
+            FixD.With("WarlockProtectionFix", () => repaired.AddRange(new[] { Fix.Call("WarlockProtectionFix", "TryRepair", skill), Fix.Call("WarlockProtectionFix", "TryRepair", skill) }),
+                ("skillType", typeof(SL_Skill)));
+            Assert.Equal(new object[] { true, false }, repaired);
             Assert.Equal("DamageProtection", stat.Stat_Tag);
-            Assert.False((bool)Fix.Call("WarlockProtectionFix", "TryRepair", skill));
         }
 
         [Fact]
@@ -43,27 +44,21 @@ namespace Tests
             var xml = new StringWriter();
             new XmlSerializer(typeof(SL_AttackSkill)).Serialize(xml, new SL_AttackSkill { Target_ItemID = Fal, New_ItemID = Fal,
                 EffectTransforms = new[] { new SL_EffectTransform { TransformName = "Ley Lines Blessing" }, new SL_EffectTransform { TransformName = "LeyLinesHeir" } } });
-            var values = new Dictionary<string, object>
+            var item = new GameObject("Fal").AddComponent<Item>();
+            item.ItemID = Fal;
+            var kept = new GameObject("Ley Lines Blessing").transform;
+            kept.SetParent(item.transform, false);
+            var template = new SL_AttackSkill { Target_ItemID = Fal, New_ItemID = Fal, SLPackName = "classfixesmos" };
+            FixD.With("LeylineRuneCompatibility", () =>
             {
-                ["skillType"] = typeof(SL_AttackSkill), ["target"] = typeof(SL_Item).GetField("Target_ItemID"), ["newId"] = typeof(SL_Item).GetField("New_ItemID"),
-                ["owner"] = typeof(SL_Item).GetField("SLPackName"), ["effects"] = typeof(SL_Item).GetField("EffectTransforms"),
-                ["serializer"] = typeof(Serializer).GetMethod("GetXmlSerializer"), ["apply"] = typeof(SL_EffectTransform).GetMethod("ApplyToTransform"),
-                ["append"] = EditBehaviours.NONE, ["donorXml"] = xml.ToString(),
-            };
-            foreach (var pair in values) Fix.Set("LeylineRuneCompatibility", pair.Key, pair.Value);
-            try
-            {
-                var item = new GameObject("Fal").AddComponent<Item>();
-                item.ItemID = Fal;
-                var kept = new GameObject("Ley Lines Blessing").transform;
-                kept.SetParent(item.transform, false);
-                var template = new SL_AttackSkill { Target_ItemID = Fal, New_ItemID = Fal, SLPackName = "classfixesmos" };
                 Assert.True((bool)Fix.Call("LeylineRuneCompatibility", "Restore", template, item));
                 Assert.Equal(new[] { "Ley Lines Blessing", "LeyLinesHeir" }, Enumerable.Range(0, item.transform.childCount).Select(i => item.transform.GetChild(i).name));
                 Assert.Same(kept, item.transform.GetChild(0));
                 Assert.False((bool)Fix.Call("LeylineRuneCompatibility", "Restore", template, item));
-            }
-            finally { Fix.Set("LeylineRuneCompatibility", "donorXml", null); }
+            }, ("skillType", typeof(SL_AttackSkill)), ("target", typeof(SL_Item).GetField("Target_ItemID")), ("newId", typeof(SL_Item).GetField("New_ItemID")),
+                ("owner", typeof(SL_Item).GetField("SLPackName")), ("effects", typeof(SL_Item).GetField("EffectTransforms")),
+                ("serializer", typeof(Serializer).GetMethod("GetXmlSerializer")), ("apply", typeof(SL_EffectTransform).GetMethod("ApplyToTransform")),
+                ("append", EditBehaviours.NONE), ("donorXml", xml.ToString()));
         }
 
         static string Skill(string body) => "<SL_AttackSkill><Target_ItemID>8201000</Target_ItemID>" + body + "</SL_AttackSkill>";
@@ -91,9 +86,7 @@ namespace Tests
             var cost = new GameObject("NormalAetherialKiCost").AddComponent<ReduceStatusLevel>();
             cost.OwnerCharacter = new GameObject("owner").AddComponent<Character>();
             var args = new object[] { cost, new GameObject("target").AddComponent<Character>() };
-            Fix.Set("MendicantsCompatibility", "costRoutingReady", true);
-            try { Fix.Call("MendicantsCompatibility", "BeforeKiCost", args); }
-            finally { Fix.Set("MendicantsCompatibility", "costRoutingReady", false); }
+            FixD.With("MendicantsCompatibility", () => Fix.Call("MendicantsCompatibility", "BeforeKiCost", args), ("costRoutingReady", true));
             Assert.Same(cost.OwnerCharacter, args[1]);
         }
 
@@ -129,20 +122,20 @@ namespace Tests
         {
             var brews = (Dictionary<string, int>)Fix.Get("ReportedRecipeCompatibility", "missingBrews");
             var prefabs = ResourcesPrefabManager.Instance;
-            Fix.Set("ReportedRecipeCompatibility", "log", Log);
             brews["Schnabeldoktor.BrewPrime"] = -37055;
             ResourcesPrefabManager.Instance = new ResourcesPrefabManager();
+            SL_Recipe Brew(int quantity) => new SL_Recipe { UID = "Schnabeldoktor.BrewPrime", Results = { new SL_Recipe.ItemQty { ItemID = -37055, Quantity = quantity } } };
             try
             {
-                SL_Recipe Brew(int quantity) => new SL_Recipe { UID = "Schnabeldoktor.BrewPrime", Results = { new SL_Recipe.ItemQty { ItemID = -37055, Quantity = quantity } } };
                 using (var log = new LogCapture())
-                {
-                    Assert.False((bool)Fix.Call("ReportedRecipeCompatibility", "BeforeRecipe", Brew(1)));
-                    Assert.True((bool)Fix.Call("ReportedRecipeCompatibility", "BeforeRecipe", Brew(2)));
-                    Assert.Contains(log.Lines, l => l.Contains("Skipped obsolete Alchemist recipe Schnabeldoktor.BrewPrime"));
-                }
+                    FixD.With("ReportedRecipeCompatibility", () =>
+                    {
+                        Assert.False((bool)Fix.Call("ReportedRecipeCompatibility", "BeforeRecipe", Brew(1)));
+                        Assert.True((bool)Fix.Call("ReportedRecipeCompatibility", "BeforeRecipe", Brew(2)));
+                        Assert.Contains(log.Lines, l => l.Contains("Skipped obsolete Alchemist recipe Schnabeldoktor.BrewPrime"));
+                    }, ("log", Log));
             }
-            finally { brews.Clear(); ResourcesPrefabManager.Instance = prefabs; }
+            finally { brews.Remove("Schnabeldoktor.BrewPrime"); ResourcesPrefabManager.Instance = prefabs; }
 
             var convert = typeof(UidSelector<Tag>).GetMethod("op_Implicit");
             IEnumerable<CodeInstruction> Reads(int n) => Enumerable.Range(0, n).SelectMany(_ => new[] {
