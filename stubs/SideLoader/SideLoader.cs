@@ -73,13 +73,6 @@ namespace SideLoader
 
     public abstract class SL_Effect { public Effect.SyncTypes SyncType; }
 
-    public class SL_AffectStat : SL_Effect
-    {
-        public string Stat_Tag;
-        public float AffectQuantity, Duration;
-        public bool IsModifier;
-    }
-
     public class SL_AffectHealthParentOwner : SL_Effect { }
 
     public static class Serializer { public static XmlSerializer GetXmlSerializer(Type type) { return new XmlSerializer(type); } }
@@ -120,9 +113,6 @@ namespace SideLoader
 
     public class SL_Item
     {
-        public int New_ItemID, Target_ItemID;
-        public string Name;
-        public SL_EffectTransform[] EffectTransforms;
         public void ApplyIconsFromFolder(SLPack pack, string folder, Item item) { }
         public int Target_ItemID, New_ItemID;
         public string SLPackName, Name;
@@ -153,8 +143,6 @@ namespace SideLoader
         public List<SL_SkillRow> SkillRows = new List<SL_SkillRow>();
         public void CreateSchool() { }
     }
-
-    public class SL_Skill : SL_Item { }
 
     public class SL_AddBoonEffect : SL_Effect { public string StatusEffect, AmplifiedEffect; }
 
