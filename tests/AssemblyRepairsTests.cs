@@ -8,68 +8,13 @@ using LorriMex;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Xunit;
-using FieldAttributes = Mono.Cecil.FieldAttributes;
-using MethodAttributes = Mono.Cecil.MethodAttributes;
-using TypeAttributes = Mono.Cecil.TypeAttributes;
+using static Tests.CecilTarget;
 
 namespace Tests
 {
     /// <summary>The named repairs of AssemblyRepairs.cs and ExtraRepairs.cs, each on a small target built with Mono.Cecil.</summary>
     public class AssemblyRepairsTests
     {
-        static readonly TypeReference[] None = new TypeReference[0];
-
-        static ModuleDefinition NewModule() => AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition("Target", new Version(1, 0)), "Target", ModuleKind.Dll).MainModule;
-
-        static TypeDefinition Type(ModuleDefinition module, string fullName, TypeDefinition outer = null)
-        {
-            int dot = fullName.LastIndexOf('.');
-            var type = new TypeDefinition(dot < 0 ? "" : fullName.Substring(0, dot), fullName.Substring(dot + 1), outer == null ? TypeAttributes.Public : TypeAttributes.NestedPublic, module.TypeSystem.Object);
-            if (outer == null) module.Types.Add(type); else outer.NestedTypes.Add(type);
-            return type;
-        }
-
-        static FieldDefinition Field(TypeDefinition type, string name, TypeReference fieldType, bool isStatic = true)
-        {
-            var field = new FieldDefinition(name, FieldAttributes.Public | (isStatic ? FieldAttributes.Static : 0), fieldType);
-            type.Fields.Add(field);
-            return field;
-        }
-
-        /// <summary>A public method whose body is the given instructions (short ldarg/ldloc forms need no operand).</summary>
-        static MethodDefinition Method(TypeDefinition type, string name, TypeReference returns, bool isStatic, TypeReference[] parameters, params Instruction[] body)
-        {
-            var method = new MethodDefinition(name, MethodAttributes.Public | (isStatic ? MethodAttributes.Static : 0), returns ?? type.Module.TypeSystem.Void);
-            foreach (var parameter in parameters) method.Parameters.Add(new ParameterDefinition(parameter));
-            foreach (var instruction in body) method.Body.Instructions.Add(instruction);
-            type.Methods.Add(method);
-            return method;
-        }
-
-        static Instruction I(OpCode code, object operand = null)
-        {
-            var instruction = Instruction.Create(OpCodes.Nop);
-            instruction.OpCode = code;
-            instruction.Operand = operand;
-            return instruction;
-        }
-
-        /// <summary>A type of another assembly, referenced by name only.</summary>
-        static TypeReference Ref(ModuleDefinition module, string assembly, string fullName)
-        {
-            var scope = module.AssemblyReferences.FirstOrDefault(a => a.Name == assembly);
-            if (scope == null) module.AssemblyReferences.Add(scope = new AssemblyNameReference(assembly, new Version(0, 0)));
-            int dot = fullName.LastIndexOf('.');
-            return new TypeReference(dot < 0 ? "" : fullName.Substring(0, dot), fullName.Substring(dot + 1), module, scope);
-        }
-
-        static MethodReference Call(TypeReference declaring, string name, TypeReference returns, bool hasThis, params TypeReference[] parameters)
-        {
-            var method = new MethodReference(name, returns, declaring) { HasThis = hasThis };
-            foreach (var parameter in parameters) method.Parameters.Add(new ParameterDefinition(parameter));
-            return method;
-        }
-
         /// <summary>Gives the module a call of UnityEngine.Object's op_Implicit, as the repairs that look it up expect.</summary>
         static void UsesUnityImplicit(TypeDefinition holder)
         {
@@ -77,43 +22,38 @@ namespace Tests
             Method(holder, "Alive", holder.Module.TypeSystem.Boolean, true, new[] { unityObject }, I(OpCodes.Ldarg_0), I(OpCodes.Call, Call(unityObject, "op_Implicit", holder.Module.TypeSystem.Boolean, false, unityObject)), I(OpCodes.Ret));
         }
 
-        static byte[] Repair(ModuleDefinition module, string key)
-        {
-            var output = new MemoryStream();
-            module.Assembly.Write(output);
-            return AssemblyRepairs.Repair(output.ToArray(), key);
-        }
+        static byte[] Repair(ModuleDefinition module, string key) => AssemblyRepairs.Repair(Bytes(module), key);
 
-        static MethodDefinition Find(byte[] assembly, string type, string method) => ModuleDefinition.ReadModule(new MemoryStream(assembly)).GetType(type).Methods.Single(m => m.Name == method);
+        static MethodDefinition Find(byte[] assembly, string type, string method) => Read(assembly).GetType(type).Methods.Single(m => m.Name == method);
 
         static string Codes(MethodDefinition method) => string.Join(" ", method.Body.Instructions.Select(i => i.OpCode.Name));
 
         [Fact]
         public void UnknownKeyThrows()
         {
-            var error = Assert.Throws<InvalidOperationException>(() => Repair(NewModule(), "no-such-key"));
+            var error = Assert.Throws<InvalidOperationException>(() => Repair(NewModule("Target"), "no-such-key"));
             Assert.Equal("Unknown assembly repair: no-such-key", error.Message);
         }
 
         [Fact]
         public void LeechEventCarriesTheHitTarget()
         {
-            var m = NewModule();
-            var character = Type(m, "Character");
-            var stats = Type(m, "CharacterStats");
+            var m = NewModule("Target");
+            var character = Class(m, "Character");
+            var stats = Class(m, "CharacterStats");
             var stamina = Method(stats, "AffectStamina", null, true, new[] { m.TypeSystem.Single }, I(OpCodes.Ret));
             var mana = Method(stats, "RestaureMana", null, true, new[] { m.TypeSystem.Single }, I(OpCodes.Ret));
-            var attributes = Type(m, "CustomAttributes.CustomAttributesBase");
-            var crit = Field(attributes, "OnCharacterCritEvent", m.ImportReference(typeof(Action<object, object, float>)), false);
-            var instance = Field(attributes, "Instance", attributes);
-            var component = Type(m, "CustomAttributes.CustomAttributeComponent");
+            var attributes = Class(m, "CustomAttributes.CustomAttributesBase");
+            var crit = Field(attributes, "OnCharacterCritEvent", m.ImportReference(typeof(Action<object, object, float>)));
+            var instance = Field(attributes, "Instance", attributes, true);
+            var component = Class(m, "CustomAttributes.CustomAttributeComponent");
             component.BaseType = character;
             Method(component, "get_parentPlayer", character, false, None, I(OpCodes.Ldarg_0), I(OpCodes.Ret));
             var doLeech = Method(component, "DoLeech", null, false, new[] { m.TypeSystem.Single },
                 I(OpCodes.Ldarg_1), I(OpCodes.Ldc_R4, 0.5f), I(OpCodes.Mul), I(OpCodes.Stloc_1),
                 I(OpCodes.Ldloc_1), I(OpCodes.Call, stamina), I(OpCodes.Ldloc_1), I(OpCodes.Call, mana), I(OpCodes.Ret));
-            foreach (var local in new[] { m.TypeSystem.Int32, m.TypeSystem.Single, m.TypeSystem.Int32, m.TypeSystem.Int32 }) doLeech.Body.Variables.Add(new VariableDefinition(local));
-            Method(Type(m, "Character_ReceiveHit", Type(m, "CustomAttributes.CustomAttributeManager")), "Prefix", null, true, new TypeReference[] { character, component, m.TypeSystem.Single },
+            foreach (var local in new[] { m.TypeSystem.Int32, m.TypeSystem.Single, m.TypeSystem.Int32, m.TypeSystem.Int32 }) Local(doLeech, local);
+            Method(Class(m, "Character_ReceiveHit", null, Class(m, "CustomAttributes.CustomAttributeManager")), "Prefix", null, true, new TypeReference[] { character, component, m.TypeSystem.Single },
                 I(OpCodes.Ldsfld, instance), I(OpCodes.Ldfld, crit), I(OpCodes.Ldarg_0), I(OpCodes.Ldarg_0), I(OpCodes.Ldarg_2),
                 I(OpCodes.Callvirt, m.ImportReference(typeof(Action<object, object, float>).GetMethod("Invoke"))),
                 I(OpCodes.Ldarg_1), I(OpCodes.Ldarg_2), I(OpCodes.Callvirt, doLeech), I(OpCodes.Ret));
@@ -135,14 +75,14 @@ namespace Tests
         [Fact]
         public void DragonKnightFindsTheNewHelperSignatureAndRunsOnce()
         {
-            var m = NewModule();
-            var effect = Type(m, "StatusEffect");
-            var helper = Type(m, "TinyHelper.TinyHelper");
+            var m = NewModule("Target");
+            var effect = Class(m, "StatusEffect");
+            var helper = Class(m, "TinyHelper.TinyHelper");
             // The target calls the 13-parameter factory; the helper only has the newer one with a trailing string.
             var strings = Enumerable.Repeat(m.TypeSystem.String, 12);
             Method(helper, "MakeStatusEffectPrefab", effect, true, strings.Prepend(effect).Append(m.TypeSystem.String).ToArray(), I(OpCodes.Ldarg_0), I(OpCodes.Ret));
             var call = Call(helper, "MakeStatusEffectPrefab", effect, false, strings.Prepend(effect).ToArray());
-            var type = Type(m, "LastStand.LastStandEffect");
+            var type = Class(m, "LastStand.LastStandEffect");
             Method(type, "MakeLastStandDamagePrefab", effect, true, new TypeReference[] { effect },
                 strings.Select(s => I(OpCodes.Ldnull)).Prepend(I(OpCodes.Ldarg_0)).Append(I(OpCodes.Call, call)).Append(I(OpCodes.Ret)).ToArray());
             Method(type, "OnPacksLoaded", m.TypeSystem.String, true, None, I(OpCodes.Ldstr, "LastStandEffect"), I(OpCodes.Ret));
@@ -159,14 +99,14 @@ namespace Tests
         [Fact]
         public void SkipLogosKeepsTheFieldAndHooksReturnWhileItIsNull()
         {
-            var m = NewModule();
-            var type = Type(m, "SkipLogos.SkipLogos");
-            var field = Field(type, "fieldStartupVideoDone", m.ImportReference(typeof(FieldInfo)));
-            Field(type, "done", m.TypeSystem.Boolean);
+            var m = NewModule("Target");
+            var type = Class(m, "SkipLogos.SkipLogos");
+            var field = Field(type, "fieldStartupVideoDone", m.ImportReference(typeof(FieldInfo)), true);
+            Field(type, "done", m.TypeSystem.Boolean, true);
             Method(type, "Awake", null, true, None, I(OpCodes.Ldtoken, type), I(OpCodes.Call, m.ImportReference(typeof(Type).GetMethod("GetTypeFromHandle"))),
                 I(OpCodes.Ldstr, "done"), I(OpCodes.Callvirt, m.ImportReference(typeof(Type).GetMethod("GetField", new[] { typeof(string) }))), I(OpCodes.Pop), I(OpCodes.Ret));
             foreach (var name in new[] { "StartupVideo_Awake", "StartupVideo_Start" })
-                Method(Type(m, name, type), "Patch", null, true, None, I(OpCodes.Ldsfld, field), I(OpCodes.Ldnull), I(OpCodes.Ldc_I4_1), I(OpCodes.Box, m.TypeSystem.Boolean),
+                Method(Class(m, name, null, type), "Patch", null, true, None, I(OpCodes.Ldsfld, field), I(OpCodes.Ldnull), I(OpCodes.Ldc_I4_1), I(OpCodes.Box, m.TypeSystem.Boolean),
                     I(OpCodes.Callvirt, m.ImportReference(typeof(FieldInfo).GetMethod("SetValue", new[] { typeof(object), typeof(object) }))), I(OpCodes.Ret));
 
             var assembly = Assembly.Load(Repair(m, "skiplogos-field"));
@@ -181,8 +121,8 @@ namespace Tests
         [Fact]
         public void ExtendedEffectsDropsTheDuplicateRegistrationLog()
         {
-            var m = NewModule();
-            var type = Type(m, "SideLoader_ExtendedEffects.Containers.Triggers.TriggeredEffect`1");
+            var m = NewModule("Target");
+            var type = Class(m, "SideLoader_ExtendedEffects.Containers.Triggers.TriggeredEffect`1");
             type.GenericParameters.Add(new GenericParameter("T", type));
             Method(type, "ActivateLocally", null, false, None, I(OpCodes.Call, m.ImportReference(typeof(Console).GetMethod("get_Out"))), I(OpCodes.Ldstr, "Event already registered"),
                 I(OpCodes.Callvirt, m.ImportReference(typeof(TextWriter).GetMethod("WriteLine", new[] { typeof(string) }))), I(OpCodes.Ret));
@@ -194,11 +134,11 @@ namespace Tests
         [Fact]
         public void NpcLootCopiesTheKeysReusesTheTakeAndSkipsGoneCharacters()
         {
-            var m = NewModule();
+            var m = NewModule("Target");
             var loot = typeof(Dictionary<string, int>);
-            var main = Type(m, "JohBenjiNPCWeapons.JohBenjiNPCWeapons");
+            var main = Class(m, "JohBenjiNPCWeapons.JohBenjiNPCWeapons");
             UsesUnityImplicit(main);
-            Method(main, "SL_OnPacksLoaded", null, true, None, I(OpCodes.Ldsfld, Field(main, "Loot", m.ImportReference(loot))), I(OpCodes.Callvirt, m.ImportReference(loot.GetProperty("Keys").GetMethod)), I(OpCodes.Pop), I(OpCodes.Ret));
+            Method(main, "SL_OnPacksLoaded", null, true, None, I(OpCodes.Ldsfld, Field(main, "Loot", m.ImportReference(loot), true)), I(OpCodes.Callvirt, m.ImportReference(loot.GetProperty("Keys").GetMethod)), I(OpCodes.Pop), I(OpCodes.Ret));
             var gameObject = Ref(m, "UnityEngine", "UnityEngine.GameObject");
             var addComponent = new MethodReference("AddComponent", m.TypeSystem.Void, gameObject) { HasThis = true };
             addComponent.GenericParameters.Add(new GenericParameter("T", addComponent));
@@ -206,15 +146,15 @@ namespace Tests
             var addInteraction = new GenericInstanceMethod(addComponent) { GenericArguments = { Ref(m, "Assembly-CSharp", "ItemInteraction") } };
             foreach (var name in new[] { "BloodSpearPatch", "BloodSwordPatch" })
             {
-                var patch = Method(Type(m, name), "PatchItem", null, true, None, I(OpCodes.Ldloc_0), I(OpCodes.Callvirt, addInteraction), I(OpCodes.Pop), I(OpCodes.Ret));
-                patch.Body.Variables.Add(new VariableDefinition(gameObject));
-                patch.Body.Variables.Add(new VariableDefinition(Ref(m, "Assembly-CSharp", "InteractionTake")));
+                var patch = Method(Class(m, name), "PatchItem", null, true, None, I(OpCodes.Ldloc_0), I(OpCodes.Callvirt, addInteraction), I(OpCodes.Pop), I(OpCodes.Ret));
+                Local(patch, gameObject);
+                Local(patch, Ref(m, "Assembly-CSharp", "InteractionTake"));
             }
             var enumerator = m.ImportReference(typeof(System.Collections.IEnumerator));
-            var apply = Method(Type(m, "DTAppend"), "Apply", null, true, None, I(OpCodes.Ldloc_0), I(OpCodes.Callvirt, Call(Ref(m, "UnityEngine", "UnityEngine.Component"), "get_gameObject", gameObject, true)), I(OpCodes.Pop),
+            var apply = Method(Class(m, "DTAppend"), "Apply", null, true, None, I(OpCodes.Ldloc_0), I(OpCodes.Callvirt, Call(Ref(m, "UnityEngine", "UnityEngine.Component"), "get_gameObject", gameObject, true)), I(OpCodes.Pop),
                 I(OpCodes.Ldloc_1), I(OpCodes.Callvirt, m.ImportReference(typeof(System.Collections.IEnumerator).GetMethod("MoveNext"))), I(OpCodes.Pop), I(OpCodes.Ret));
-            apply.Body.Variables.Add(new VariableDefinition(Ref(m, "Assembly-CSharp", "Character")));
-            apply.Body.Variables.Add(new VariableDefinition(enumerator));
+            Local(apply, Ref(m, "Assembly-CSharp", "Character"));
+            Local(apply, enumerator);
 
             var repaired = Repair(m, "npc-loot-iteration");
             var keys = Find(repaired, main.FullName, "SL_OnPacksLoaded").Body.Instructions[1];
@@ -235,8 +175,8 @@ namespace Tests
         [Fact]
         public void VendavelAfterLoadReturnsOnEachMissingValue()
         {
-            var m = NewModule();
-            var quest = Type(m, "QuestsOfAurai.Vendavel.VendavelQuest");
+            var m = NewModule("Target");
+            var quest = Class(m, "QuestsOfAurai.Vendavel.VendavelQuest");
             UsesUnityImplicit(quest);
             var manager = Ref(m, "Assembly-CSharp", "CharacterManager");
             var character = Ref(m, "Assembly-CSharp", "Character");
@@ -252,13 +192,13 @@ namespace Tests
         [Fact]
         public void OptionalOverridesSkipMissingFiles()
         {
-            var m = NewModule();
-            var omc = Type(m, "OutwardModsCommunicator.OMC");
-            var location = Method(omc, "GetPlayerOverrideLocation", m.TypeSystem.String, true, None, I(OpCodes.Ldsfld, Field(omc, "Location", m.TypeSystem.String)), I(OpCodes.Ret));
+            var m = NewModule("Target");
+            var omc = Class(m, "OutwardModsCommunicator.OMC");
+            var location = Method(omc, "GetPlayerOverrideLocation", m.TypeSystem.String, true, None, I(OpCodes.Ldsfld, Field(omc, "Location", m.TypeSystem.String, true)), I(OpCodes.Ret));
             var end = I(OpCodes.Ret);
-            var postfix = Method(Type(m, "ResourcesPrefabManager_Load", omc), "Postfix", null, true, None, I(OpCodes.Call, location), I(OpCodes.Stloc_0), I(OpCodes.Ldloc_0),
-                I(OpCodes.Call, m.ImportReference(typeof(string).GetMethod("IsNullOrEmpty"))), I(OpCodes.Brtrue_S, end), I(OpCodes.Ldloc_0), I(OpCodes.Stsfld, Field(omc, "Loaded", m.TypeSystem.String)), end);
-            postfix.Body.Variables.Add(new VariableDefinition(m.TypeSystem.String));
+            var postfix = Method(Class(m, "ResourcesPrefabManager_Load", null, omc), "Postfix", null, true, None, I(OpCodes.Call, location), I(OpCodes.Stloc_0), I(OpCodes.Ldloc_0),
+                I(OpCodes.Call, m.ImportReference(typeof(string).GetMethod("IsNullOrEmpty"))), I(OpCodes.Brtrue_S, end), I(OpCodes.Ldloc_0), I(OpCodes.Stsfld, Field(omc, "Loaded", m.TypeSystem.String, true)), end);
+            Local(postfix, m.TypeSystem.String);
 
             var type = Assembly.Load(Repair(m, "communicator-optional-overrides")).GetType("OutwardModsCommunicator.OMC");
             Func<string, object> load = path =>

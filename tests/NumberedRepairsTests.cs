@@ -2,14 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using MethodAttributes = Mono.Cecil.MethodAttributes;
-using FieldAttributes = Mono.Cecil.FieldAttributes;
-using TypeAttributes = Mono.Cecil.TypeAttributes;
 using System.Runtime.Loader;
 using LorriMex;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Xunit;
+using static Tests.CecilTarget;
 
 namespace Tests
 {
@@ -18,28 +16,28 @@ namespace Tests
     {
         // A plain engine and game for the targets to reference: Object with Unity's implicit bool,
         // and owner-carrying Skill, Item and Weapon.
-        static readonly ModuleDefinition Unity = Module("UnityEngine"), Game = Module("Assembly-CSharp");
+        static readonly ModuleDefinition Unity = NewModule("UnityEngine"), Game = NewModule("Assembly-CSharp");
         static readonly TypeDefinition UnityObject = Class(Unity, "UnityEngine.Object");
-        static readonly MethodDefinition Implicit = Method(UnityObject, "op_Implicit", Unity.TypeSystem.Boolean, MethodAttributes.Static, new[] { (TypeReference)UnityObject },
+        static readonly MethodDefinition Implicit = Method(UnityObject, "op_Implicit", Unity.TypeSystem.Boolean, true, new[] { (TypeReference)UnityObject },
             I(OpCodes.Ldarg_0), I(OpCodes.Ldnull), I(OpCodes.Cgt_Un), I(OpCodes.Ret));
         static readonly TypeDefinition Character = Class(Game, "Character", Game.ImportReference(UnityObject)), Synchronizer = Class(Game, "EffectSynchronizer", Game.ImportReference(UnityObject));
-        static readonly MethodDefinition IsLocalPlayer = Method(Character, "get_IsLocalPlayer", Game.TypeSystem.Boolean, 0, new TypeReference[0], I(OpCodes.Ldc_I4_1), I(OpCodes.Ret));
+        static readonly MethodDefinition IsLocalPlayer = Method(Character, "get_IsLocalPlayer", Game.TypeSystem.Boolean, false, None, I(OpCodes.Ldc_I4_1), I(OpCodes.Ret));
         static readonly FieldDefinition Owner = Field(Synchronizer, "Owner", Character);
-        static readonly MethodDefinition GetOwner = Method(Synchronizer, "get_OwnerCharacter", Character, 0, new TypeReference[0], I(OpCodes.Ldarg_0), I(OpCodes.Ldfld, Owner), I(OpCodes.Ret));
+        static readonly MethodDefinition GetOwner = Method(Synchronizer, "get_OwnerCharacter", Character, false, None, I(OpCodes.Ldarg_0), I(OpCodes.Ldfld, Owner), I(OpCodes.Ret));
         static readonly TypeDefinition Skill = Class(Game, "Skill", Synchronizer), Item = Class(Game, "Item", Synchronizer), Weapon = Class(Game, "Weapon", Item);
         static readonly byte[] UnityBytes = Bytes(Unity), GameBytes = Bytes(Game);
 
         [Fact]
         public void DeferredRunicVisualsDropsTheEagerProbesFromAwake()
         {
-            var m = Module("RunicDagger");
+            var m = NewModule("RunicDagger");
             var dispatcher = Class(m, "Runic.Visuals");
             var count = Field(dispatcher, "Probes", m.TypeSystem.Int32, true);
             var bump = new[] { I(OpCodes.Ldsfld, count), I(OpCodes.Ldc_I4_1), I(OpCodes.Add), I(OpCodes.Stsfld, count), I(OpCodes.Ret) };
-            var captured = Method(dispatcher, "TryRefreshCapturedTextureState", m.TypeSystem.Void, 0, new[] { m.TypeSystem.Int32 }, bump);
-            var source = Method(dispatcher, "TryRefreshRunicBladeSourceMaterial", m.TypeSystem.Void, 0, new TypeReference[0], bump.Select(i => I(i.OpCode, i.Operand)).ToArray());
-            Method(dispatcher, "PreloadRunicBladeMaterialWhenReady", m.TypeSystem.Void, 0, new TypeReference[0], I(OpCodes.Ret));
-            Method(dispatcher, "Awake", m.TypeSystem.Void, 0, new TypeReference[0],
+            var captured = Method(dispatcher, "TryRefreshCapturedTextureState", null, false, new[] { m.TypeSystem.Int32 }, bump);
+            var source = Method(dispatcher, "TryRefreshRunicBladeSourceMaterial", null, false, None, bump.Select(i => I(i.OpCode, i.Operand)).ToArray());
+            Method(dispatcher, "PreloadRunicBladeMaterialWhenReady", null, false, None, I(OpCodes.Ret));
+            Method(dispatcher, "Awake", null, false, None,
                 I(OpCodes.Ldarg_0), I(OpCodes.Ldc_I4_0), I(OpCodes.Call, captured), I(OpCodes.Ldarg_0), I(OpCodes.Call, source), I(OpCodes.Ret));
 
             var type = T(Load(AssemblyRepairs.Repair(Bytes(m), "deferred-runic-dagger")), "Runic.Visuals");
@@ -53,10 +51,10 @@ namespace Tests
         [Fact]
         public void EffectNameNamesTheNewEffectTransformOnce()
         {
-            var m = Module("RelicKeeper");
+            var m = NewModule("RelicKeeper");
             var effect = Class(m, "SideLoader.SL_EffectTransform");
             Field(effect, "TransformName", m.TypeSystem.String);
-            Method(Class(m, "RelicKeeper.EffectInitializer"), "MakeCurseOfVulnrability", effect, MethodAttributes.Static, new TypeReference[0],
+            Method(Class(m, "RelicKeeper.EffectInitializer"), "MakeCurseOfVulnrability", effect, true, None,
                 I(OpCodes.Newobj, effect.Methods[0]), I(OpCodes.Ret));
 
             var repaired = AssemblyRepairs.Repair(Bytes(m), "relic-effect-name");
@@ -69,9 +67,9 @@ namespace Tests
         [Fact]
         public void MartialOwnerMakesEligibleFalseWithoutItemOrOwner()
         {
-            var m = Module("MartialArtist");
+            var m = NewModule("MartialArtist");
             var behaviour = Class(m, "MartialArtist.BastardBehaviour", m.ImportReference(UnityObject));
-            Method(behaviour, "Eligible", m.TypeSystem.Boolean, 0, new[] { m.ImportReference(Item) },
+            Method(behaviour, "Eligible", m.TypeSystem.Boolean, false, new[] { m.ImportReference(Item) },
                 I(OpCodes.Ldarg_1), I(OpCodes.Callvirt, m.ImportReference(GetOwner)), I(OpCodes.Callvirt, m.ImportReference(IsLocalPlayer)), I(OpCodes.Ret));
 
             var context = Load(AssemblyRepairs.Repair(Bytes(m), "martial-owner"));
@@ -86,11 +84,11 @@ namespace Tests
         [Fact]
         public void SharedRecipesJoinUnhooksOnlyTheTwoSyncPatches()
         {
-            var m = Module("SharedRecipes");
+            var m = NewModule("SharedRecipes");
             var plugin = Class(m, "SharedRecipes.Plugin");
-            var patch = new TypeReference("HarmonyLib", "HarmonyPatch", m, new AssemblyNameReference("0Harmony", new Version(2, 0)));
+            var patch = Ref(m, "0Harmony", "HarmonyLib.HarmonyPatch");
             foreach (var name in new[] { "NetworkLEvelLoader_UnPauseGameplay", "CharacterRecipeKnowledge_LearnRecipe", "Other_Patch" })
-                Class(m, name, null, plugin).CustomAttributes.Add(new CustomAttribute(new MethodReference(".ctor", m.TypeSystem.Void, patch) { HasThis = true }));
+                Class(m, name, null, plugin).CustomAttributes.Add(new CustomAttribute(Call(patch, ".ctor", m.TypeSystem.Void, true)));
 
             var repaired = Read(AssemblyRepairs.Repair(Bytes(m), "shared-recipes-join")).GetType("SharedRecipes.Plugin").NestedTypes;
 
@@ -100,14 +98,14 @@ namespace Tests
         [Fact]
         public void FlameAnorTagPassesTheStaffLiteralThroughItsTag()
         {
-            var m = Module("CrusadersEquipment");
+            var m = NewModule("CrusadersEquipment");
             var tag = Class(m, "Tag");
             var name = Field(tag, "TagName", m.TypeSystem.String);
             var concat = m.ImportReference(typeof(string).GetMethod("Concat", new[] { typeof(string), typeof(string) }));
             var flame = Class(m, "CrusadersEquipment.FlameOfAnor");
-            var getOrMake = Method(flame, "GetOrMakeTag", tag, MethodAttributes.Static, new[] { m.TypeSystem.String },
+            var getOrMake = Method(flame, "GetOrMakeTag", tag, true, new[] { m.TypeSystem.String },
                 I(OpCodes.Newobj, tag.Methods[0]), I(OpCodes.Dup), I(OpCodes.Ldstr, "tag:"), I(OpCodes.Ldarg_0), I(OpCodes.Call, concat), I(OpCodes.Stfld, name), I(OpCodes.Ret));
-            Method(flame, "MakeEnchant", m.TypeSystem.String, MethodAttributes.Static, new TypeReference[0],
+            Method(flame, "MakeEnchant", m.TypeSystem.String, true, None,
                 I(OpCodes.Ldstr, "Other"), I(OpCodes.Call, getOrMake), I(OpCodes.Ldfld, name), I(OpCodes.Pop), I(OpCodes.Ldstr, "StaffOffHand"), I(OpCodes.Ret));
 
             var make = T(Load(AssemblyRepairs.Repair(Bytes(m), "flame-anor-tag")), "CrusadersEquipment.FlameOfAnor").GetMethod("MakeEnchant");
@@ -118,11 +116,11 @@ namespace Tests
         [Fact]
         public void BaseDamagePreviewRunsThePostfixesOnlyForLiveWeapons()
         {
-            var m = Module("BaseDamageModifiers");
+            var m = NewModule("BaseDamageModifiers");
             var outer = Class(m, "BaseDamageModifiers.BaseDamageModifiers");
             var count = Field(outer, "Calls", m.TypeSystem.Int32, true);
             foreach (var name in new[] { "WeaponStats_GetAttackDamage", "WeaponStats_GetAttackImpact" })
-                Method(Class(m, name, null, outer), "Postfix", m.TypeSystem.Void, MethodAttributes.Static, new[] { m.ImportReference(Weapon), m.TypeSystem.Object, m.TypeSystem.Object, m.ImportReference(Item) },
+                Method(Class(m, name, null, outer), "Postfix", null, true, new[] { m.ImportReference(Weapon), m.TypeSystem.Object, m.TypeSystem.Object, m.ImportReference(Item) },
                     I(OpCodes.Ldsfld, count), I(OpCodes.Ldc_I4_1), I(OpCodes.Add), I(OpCodes.Stsfld, count), I(OpCodes.Ret));
 
             byte[] repaired;
@@ -146,14 +144,14 @@ namespace Tests
         [Fact]
         public void ChampionsVigilAddsTheTwoParticleAliases()
         {
-            var m = Module("Outward_Champions_of_Elatt");
+            var m = NewModule("Outward_Champions_of_Elatt");
             var library = Class(m, "Champions_of_Elatt.SceneFXLibrary");
             var known = Class(m, "Known", null, library);
             var names = Field(known, "Names", new ArrayType(m.TypeSystem.String));
-            var create = Method(known, ".ctor", m.TypeSystem.Void, MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, new[] { m.TypeSystem.String, m.TypeSystem.String, names.FieldType },
+            var create = Method(known, ".ctor", null, false, new[] { m.TypeSystem.String, m.TypeSystem.String, names.FieldType },
                 I(OpCodes.Ldarg_0), I(OpCodes.Ldarg_3), I(OpCodes.Stfld, names), I(OpCodes.Ret));
             var vigil = Field(library, "Vigil", known, true);
-            Method(library, ".cctor", m.TypeSystem.Void, MethodAttributes.Static | MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, new TypeReference[0],
+            Method(library, ".cctor", null, true, None,
                 I(OpCodes.Ldstr, "VigilCorruption (1)"), I(OpCodes.Ldstr, "AntiqueField"), I(OpCodes.Ldc_I4_1), I(OpCodes.Newarr, m.TypeSystem.String),
                 I(OpCodes.Dup), I(OpCodes.Ldc_I4_0), I(OpCodes.Ldstr, "VigilCorruption"), I(OpCodes.Stelem_Ref), I(OpCodes.Newobj, create), I(OpCodes.Stsfld, vigil), I(OpCodes.Ret));
 
@@ -166,10 +164,10 @@ namespace Tests
         [Fact]
         public void ShinobiCooldownOwnerFallsBackWithoutSkillOrOwner()
         {
-            var m = Module("TrainersOfAurai");
+            var m = NewModule("TrainersOfAurai");
             var manager = Class(m, "Shinobi.ShinobiNinjutsuManager");
             var fallback = I(OpCodes.Ldc_I4_1);
-            Method(Class(m, "Skill_InCooldown", null, manager), "Prefix", m.TypeSystem.Boolean, MethodAttributes.Static, new[] { new ByReferenceType(m.TypeSystem.Boolean), m.ImportReference(Skill) },
+            Method(Class(m, "Skill_InCooldown", null, manager), "Prefix", m.TypeSystem.Boolean, true, new[] { new ByReferenceType(m.TypeSystem.Boolean), m.ImportReference(Skill) },
                 I(OpCodes.Ldarg_1), I(OpCodes.Callvirt, m.ImportReference(GetOwner)), I(OpCodes.Callvirt, m.ImportReference(IsLocalPlayer)), I(OpCodes.Brfalse, fallback),
                 I(OpCodes.Ldarg_0), I(OpCodes.Ldarg_1), I(OpCodes.Call, m.ImportReference(Implicit)), I(OpCodes.Stind_I1), I(OpCodes.Ldc_I4_0), I(OpCodes.Ret), fallback, I(OpCodes.Ret));
 
@@ -182,50 +180,6 @@ namespace Tests
             Assert.Equal(false, prefix.Invoke(null, owned));
             Assert.Equal(true, owned[0]);
         }
-
-        static ModuleDefinition Module(string name) => ModuleDefinition.CreateModule(name, ModuleKind.Dll);
-
-        static TypeDefinition Class(ModuleDefinition m, string fullName, TypeReference baseType = null, TypeDefinition outer = null)
-        {
-            int dot = fullName.LastIndexOf('.');
-            var type = new TypeDefinition(outer == null && dot > 0 ? fullName.Substring(0, dot) : "", fullName.Substring(dot + 1),
-                outer == null ? TypeAttributes.Public : TypeAttributes.NestedPublic, baseType ?? m.TypeSystem.Object);
-            if (outer == null) m.Types.Add(type); else outer.NestedTypes.Add(type);
-            var init = new MethodReference(".ctor", m.TypeSystem.Void, type.BaseType) { HasThis = true };
-            Method(type, ".ctor", m.TypeSystem.Void, MethodAttributes.SpecialName | MethodAttributes.RTSpecialName, new TypeReference[0], I(OpCodes.Ldarg_0), I(OpCodes.Call, init), I(OpCodes.Ret));
-            return type;
-        }
-
-        static FieldDefinition Field(TypeDefinition type, string name, TypeReference fieldType, bool isStatic = false)
-        {
-            var field = new FieldDefinition(name, FieldAttributes.Public | (isStatic ? FieldAttributes.Static : 0), fieldType);
-            type.Fields.Add(field);
-            return field;
-        }
-
-        static MethodDefinition Method(TypeDefinition type, string name, TypeReference returns, MethodAttributes attributes, TypeReference[] parameters, params Instruction[] code)
-        {
-            var method = new MethodDefinition(name, MethodAttributes.Public | MethodAttributes.HideBySig | attributes, returns);
-            foreach (var parameter in parameters) method.Parameters.Add(new ParameterDefinition(parameter));
-            foreach (var instruction in code) method.Body.Instructions.Add(instruction);
-            type.Methods.Add(method);
-            return method;
-        }
-
-        static Instruction I(OpCode opCode, object operand = null)
-        {
-            var instruction = Instruction.Create(OpCodes.Nop);
-            instruction.OpCode = opCode;
-            instruction.Operand = operand;
-            return instruction;
-        }
-
-        static byte[] Bytes(ModuleDefinition m)
-        {
-            using (var stream = new MemoryStream()) { m.Assembly.Write(stream); return stream.ToArray(); }
-        }
-
-        static ModuleDefinition Read(byte[] bytes) => ModuleDefinition.ReadModule(new MemoryStream(bytes));
 
         /// <summary>The target in a context of its own, beside the engine and game above.</summary>
         static AssemblyLoadContext Load(byte[] target)
