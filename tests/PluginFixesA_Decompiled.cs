@@ -6,28 +6,13 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static Tests.Il;
 
 namespace Tests
 {
-    /// <summary>Group a's helpers: instruction lists for transpilers, and static fields set for one test and put back.</summary>
-    sealed class FixesA : IDisposable
-    {
-        readonly List<(string type, string field, object value)> saved = new List<(string, string, object)>();
-
-        public static CodeInstruction I(OpCode op, object operand = null) { return new CodeInstruction(op, operand); }
-
-        public static List<CodeInstruction> Run(string type, string method, params object[] args) { return ((IEnumerable<CodeInstruction>)Fix.Call(type, method, args)).ToList(); }
-
-        public static ILGenerator Generator() { return new DynamicMethod("t", typeof(void), new[] { typeof(StatusEffect) }).GetILGenerator(); }
-
-        public FixesA Set(string type, string field, object value) { saved.Add((type, field, Fix.Get(type, field))); Fix.Set(type, field, value); return this; }
-
-        public void Dispose() { foreach (var s in Enumerable.Reverse(saved)) Fix.Set(s.type, s.field, s.value); }
-    }
-
     public class PluginFixesA_Decompiled
     {
-        static CodeInstruction I(OpCode op, object operand = null) { return FixesA.I(op, operand); }
+        static ILGenerator Generator() { return new DynamicMethod("t", typeof(void), new[] { typeof(StatusEffect) }).GetILGenerator(); }
 
         [Fact]
         public void StatusActivationSkipsVisualsOfAnInactiveStatus()
@@ -39,7 +24,7 @@ namespace Tests
             List<CodeInstruction> Code(int syncs) => Enumerable.Repeat(0, syncs).SelectMany(_ => new[] { I(OpCodes.Ldarg_0), I(OpCodes.Ldc_I4_0), sync })
                 .Concat(new[] { fx, I(OpCodes.Ldfld, AccessTools.Field(typeof(StatusEffect), "m_fxTrans")), I(OpCodes.Ldnull), I(OpCodes.Pop), I(OpCodes.Pop), ret }).ToList();
 
-            var code = FixesA.Run("StatusActivationVisualFix", "Transpile", Code(3), FixesA.Generator());
+            var code = Run("StatusActivationVisualFix", "Transpile", Code(3), Generator());
 
             Assert.Equal(new[] { label }, code[9].labels);
             Assert.True(code[10].Calls(AccessTools.PropertyGetter(typeof(StatusEffect), "IsActive")));
@@ -47,7 +32,7 @@ namespace Tests
             Assert.Contains((Label)code[11].operand, ret.labels);
             Assert.Same(fx, code[12]);
             Assert.Empty(fx.labels);
-            Assert.Throws<InvalidOperationException>(() => FixesA.Run("StatusActivationVisualFix", "Transpile", Code(2), FixesA.Generator()));
+            Assert.Throws<InvalidOperationException>(() => Run("StatusActivationVisualFix", "Transpile", Code(2), Generator()));
         }
 
         [Fact]
@@ -56,19 +41,19 @@ namespace Tests
             var label = new Label();
             CodeInstruction[] Formula() { var first = I(OpCodes.Ldarg_2); first.labels.Add(label); return new[] { first, I(OpCodes.Ldc_R4, 1f), I(OpCodes.Ldloc_0), I(OpCodes.Ldc_R4, 0.01f), I(OpCodes.Mul), I(OpCodes.Sub), I(OpCodes.Mul) }; }
 
-            var code = FixesA.Run("ImpactResistanceCap", "Transpile", Formula().Append(I(OpCodes.Ret)).ToList(), FixesA.Generator());
+            var code = Run("ImpactResistanceCap", "Transpile", Formula().Append(I(OpCodes.Ret)).ToList(), Generator());
 
             Assert.Equal(new[] { OpCodes.Ldloc_0, OpCodes.Ldc_R4, OpCodes.Blt_Un, OpCodes.Ldc_R4, OpCodes.Ret, OpCodes.Ldarg_2 }, code.Take(6).Select(c => c.opcode));
             Assert.Equal(new[] { label }, code[0].labels);
             Assert.Equal(new object[] { 100f, 0f }, new[] { code[1].operand, code[3].operand });
             Assert.Equal(new[] { (Label)code[2].operand }, code[5].labels);
-            Assert.Throws<InvalidOperationException>(() => FixesA.Run("ImpactResistanceCap", "Transpile", Formula().Concat(Formula()).Append(I(OpCodes.Ret)).ToList(), FixesA.Generator()));
+            Assert.Throws<InvalidOperationException>(() => Run("ImpactResistanceCap", "Transpile", Formula().Concat(Formula()).Append(I(OpCodes.Ret)).ToList(), Generator()));
         }
 
         [Fact]
         public void SpellbindLookupReturnsOneOwnedCopyAndItsPlayersReinstantiate()
         {
-            using (new FixesA().Set("SpellbindVisualOwnershipFix", "holder", null).Set("SpellbindVisualOwnershipFix", "asset", null))
+            using (new Statics().Set("SpellbindVisualOwnershipFix", "holder", null).Set("SpellbindVisualOwnershipFix", "asset", null))
             {
                 var prefab = new GameObject("Scorch", typeof(VFXSystem));
                 object[] Lookup(string key) { var args = new object[] { key, prefab }; Fix.Call("SpellbindVisualOwnershipFix", "AfterLookup", args); return args; }
@@ -92,18 +77,18 @@ namespace Tests
         {
             var label = new Label();
             var first = I(OpCodes.Ldarg_0); first.labels.Add(label);
-            var code = FixesA.Run("JinxVisualFix", "Transpile", new List<CodeInstruction> { first, I(OpCodes.Ldfld, AccessTools.Field(typeof(AddStatusEffectRandom), "VfxSystems")), I(OpCodes.Ldloc_0),
+            var code = Run("JinxVisualFix", "Transpile", new List<CodeInstruction> { first, I(OpCodes.Ldfld, AccessTools.Field(typeof(AddStatusEffectRandom), "VfxSystems")), I(OpCodes.Ldloc_0),
                 I(OpCodes.Ldelem_Ref), I(OpCodes.Ldarg_1), I(OpCodes.Ldnull), I(OpCodes.Callvirt, AccessTools.Method(typeof(VFXSystem), "Play")), I(OpCodes.Ret) });
 
             Assert.Equal(new[] { OpCodes.Ldarg_0, OpCodes.Ldloc_0, OpCodes.Ldarg_1, OpCodes.Call, OpCodes.Ret }, code.Select(c => c.opcode));
             Assert.Equal(new[] { label }, code[0].labels);
             Assert.Equal("PlayOptional", ((System.Reflection.MethodInfo)code[3].operand).Name);
-            Assert.Throws<InvalidOperationException>(() => FixesA.Run("JinxVisualFix", "Transpile", code));
+            Assert.Throws<InvalidOperationException>(() => Run("JinxVisualFix", "Transpile", code));
 
             var jinx = new AddStatusEffectRandom { SourceSynchronizer = new Item { ItemID = 8201000 }, VfxSystems = new VFXSystem[1],
                 Statuses = new[] { "Burn", "Chill", "Doom", "Curse", "Haunted" }.Select(n => new StatusEffect { IdentifierName = n }).ToArray() };
             using (var log = new LogCapture())
-            using (new FixesA().Set("MendicantsCompatibility", "costRoutingReady", true).Set("MendicantsCompatibility", "merged", "merged")
+            using (new Statics().Set("MendicantsCompatibility", "costRoutingReady", true).Set("MendicantsCompatibility", "merged", "merged")
                 .Set("JinxVisualFix", "reported", false).Set("JinxVisualFix", "log", new ManualLogSource("t")))
             {
                 Fix.Call("JinxVisualFix", "PlayOptional", jinx, 0, null);
@@ -116,7 +101,7 @@ namespace Tests
         public void SpellslingerBowTestAcceptsAnEmptyHand()
         {
             var target = new Label();
-            var code = FixesA.Run("SpellslingerHitFix", "Transpile", new List<CodeInstruction> { I(OpCodes.Ldarg_0), I(OpCodes.Callvirt, AccessTools.PropertyGetter(typeof(Character), "CurrentWeapon")),
+            var code = Run("SpellslingerHitFix", "Transpile", new List<CodeInstruction> { I(OpCodes.Ldarg_0), I(OpCodes.Callvirt, AccessTools.PropertyGetter(typeof(Character), "CurrentWeapon")),
                 I(OpCodes.Ldfld, AccessTools.Field(typeof(Weapon), "Type")), I(OpCodes.Ldc_I4, 200), I(OpCodes.Beq_S, target), I(OpCodes.Ldc_I4_0), I(OpCodes.Ret), I(OpCodes.Ret) });
 
             Assert.Equal(7, code.Count);
@@ -124,7 +109,7 @@ namespace Tests
             Assert.Equal((OpCodes.Brtrue_S, (object)target), (code[3].opcode, code[3].operand));
             Assert.False((bool)Fix.Call("SpellslingerHitFix", "IsBow", (Weapon)null));
             Assert.True((bool)Fix.Call("SpellslingerHitFix", "IsBow", new Weapon { Type = Weapon.WeaponType.Bow }));
-            Assert.Throws<InvalidOperationException>(() => FixesA.Run("SpellslingerHitFix", "Transpile", code));
+            Assert.Throws<InvalidOperationException>(() => Run("SpellslingerHitFix", "Transpile", code));
         }
     }
 }

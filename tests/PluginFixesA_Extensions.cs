@@ -6,26 +6,25 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static Tests.Il;
 
 namespace Tests
 {
     public class PluginFixesA_Extensions
     {
-        static CodeInstruction I(OpCode op, object operand = null) { return FixesA.I(op, operand); }
-
         [Fact]
         public void ReportedBergGuardsSkipMissingStatusAndMerchant()
         {
             var add = AccessTools.Method(typeof(StatusEffectManager), "AddStatusEffect", new[] { typeof(StatusEffect), typeof(Character) });
-            var code = FixesA.Run("ReportedBergGuards", "DebugStatus", new List<CodeInstruction> { I(OpCodes.Ldarg_0), I(OpCodes.Ldfld, typeof(FixesATestHolder).GetField("TestStatusEffect")),
+            var code = Run("ReportedBergGuards", "DebugStatus", new List<CodeInstruction> { I(OpCodes.Ldarg_0), I(OpCodes.Ldfld, typeof(FixesATestHolder).GetField("TestStatusEffect")),
                 I(OpCodes.Ldnull), I(OpCodes.Callvirt, add), I(OpCodes.Pop), I(OpCodes.Ret) });
             Assert.Equal((OpCodes.Call, "AddDebugStatus"), (code[3].opcode, ((System.Reflection.MethodInfo)code[3].operand).Name));
-            Assert.Throws<InvalidOperationException>(() => FixesA.Run("ReportedBergGuards", "DebugStatus", new List<CodeInstruction> { I(OpCodes.Callvirt, add), I(OpCodes.Ret) }));
+            Assert.Throws<InvalidOperationException>(() => Run("ReportedBergGuards", "DebugStatus", new List<CodeInstruction> { I(OpCodes.Callvirt, add), I(OpCodes.Ret) }));
 
             var manager = new StatusEffectManager();
             var status = new StatusEffect { IdentifierName = "Test" };
             using (var log = new LogCapture())
-            using (new FixesA().Set("ReportedBergGuards", "log", new ManualLogSource("t")).Set("ReportedBergGuards", "reportedDebug", false))
+            using (new Statics().Set("ReportedBergGuards", "log", new ManualLogSource("t")).Set("ReportedBergGuards", "reportedDebug", false))
             {
                 Assert.Null(Fix.Call("ReportedBergGuards", "AddDebugStatus", manager, null, null));
                 Assert.Null(Fix.Call("ReportedBergGuards", "AddDebugStatus", manager, null, null));
@@ -36,9 +35,9 @@ namespace Tests
             }
 
             var lookup = I(OpCodes.Callvirt, AccessTools.Method(typeof(Component), "GetComponentInChildren", Type.EmptyTypes, new[] { typeof(Merchant) }));
-            code = FixesA.Run("ReportedBergGuards", "RangerMerchant", new List<CodeInstruction> { I(OpCodes.Ldarg_0), lookup, I(OpCodes.Ret) });
+            code = Run("ReportedBergGuards", "RangerMerchant", new List<CodeInstruction> { I(OpCodes.Ldarg_0), lookup, I(OpCodes.Ret) });
             Assert.Equal((OpCodes.Call, "HermitMerchant"), (code[1].opcode, ((System.Reflection.MethodInfo)code[1].operand).Name));
-            Assert.Throws<InvalidOperationException>(() => FixesA.Run("ReportedBergGuards", "RangerMerchant", new List<CodeInstruction> { I(OpCodes.Ret) }));
+            Assert.Throws<InvalidOperationException>(() => Run("ReportedBergGuards", "RangerMerchant", new List<CodeInstruction> { I(OpCodes.Ret) }));
             Assert.Null(Fix.Call("ReportedBergGuards", "HermitMerchant", (Component)null));
             var hermit = new GameObject("Hermit").transform;
             var merchant = new GameObject("Shop", typeof(Merchant)).GetComponent<Merchant>();
@@ -73,13 +72,13 @@ namespace Tests
         public void ChampionsAudioSearchUsesTrackedManagers()
         {
             var search = AccessTools.Method(typeof(UnityEngine.Object), "FindObjectsOfType").MakeGenericMethod(typeof(GlobalAudioManager));
-            var code = FixesA.Run("ChampionsAudioLifetimeFix", "Transpile", new List<CodeInstruction> { I(OpCodes.Call, search), I(OpCodes.Stloc_0), I(OpCodes.Ret) });
+            var code = Run("ChampionsAudioLifetimeFix", "Transpile", new List<CodeInstruction> { I(OpCodes.Call, search), I(OpCodes.Stloc_0), I(OpCodes.Ret) });
             Assert.Equal("Snapshot", ((System.Reflection.MethodInfo)code[0].operand).Name);
             var other = I(OpCodes.Call, search.GetGenericMethodDefinition().MakeGenericMethod(typeof(Merchant)));
-            Assert.Equal("Expected one exact Champions audio search.", Assert.Throws<InvalidOperationException>(() => FixesA.Run("ChampionsAudioLifetimeFix", "Transpile", new List<CodeInstruction> { other })).Message);
+            Assert.Equal("Expected one exact Champions audio search.", Assert.Throws<InvalidOperationException>(() => Run("ChampionsAudioLifetimeFix", "Transpile", new List<CodeInstruction> { other })).Message);
 
             var managers = (List<GlobalAudioManager>)Fix.Get("ChampionsAudioLifetimeFix", "managers");
-            using (new FixesA().Set("ChampionsAudioLifetimeFix", "mainThread", Environment.CurrentManagedThreadId))
+            using (new Statics().Set("ChampionsAudioLifetimeFix", "mainThread", Environment.CurrentManagedThreadId))
             try
             {
                 var kept = new GameObject("kept").AddComponent<GlobalAudioManager>();

@@ -33,7 +33,7 @@ namespace Tests
             bool Check(Character target) { var args = new object[] { condition, target, false }; Fix.Call("BladefallBoonFix", "AfterStatusCheck", args); return (bool)args[2]; }
 
             Assert.True(Check(WithStatus("Rage Amplified")));
-            using (var statics = new FixesA().Set("BladefallBoonFix", "classfixesRage", false))
+            using (var statics = new Statics().Set("BladefallBoonFix", "classfixesRage", false))
             {
                 Assert.False(Check(WithStatus("Rage Amp")));
                 statics.Set("BladefallBoonFix", "classfixesRage", true);
@@ -73,7 +73,7 @@ namespace Tests
             var imbue = new ImbueWeapon { ImbuedEffect = new ImbueEffectPreset { PresetID = 696 }, AffectSlot = Weapon.WeaponSlot.OffHand, ParentItem = new Item { ItemID = -1004 }, OwnerCharacter = owner };
             object[] Check() { var args = new object[] { imbue, true }; return new[] { Fix.Call("ReportedInfusionFixes", "BeforeShieldInfusion", args), args[1] }; }
 
-            using (var statics = new FixesA().Set("ReportedInfusionFixes", "shield", true))
+            using (var statics = new Statics().Set("ReportedInfusionFixes", "shield", true))
             {
                 Assert.Equal(new object[] { false, false }, Check());
                 owner.LeftHandWeapon = new Weapon { Type = (Weapon.WeaponType)100 };
@@ -105,7 +105,7 @@ namespace Tests
         {
             var clone = new GameObject("clone", typeof(Merchant)).AddComponent<Character>();
             var fresh = new GameObject("fresh").AddComponent<Character>();
-            using (new FixesA().Set("ClonedCharacterComponentFix", "variables", typeof(Merchant)))
+            using (new Statics().Set("ClonedCharacterComponentFix", "variables", typeof(Merchant)))
             {
                 Assert.False((bool)Fix.Call("ClonedCharacterComponentFix", "AddVariables", clone));
                 Assert.True((bool)Fix.Call("ClonedCharacterComponentFix", "AddVariables", fresh));

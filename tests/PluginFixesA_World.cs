@@ -9,13 +9,12 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Tests.Il;
 
 namespace Tests
 {
     public class PluginFixesA_World
     {
-        static CodeInstruction I(OpCode op, object operand = null) { return FixesA.I(op, operand); }
-
         static Transform Path(string scene, params string[] names)
         {
             Transform node = null;
@@ -50,10 +49,10 @@ namespace Tests
         [Fact]
         public void PressurePlateWithoutDetectorStartsUp()
         {
-            var code = FixesA.Run("PressurePlateInitializationFix", "GuardDetector", new List<CodeInstruction> { I(OpCodes.Ldarg_0), I(OpCodes.Ldfld, AccessTools.Field(typeof(DeployableTrap), "m_detectCollider")),
+            var code = Run("PressurePlateInitializationFix", "GuardDetector", new List<CodeInstruction> { I(OpCodes.Ldarg_0), I(OpCodes.Ldfld, AccessTools.Field(typeof(DeployableTrap), "m_detectCollider")),
                 I(OpCodes.Ldc_I4_1), I(OpCodes.Callvirt, AccessTools.PropertySetter(typeof(Collider), "enabled")), I(OpCodes.Ret) });
             Assert.Equal((OpCodes.Call, "EnableIfPresent"), (code[3].opcode, Name(code[3])));
-            Assert.Throws<InvalidOperationException>(() => FixesA.Run("PressurePlateInitializationFix", "GuardDetector", code));
+            Assert.Throws<InvalidOperationException>(() => Run("PressurePlateInitializationFix", "GuardDetector", code));
 
             Fix.Call("PressurePlateInitializationFix", "EnableIfPresent", null, true);
             var detector = new GameObject("plate").AddComponent<Collider>();
@@ -65,9 +64,9 @@ namespace Tests
         public void JadeLichMerchantStopsRetryingItsAgent()
         {
             CodeInstruction[] Enable() => new[] { I(OpCodes.Ldarg_0), I(OpCodes.Ldfld, AccessTools.Field(typeof(CharacterAI), "m_navMeshAgent")), I(OpCodes.Ldc_I4_1), I(OpCodes.Callvirt, AccessTools.PropertySetter(typeof(Behaviour), "enabled")) };
-            var code = FixesA.Run("JadeLichNavigationRetryFix", "Rewrite", Enable().ToList());
+            var code = Run("JadeLichNavigationRetryFix", "Rewrite", Enable().ToList());
             Assert.Equal((OpCodes.Call, "SetGroundedAgent"), (code[3].opcode, Name(code[3])));
-            Assert.Equal("Unexpected grounded navigation enable sites: 2", Assert.Throws<InvalidOperationException>(() => FixesA.Run("JadeLichNavigationRetryFix", "Rewrite", Enable().Concat(Enable()).ToList())).Message);
+            Assert.Equal("Unexpected grounded navigation enable sites: 2", Assert.Throws<InvalidOperationException>(() => Run("JadeLichNavigationRetryFix", "Rewrite", Enable().Concat(Enable()).ToList())).Message);
 
             var lich = Path("Hallowed_Dungeon4_Interior", "AISquadManagerStructure", "_Statics", "LichJade_1").gameObject;
             var character = lich.AddComponent<Character>();
@@ -77,7 +76,7 @@ namespace Tests
             agent.enabled = false;
             CharacterAI cleared = null;
             using (var log = new LogCapture())
-            using (new FixesA().Set("JadeLichNavigationRetryFix", "clearMovement", (Action<CharacterAI>)(a => cleared = a))
+            using (new Statics().Set("JadeLichNavigationRetryFix", "clearMovement", (Action<CharacterAI>)(a => cleared = a))
                 .Set("JadeLichNavigationRetryFix", "reported", false).Set("JadeLichNavigationRetryFix", "log", new ManualLogSource("t")))
             {
                 Fix.Call("JadeLichNavigationRetryFix", "SetGroundedAgent", agent, true);
@@ -156,13 +155,13 @@ namespace Tests
             var code = new List<CodeInstruction> { I(OpCodes.Ldsfld, typeof(Labels).GetField("LabelHolders")), I(OpCodes.Callvirt, AccessTools.PropertyGetter(typeof(List<RectTransform>), "Count")),
                 I(OpCodes.Stloc_0), I(OpCodes.Ldloc_1), I(OpCodes.Ldloc_2), I(OpCodes.Callvirt, AccessTools.PropertySetter(typeof(Transform), "position")), I(OpCodes.Ret) };
             var previous = SplitScreenManager.Instance;
-            using (new FixesA().Set("LocalCoopOverlays", "damageLabels", typeof(Labels).GetField("LabelHolders")))
+            using (new Statics().Set("LocalCoopOverlays", "damageLabels", typeof(Labels).GetField("LabelHolders")))
             try
             {
-                var result = FixesA.Run("LocalCoopOverlays", "LimitDamageLabels", code.ToList());
+                var result = Run("LocalCoopOverlays", "LimitDamageLabels", code.ToList());
                 Assert.Equal((OpCodes.Ldarg_1, OpCodes.Call, "PlayerLabelEnd"), (result[2].opcode, result[3].opcode, Name(result[3])));
                 Assert.Equal((OpCodes.Call, "SetScreenPosition"), (result[7].opcode, Name(result[7])));
-                Assert.Throws<InvalidOperationException>(() => FixesA.Run("LocalCoopOverlays", "LimitDamageLabels", code.Take(2).ToList()));
+                Assert.Throws<InvalidOperationException>(() => Run("LocalCoopOverlays", "LimitDamageLabels", code.Take(2).ToList()));
 
                 SplitScreenManager.Instance = new GameObject("split").AddComponent<SplitScreenManager>();
                 SplitScreenManager.Instance.LocalPlayers.Add(new SplitPlayer());

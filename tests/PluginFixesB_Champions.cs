@@ -7,25 +7,24 @@ using HarmonyLib;
 using SideLoader;
 using UnityEngine;
 using Xunit;
+using static Tests.Il;
 
 namespace Tests
 {
     /// <summary>The fixes of ChampionsSplitAudioPoolFix.cs and ChampionsTextureSlotFix.cs, behind their gates.</summary>
     public class PluginFixesB_Champions
     {
-        static List<CodeInstruction> Run(string type, string method, params object[] args) { return ((IEnumerable<CodeInstruction>)Fix.Call(type, method, args)).ToList(); }
-
         static List<CodeInstruction> Calls(MethodInfo method, int count) { return Enumerable.Range(0, count).Select(i => new CodeInstruction(OpCodes.Callvirt, method)).Append(new CodeInstruction(OpCodes.Ret)).ToList(); }
 
         static SplitableSoundSource Sound(bool split, params AudioSource[] perListener)
         {
-            var sound = FixesB.New<SplitableSoundSource>();
-            FixesB.SetField(sound, "m_split", split);
+            var sound = Fix.New<SplitableSoundSource>();
+            Fix.SetField(sound, "m_split", split);
             for (int i = 0; i < perListener.Length; i++) sound.RealSoundsPerListener.Add(i, perListener[i]);
             return sound;
         }
 
-        static AudioSource Source(bool clip) { var source = FixesB.New<AudioSource>(); source.clip = clip ? new AudioClip() : null; return source; }
+        static AudioSource Source(bool clip) { var source = Fix.New<AudioSource>(); source.clip = clip ? new AudioClip() : null; return source; }
 
         [Fact]
         public void SplitSoundIsJudgedByItsPreparedListenerSource()
@@ -54,7 +53,7 @@ namespace Tests
         [Fact]
         public void ForgottenSplitSoundReleasesOnlyDetachedSourcesAndGuestLeavingEndsSplitAudio()
         {
-            var manager = FixesB.New<GlobalAudioManager>();
+            var manager = Fix.New<GlobalAudioManager>();
             var detached = Source(true);
             var sound = Sound(true, detached);
             var attached = sound.gameObject.AddComponent<AudioSource>();
@@ -64,7 +63,7 @@ namespace Tests
             var split = typeof(SplitableSoundSource).GetField("m_split", BindingFlags.Instance | BindingFlags.NonPublic);
             Fix.Set("ChampionsSplitAudioPoolFix", "isSplit", (Func<SplitableSoundSource, bool>)(s => (bool)split.GetValue(s)));
             Fix.Set("ChampionsSplitAudioPoolFix", "instances", instances);
-            var screens = FixesB.New<SplitScreenManager>();
+            var screens = Fix.New<SplitScreenManager>();
             screens.LocalPlayers.AddRange(new[] { new SplitPlayer(), new SplitPlayer { RewiredID = 1 } });
             Global.AudioManager = manager;
             manager.SplitActive = true;
@@ -92,7 +91,7 @@ namespace Tests
             var existing = new Tag { TagName = "Foo", UID = new UID("u1") };
             Func<string, string, object> create = (name, uid) => Fix.Call("ReportedStartupDataFix", "ReuseEquivalentTag", new SL_TagDefinition { TagName = name, OptionalTagUID = uid });
             Fix.Set("ReportedStartupDataFix", "getTag", (Func<string, bool, Tag>)((name, logging) => name == existing.TagName ? existing : Tag.None));
-            TagSourceManager.Instance = FixesB.New<TagSourceManager>();
+            TagSourceManager.Instance = Fix.New<TagSourceManager>();
             try
             {
                 Assert.False((bool)create("Foo", ""));
@@ -113,10 +112,10 @@ namespace Tests
                 var code = Run("BunshinLifetimeFix", "Replace", Calls(AccessTools.Method(typeof(Character), "ReceiveDamage"), 2), 2);
                 var expire = (MethodInfo)code[1].operand;
                 Assert.All(code.Take(2), i => Assert.Equal(OpCodes.Call, i.opcode));
-                var dead = FixesB.New<Character>();
+                var dead = Fix.New<Character>();
                 dead.IsDead = true;
-                var living = FixesB.New<Character>();
-                dead.photonView = living.photonView = FixesB.New<PhotonView>();
+                var living = Fix.New<Character>();
+                dead.photonView = living.photonView = Fix.New<PhotonView>();
                 foreach (var clone in new[] { dead, living }) expire.Invoke(null, new object[] { clone, 1f, Vector3.zero, false });
                 Assert.Equal(new[] { living }, damaged);
                 Assert.Throws<InvalidOperationException>(() => Run("BunshinLifetimeFix", "Replace", Calls(AccessTools.Method(typeof(Character), "ReceiveDamage"), 2), 1));
@@ -138,7 +137,7 @@ namespace Tests
             {
                 var code = Run("OnHitActorLifetimeFix", "Transpile", Calls(native, 3));
                 Assert.All(code.Take(3), i => Assert.Equal("ApplyToActor", ((MethodInfo)i.operand).Name));
-                var actor = FixesB.New<Character>();
+                var actor = Fix.New<Character>();
                 foreach (var who in new[] { null, actor }) ((MethodInfo)code[0].operand).Invoke(null, new object[] { new ParentEffect(), null, who, Vector3.zero, Vector3.zero });
                 Assert.Equal(new[] { actor }, applied);
                 Assert.Throws<InvalidOperationException>(() => Run("OnHitActorLifetimeFix", "Transpile", Calls(native, 2)));
@@ -152,9 +151,9 @@ namespace Tests
             var getter = AccessTools.Method(typeof(CharacterEquipment), "GetEquippedItem");
             var code = Run("ChampionsTextureSlotFix", "Transpile", Calls(getter, 1));
             var existing = (MethodInfo)code[0].operand;
-            var equipment = FixesB.New<CharacterEquipment>();
-            var back = FixesB.New<EquipmentSlot>();
-            back.EquippedItem = FixesB.New<Equipment>();
+            var equipment = Fix.New<CharacterEquipment>();
+            var back = Fix.New<EquipmentSlot>();
+            back.EquippedItem = Fix.New<Equipment>();
             equipment.EquipmentSlots = new[] { back };
             Assert.Null(existing.Invoke(null, new object[] { equipment, EquipmentSlot.EquipmentSlotIDs.Chest }));
             Assert.Same(back.EquippedItem, existing.Invoke(null, new object[] { equipment, EquipmentSlot.EquipmentSlotIDs.Back }));

@@ -14,7 +14,7 @@ namespace Tests
         public void EngagementWaitsForAnEnabledControllerOnTheMaster()
         {
             Func<Character, bool> engage = target => (bool)Fix.Call("AiHostilityTrackingFix", "HasCombatController", target);
-            var ai = FixesB.New<Character>();
+            var ai = Fix.New<Character>();
             ai.IsAI = true;
             var controller = ai.gameObject.AddComponent<CharacterAI>();
             ai.CharacterControl = controller;
@@ -60,9 +60,9 @@ namespace Tests
             Fix.Set("GrenadeImpactLaunchFix", "endLife", (Action<Projectile>)ended.Add);
             try
             {
-                var shooter = FixesB.New<Throwable>();
+                var shooter = Fix.New<Throwable>();
                 shooter.ItemID = 4600010;
-                var projectile = FixesB.New<PhysicProjectile>();
+                var projectile = Fix.New<PhysicProjectile>();
                 projectile.Lifespan = 5;
                 projectile.OnlyExplodeOnLayers = true;
                 Fix.Call("GrenadeImpactLaunchFix", "ArmGrenade", shooter.gameObject.AddComponent<ShootProjectile>(), projectile);
@@ -70,7 +70,7 @@ namespace Tests
                 Assert.Equal(60f, typeof(Projectile).GetField("m_currentLifespan", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(projectile));
 
                 Assert.False((bool)Fix.Call("GrenadeImpactLaunchFix", "SkipAirburst", projectile, null, null, null));
-                Assert.True((bool)Fix.Call("GrenadeImpactLaunchFix", "SkipAirburst", FixesB.New<PhysicProjectile>(), null, null, null));
+                Assert.True((bool)Fix.Call("GrenadeImpactLaunchFix", "SkipAirburst", Fix.New<PhysicProjectile>(), null, null, null));
                 Assert.Equal(new Projectile[] { projectile }, ended);
             }
             finally { Fix.Set("GrenadeImpactLaunchFix", "remainingLifetime", null); Fix.Set("GrenadeImpactLaunchFix", "endLife", null); }
@@ -79,14 +79,14 @@ namespace Tests
         [Fact]
         public void EmptyQuickDrawStackIsRefilledFromItsCurrentData()
         {
-            var status = FixesB.New<Disease>("-35459_QuickDraw");
+            var status = Fix.New<Disease>("-35459_QuickDraw");
             status.IdentifierName = "QuickDraw";
             var signature = ScriptableObject.CreateInstance<EffectSignature>();
             signature.name = "SIGNATURE_QuickDraw";
-            signature.Effects = Enumerable.Range(0, 4).Select(i => (Effect)FixesB.New<AddStatusEffect>()).ToList();
+            signature.Effects = Enumerable.Range(0, 4).Select(i => (Effect)Fix.New<AddStatusEffect>()).ToList();
             var data = Enumerable.Range(0, 4).Select(i => new StatusData.EffectData { Data = new[] { "x" + i } }).ToArray();
             status.StatusData = new StatusData { EffectsData = data, EffectSignature = signature };
-            FixesB.SetField(status, "m_totalData", new StatusData.EffectData[4]);
+            Fix.SetField(status, "m_totalData", new StatusData.EffectData[4]);
             var incoming = new StatusData { EffectsData = new StatusData.EffectData[0], EffectSignature = signature };
 
             Assert.True((bool)Fix.Call("QuickDrawStatusDataFix", "TryRepair", status, incoming));
@@ -97,7 +97,7 @@ namespace Tests
 
         static Character Fighter(float health)
         {
-            var character = FixesB.New<Character>();
+            var character = Fix.New<Character>();
             character.Stats = character.gameObject.AddComponent<CharacterStats>();
             character.Stats.CurrentHealth = health;
             character.StatusEffectMngr = character.gameObject.AddComponent<StatusEffectManager>();
@@ -110,20 +110,20 @@ namespace Tests
             var caster = Fighter(100);
             caster.IsLocalPlayer = true;
             caster.Stats.CurrentMana = 100;
-            var skill = FixesB.New<Skill>();
+            var skill = Fix.New<Skill>();
             skill.ItemID = 12347654;
             skill.OwnerCharacter = caster;
             var paying = new object[] { skill, null };
             Fix.Call("WarlockDevourSoulMana", "BeforePayment", paying);
             caster.Stats.CurrentMana = 70;
             Fix.Call("WarlockDevourSoulMana", "AfterPayment", paying);
-            var blast = FixesB.New<ShootBlast>();
+            var blast = Fix.New<ShootBlast>();
             blast.SourceSynchronizer = skill;
             blast.SourceCharacter = caster;
             var outer = new object[] { blast, null };
             Fix.Call("WarlockDevourSoulMana", "BeforeBlast", outer);
 
-            var weapon = FixesB.New<WeaponDamage>("AEF_DevourSoulFrayedNormal");
+            var weapon = Fix.New<WeaponDamage>("AEF_DevourSoulFrayedNormal");
             weapon.SourceCharacter = caster;
             var target = Fighter(10);
             target.StatusEffectMngr.AddStatusEffect(new GameObject("Frayed").AddComponent<StatusEffect>(), caster).IdentifierName = "Frayed";
@@ -142,14 +142,14 @@ namespace Tests
         [Fact]
         public void DevourSoulLabelShowsTheResolvedDamageDuringItsHit()
         {
-            var target = FixesB.New<Character>();
+            var target = Fix.New<Character>();
             var resolved = new DamageList();
-            var hit = new object[] { FixesB.New<WeaponDamage>("AEF_DevourSoulFrayedNormal"), target, null };
+            var hit = new object[] { Fix.New<WeaponDamage>("AEF_DevourSoulFrayedNormal"), target, null };
             Fix.Call("DevourSoulDamageLabelFix", "StartHit", hit);
             Fix.Call("DevourSoulDamageLabelFix", "SaveHitDamage", target, resolved);
             Func<Character, object> label = who => { var args = new object[] { new DamageList(), who }; Fix.Call("DevourSoulDamageLabelFix", "UseResolvedDamage", args); return args[0]; };
             Assert.Same(resolved, label(target));
-            Assert.NotSame(resolved, label(FixesB.New<Character>()));
+            Assert.NotSame(resolved, label(Fix.New<Character>()));
             Fix.Call("DevourSoulDamageLabelFix", "EndHit", hit[2]);
             Assert.NotSame(resolved, label(target));
         }
@@ -157,7 +157,7 @@ namespace Tests
         [Fact]
         public void SecondPlayerHudMovesToItsDisplayOnlyInHorizontalSplit()
         {
-            var root = FixesB.New<Canvas>("HUD");
+            var root = Fix.New<Canvas>("HUD");
             var view = new GameObject("label").transform;
             view.SetParent(root.transform, true);
             var overlay = (Component)Fix.Call("SecondaryPlayerOverlay", "For", root, false);
@@ -165,8 +165,8 @@ namespace Tests
             overlay.GetType().GetMethod("Track", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(overlay, new object[] { view, true });
             Assert.Same(root.transform, view.parent);
 
-            var split = SplitScreenManager.Instance = FixesB.New<SplitScreenManager>();
-            var camera = FixesB.New<Camera>();
+            var split = SplitScreenManager.Instance = Fix.New<SplitScreenManager>();
+            var camera = Fix.New<Camera>();
             camera.targetDisplay = 1;
             split.LocalPlayers.AddRange(new[] { new SplitPlayer(), new SplitPlayer { CameraScript = camera } });
             try

@@ -8,16 +8,13 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
+using static Tests.Il;
 
 namespace Tests
 {
     /// <summary>The join, quick-slot, save-path, scene-retention and Runic Barrier fixes, behind their gates.</summary>
     public class PluginFixesB_Engine
     {
-        static List<CodeInstruction> Run(string type, string method, params object[] args) { return ((IEnumerable<CodeInstruction>)Fix.Call(type, method, args)).ToList(); }
-
-        static CodeInstruction I(OpCode op, object operand = null) { return new CodeInstruction(op, operand); }
-
         [Fact]
         public void JoinTimeoutClockSitesReadRealTime()
         {
@@ -40,9 +37,9 @@ namespace Tests
             var get = AccessTools.Method(typeof(CharacterQuickSlotManager), "GetQuickSlot");
             var code = Run("QuickSlotLoadFix", "Transpile", new List<CodeInstruction> { I(OpCodes.Callvirt, get) });
             var available = (MethodInfo)code[0].operand;
-            var manager = FixesB.New<CharacterQuickSlotManager>();
-            var slots = new[] { FixesB.New<QuickSlot>(), FixesB.New<QuickSlot>(), FixesB.New<QuickSlot>() };
-            FixesB.SetField(manager, "m_quickSlots", slots);
+            var manager = Fix.New<CharacterQuickSlotManager>();
+            var slots = new[] { Fix.New<QuickSlot>(), Fix.New<QuickSlot>(), Fix.New<QuickSlot>() };
+            Fix.SetField(manager, "m_quickSlots", slots);
             Fix.Set("QuickSlotLoadFix", "slots", typeof(CharacterQuickSlotManager).GetField("m_quickSlots", BindingFlags.Instance | BindingFlags.NonPublic));
             Fix.Set("QuickSlotLoadFix", "log", new ManualLogSource("B"));
             try
@@ -70,7 +67,7 @@ namespace Tests
 
             var id = Guid.NewGuid().ToString("N");
             var holder = new CharacterSaveInstanceHolder();
-            FixesB.SetField(holder, "m_currentSaveInstance", new SaveInstance { SaveID = id, InstancePath = "20240101101507" });
+            Fix.SetField(holder, "m_currentSaveInstance", new SaveInstance { SaveID = id, InstancePath = "20240101101507" });
             Fix.Set("SaveSnapshotPathFix", "current", AccessTools.Field(typeof(CharacterSaveInstanceHolder), "m_currentSaveInstance"));
             var saves = Path.Combine(SaveManager.GetSavePath(), "Save_" + id);
             Directory.CreateDirectory(Path.Combine(saves, "20240101101508"));
@@ -90,9 +87,9 @@ namespace Tests
             Assert.Equal(16, code.Count);
             Assert.All(new[] { 3, 11 }, i => Assert.Equal(new[] { OpCodes.Ldarg_0, OpCodes.Ldarg_0, OpCodes.Ldfld, OpCodes.Call }, code.Skip(i).Take(4).Select(c => c.opcode)));
 
-            var ai = FixesB.New<CharacterAI>();
-            var state = FixesB.New<AISCombatMelee>();
-            FixesB.SetField(state, "m_characterAI", ai);
+            var ai = Fix.New<CharacterAI>();
+            var state = Fix.New<AISCombatMelee>();
+            Fix.SetField(state, "m_characterAI", ai);
             var positioning = ScriptableObject.CreateInstance<AIPositioning>();
             ((MethodInfo)code[6].operand).Invoke(null, new object[] { state, positioning });
             Fix.Call("SceneRetentionFix", "ReleaseDestroyedAI", ai);

@@ -11,14 +11,6 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Small helpers of the group b fix tests.</summary>
-    static class FixesB
-    {
-        public static T New<T>(string name = "x") where T : Component { return new GameObject(name).AddComponent<T>(); }
-
-        public static void SetField(object target, string field, object value) { AccessTools.Field(target.GetType(), field).SetValue(target, value); }
-    }
-
     /// <summary>RuntimePlugin's Thief patch and the fixes of RuntimeBootstrap.cs.</summary>
     public class PluginFixesB_Runtime
     {
@@ -26,15 +18,15 @@ namespace Tests
         public void ThiefBackItemAddsOneConcealmentStackPerStatUntilRemoved()
         {
             PluginStart.Ensure();
-            var character = FixesB.New<Character>();
-            var back = FixesB.New<Equipment>();
-            var slot = FixesB.New<EquipmentSlot>();
+            var character = Fix.New<Character>();
+            var back = Fix.New<Equipment>();
+            var slot = Fix.New<EquipmentSlot>();
             slot.EquippedItem = back;
-            character.Inventory = FixesB.New<CharacterInventory>();
-            character.Inventory.Equipment = FixesB.New<CharacterEquipment>();
+            character.Inventory = Fix.New<CharacterInventory>();
+            character.Inventory.Equipment = Fix.New<CharacterEquipment>();
             character.Inventory.Equipment.EquipmentSlots = new[] { slot };
-            var stats = FixesB.New<CharacterStats>();
-            FixesB.SetField(stats, "m_character", character);
+            var stats = Fix.New<CharacterStats>();
+            Fix.SetField(stats, "m_character", character);
             var detect = (Stat)typeof(CharacterStats).GetField("m_detectability", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(stats);
             back.ActiveEnchantmentIDs.Add(-30442);
             Fix.Set("RuntimePlugin", "enabledRepair", true);
@@ -53,19 +45,19 @@ namespace Tests
         [Fact]
         public void BergTrainerCloneInteractionsTakeIdentitiesFromTheirOwner()
         {
-            var npc = FixesB.New<Character>("UNPC_Laura");
+            var npc = Fix.New<Character>("UNPC_Laura");
             npc.UID = new UID("C1");
             var template = new GameObject("TrainerTemplate(Clone)").transform;
             template.SetParent(npc.transform, false);
-            var trigger = FixesB.New<InteractionTriggerBase>("InteractionAccessPoint");
-            var activator = FixesB.New<InteractionActivator>("InteractionActivatorSettings");
+            var trigger = Fix.New<InteractionTriggerBase>("InteractionAccessPoint");
+            var activator = Fix.New<InteractionActivator>("InteractionActivatorSettings");
             var settings = new GameObject("NPC").transform;
             settings.SetParent(template, false);
             trigger.transform.SetParent(template, false);
             activator.transform.SetParent(settings, false);
             trigger.gameObject.scene = activator.gameObject.scene = new Scene { name = "Berg" };
-            FixesB.SetField(trigger, "m_UID", new UID("UrimpMbJyEy52m_H6q4g_w"));
-            FixesB.SetField(activator, "m_uid", new UID("oxpWPvh4NEO20S_f-DxovQ"));
+            Fix.SetField(trigger, "m_UID", new UID("UrimpMbJyEy52m_H6q4g_w"));
+            Fix.SetField(activator, "m_uid", new UID("oxpWPvh4NEO20S_f-DxovQ"));
 
             Fix.Call("BergTrainerIdentityFix", "AssignTrigger", trigger);
             Fix.Call("BergTrainerIdentityFix", "AssignActivator", activator);
@@ -127,7 +119,7 @@ namespace Tests
             var before = SceneManager.GetActiveScene();
             var monsoon = new Scene { name = "Monsoon", isLoaded = true, handle = 9191 };
             var spawner = new SL_Character { UID = "iggy.trainer.lorewalker.monsoon" };
-            var trainer = FixesB.New<Character>();
+            var trainer = Fix.New<Character>();
             SceneManager.SetActiveScene(monsoon);
             try
             {

@@ -16,7 +16,7 @@ namespace Tests
         static readonly ManualLogSource Log = new ManualLogSource("qol");
 
         static List<CodeInstruction> Transpile(string fix, params CodeInstruction[] code)
-        { return ((IEnumerable<CodeInstruction>)Fix.Call(fix, "Transpile", code.ToList())).ToList(); }
+        { return Il.Run(fix, "Transpile", code.ToList()); }
 
         [Fact]
         public void DonorSearchSkipsDisabledFoldersAndWarnsOnUnknownCopies()

@@ -20,7 +20,7 @@ namespace Tests
         const BindingFlags Any = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
         static List<CodeInstruction> Run(string fix, string transpiler, params CodeInstruction[] code)
-        { return ((IEnumerable<CodeInstruction>)Fix.Call(fix, transpiler, code.ToList())).ToList(); }
+        { return Il.Run(fix, transpiler, code.ToList()); }
 
         [Fact]
         public void AudioManagerLossIsInformationalOnlyWhileQuitting()
@@ -118,11 +118,11 @@ namespace Tests
         {
             var character = AccessTools.Field(typeof(StatusEffectManager), "m_character");
             Fix.Set("ReportedRuntimeLifetimeFixes", "characterField", character);
-            Func<bool, List<CodeInstruction>> run = tail => ((IEnumerable<CodeInstruction>)Fix.Call("ReportedRuntimeLifetimeFixes", "PendingStatus", new[] {
+            Func<bool, List<CodeInstruction>> run = tail => Il.Run("ReportedRuntimeLifetimeFixes", "PendingStatus", new[] {
                 new CodeInstruction(OpCodes.Ldloc_1), new CodeInstruction(OpCodes.Ldfld, AccessTools.Field(typeof(StatusEffectManager), "onStatusActivated")), new CodeInstruction(OpCodes.Pop),
                 new CodeInstruction(OpCodes.Ldloc_1), new CodeInstruction(OpCodes.Ldfld, character), new CodeInstruction(OpCodes.Callvirt, AccessTools.PropertyGetter(typeof(Character), "Alive")),
                 new CodeInstruction(OpCodes.Pop), new CodeInstruction(tail ? OpCodes.Ldc_I4_0 : OpCodes.Nop), new CodeInstruction(OpCodes.Ret) }.ToList(),
-                new DynamicMethod("d", typeof(void), null).GetILGenerator(), typeof(PendingRoutine).GetMethod("MoveNext"))).ToList();
+                new DynamicMethod("d", typeof(void), null).GetILGenerator(), typeof(PendingRoutine).GetMethod("MoveNext"));
             var code = run(true);
             Assert.Equal(19, code.Count);
             foreach (int at in new[] { 0, 8 })

@@ -14,7 +14,7 @@ namespace Tests
     public class PluginFixesD_Calls
     {
         static List<CodeInstruction> Rewrite(string type, string method, params CodeInstruction[] code) =>
-            ((IEnumerable<CodeInstruction>)Fix.Call(type, method, (object)code)).ToList();
+            Il.Run(type, method, (object)code);
 
         static string Called(CodeInstruction instruction) => instruction.opcode == OpCodes.Call ? ((MethodInfo)instruction.operand).Name : null;
 
@@ -68,7 +68,7 @@ namespace Tests
             key.SetValue(golem, "Golem_Basic2");
             var stats = new GameObject("drop").AddComponent<ItemStats>();
             var item = stats.gameObject.AddComponent<Item>();
-            FixD.With("NpcWeaponDropNameFix", () =>
+            Fix.With("NpcWeaponDropNameFix", () =>
             {
                 Assert.Equal("Guardian of the Compass", Fix.Call("NpcWeaponDropNameFix", "DropMatchName", golem));
                 Assert.Same(item, Fix.Call("NpcWeaponDropNameFix", "DropCheckItem", stats));

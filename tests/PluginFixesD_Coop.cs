@@ -38,7 +38,7 @@ namespace Tests
             itemDisplay.SetValue(details, shown);
             ViewerSections.Instance.DictionaryDisplaySections[details] = null;
             var harmony = new Harmony("Tests.FixesD.Viewer");
-            FixD.With("LocalCoopOwnership", () =>
+            Fix.With("LocalCoopOwnership", () =>
             {
                 harmony.Patch(AccessTools.Method(typeof(ViewerPatch), "Postfix"), prefix: new HarmonyMethod(Fix.Type("LocalCoopOwnership"), "AllowViewerDetails"));
                 try { ViewerPatch.Postfix(details); ViewerPatch.Postfix(null); }
@@ -55,8 +55,8 @@ namespace Tests
         {
             var lookup = new CodeInstruction(OpCodes.Callvirt, AccessTools.Method(typeof(CharacterManager), "GetFirstLocalCharacter"));
             lookup.labels.Add(default(Label));
-            List<CodeInstruction> Rewrite(params CodeInstruction[] code) => ((IEnumerable<CodeInstruction>)Fix.Call("LocalCoopOwnership", "UseTooltipViewer",
-                code, GetType().GetMethod("Tooltip", BindingFlags.NonPublic | BindingFlags.Instance))).ToList();
+            List<CodeInstruction> Rewrite(params CodeInstruction[] code) => Il.Run("LocalCoopOwnership", "UseTooltipViewer",
+                code, GetType().GetMethod("Tooltip", BindingFlags.NonPublic | BindingFlags.Instance));
             var result = Rewrite(new CodeInstruction(OpCodes.Call, AccessTools.PropertyGetter(typeof(CharacterManager), "Instance")), lookup,
                 new CodeInstruction(OpCodes.Callvirt, AccessTools.PropertyGetter(typeof(Character), "UID")), new CodeInstruction(OpCodes.Pop),
                 new CodeInstruction(OpCodes.Ldnull), new CodeInstruction(OpCodes.Ldnull),

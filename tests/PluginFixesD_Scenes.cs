@@ -15,18 +15,6 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>Sets a fix's static fields for a test's body, then puts the earlier values back.</summary>
-    static class FixD
-    {
-        public static void With(string type, Action body, params (string Field, object Value)[] fields)
-        {
-            var old = fields.Select(f => Fix.Get(type, f.Field)).ToArray();
-            foreach (var f in fields) Fix.Set(type, f.Field, f.Value);
-            try { body(); }
-            finally { for (var i = 0; i < fields.Length; i++) Fix.Set(type, fields[i].Field, old[i]); }
-        }
-    }
-
     /// <summary>Scene and encounter fixes, each called behind its game-hash gate.</summary>
     public class PluginFixesD_Scenes
     {
@@ -64,7 +52,7 @@ namespace Tests
             var persistent = new Scene { name = "DontDestroyOnLoad", isLoaded = true, handle = -1 };
             var spawned = Put<Character>(Horror + "_2", persistent);
             var other = Put<Character>(Horror + "X", persistent);
-            FixD.With("AbrassarShellHorrorLifetimeFix", () => InScene("Abrassar_Dungeon4", () =>
+            Fix.With("AbrassarShellHorrorLifetimeFix", () => InScene("Abrassar_Dungeon4", () =>
             {
                 Fix.Call("AbrassarShellHorrorLifetimeFix", "OwnEncounterInScene", spawned);
                 Fix.Call("AbrassarShellHorrorLifetimeFix", "OwnEncounterInScene", other);
@@ -78,14 +66,14 @@ namespace Tests
         {
             var apply = AccessTools.Method(typeof(CharacterStats), "ApplyCoopStats");
             var delayed = AccessTools.Field(typeof(CharacterStats), "m_delayedApplyCoopStats");
-            FixD.With("ShellHorrorCoopStatsFix", () => GuardAndDefer(apply, delayed), ("apply", apply), ("delayed", delayed), ("log", Log));
+            Fix.With("ShellHorrorCoopStatsFix", () => GuardAndDefer(apply, delayed), ("apply", apply), ("delayed", delayed), ("log", Log));
         }
 
         static void GuardAndDefer(MethodInfo apply, FieldInfo delayed)
         {
             var il = new DynamicMethod("m", null, new[] { typeof(CharacterStats) }).GetILGenerator();
-            List<CodeInstruction> Guard(params OpCode[] tail) => ((IEnumerable<CodeInstruction>)Fix.Call("ShellHorrorCoopStatsFix", "GuardApplyCall",
-                new[] { new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Call, apply) }.Concat(tail.Select(o => new CodeInstruction(o))), il)).ToList();
+            List<CodeInstruction> Guard(params OpCode[] tail) => Il.Run("ShellHorrorCoopStatsFix", "GuardApplyCall",
+                new[] { new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Call, apply) }.Concat(tail.Select(o => new CodeInstruction(o))), il);
 
             var code = Guard(OpCodes.Ret);
             Assert.Equal(new[] { OpCodes.Ldarg_0, OpCodes.Dup, OpCodes.Call, OpCodes.Brtrue_S, OpCodes.Pop, OpCodes.Br_S, OpCodes.Call, OpCodes.Ret }, code.Select(i => i.opcode));
@@ -158,7 +146,7 @@ namespace Tests
             terminal.graph = graph;
 
             object[] elsewhere = { terminal, Status.Running }, here = { terminal, Status.Running };
-            FixD.With("HeroicPeacemakerFootprintsFix", () =>
+            Fix.With("HeroicPeacemakerFootprintsFix", () =>
             {
                 InScene("Other", () => Assert.True((bool)Fix.Call("HeroicPeacemakerFootprintsFix", "FinishFootprintClue", elsewhere)));
                 Assert.True(graph.isRunning);

@@ -31,7 +31,7 @@ namespace Tests
                     Effects = new SL_Effect[] { new SL_AffectStat(), stat, new SL_AffectStat(), new SL_AffectStat(), new SL_AffectHealthParentOwner() } } }
             };
             var repaired = new List<object>();
-            FixD.With("WarlockProtectionFix", () => repaired.AddRange(new[] { Fix.Call("WarlockProtectionFix", "TryRepair", skill), Fix.Call("WarlockProtectionFix", "TryRepair", skill) }),
+            Fix.With("WarlockProtectionFix", () => repaired.AddRange(new[] { Fix.Call("WarlockProtectionFix", "TryRepair", skill), Fix.Call("WarlockProtectionFix", "TryRepair", skill) }),
                 ("skillType", typeof(SL_Skill)));
             Assert.Equal(new object[] { true, false }, repaired);
             Assert.Equal("DamageProtection", stat.Stat_Tag);
@@ -49,7 +49,7 @@ namespace Tests
             var kept = new GameObject("Ley Lines Blessing").transform;
             kept.SetParent(item.transform, false);
             var template = new SL_AttackSkill { Target_ItemID = Fal, New_ItemID = Fal, SLPackName = "classfixesmos" };
-            FixD.With("LeylineRuneCompatibility", () =>
+            Fix.With("LeylineRuneCompatibility", () =>
             {
                 Assert.True((bool)Fix.Call("LeylineRuneCompatibility", "Restore", template, item));
                 Assert.Equal(new[] { "Ley Lines Blessing", "LeyLinesHeir" }, Enumerable.Range(0, item.transform.childCount).Select(i => item.transform.GetChild(i).name));
@@ -86,7 +86,7 @@ namespace Tests
             var cost = new GameObject("NormalAetherialKiCost").AddComponent<ReduceStatusLevel>();
             cost.OwnerCharacter = new GameObject("owner").AddComponent<Character>();
             var args = new object[] { cost, new GameObject("target").AddComponent<Character>() };
-            FixD.With("MendicantsCompatibility", () => Fix.Call("MendicantsCompatibility", "BeforeKiCost", args), ("costRoutingReady", true));
+            Fix.With("MendicantsCompatibility", () => Fix.Call("MendicantsCompatibility", "BeforeKiCost", args), ("costRoutingReady", true));
             Assert.Same(cost.OwnerCharacter, args[1]);
         }
 
@@ -128,7 +128,7 @@ namespace Tests
             try
             {
                 using (var log = new LogCapture())
-                    FixD.With("ReportedRecipeCompatibility", () =>
+                    Fix.With("ReportedRecipeCompatibility", () =>
                     {
                         Assert.False((bool)Fix.Call("ReportedRecipeCompatibility", "BeforeRecipe", Brew(1)));
                         Assert.True((bool)Fix.Call("ReportedRecipeCompatibility", "BeforeRecipe", Brew(2)));

@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.ExceptionServices;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Linq;
 using BepInEx.Logging;
+using HarmonyLib;
 
 namespace Tests
 {
@@ -74,5 +76,34 @@ namespace Tests
         public static object Get(string type, string field) { return Type(type).GetField(field, Static).GetValue(null); }
 
         public static void Set(string type, string field, object value) { Type(type).GetField(field, Static).SetValue(null, value); }
+
+        /// <summary>Runs body with the given static fields of one fix set, then puts the earlier values back.</summary>
+        public static void With(string type, Action body, params (string Field, object Value)[] fields)
+        {
+            using (var statics = new Statics()) { foreach (var f in fields) statics.Set(type, f.Field, f.Value); body(); }
+        }
+
+        public static T New<T>(string name = "x") where T : UnityEngine.Component { return new UnityEngine.GameObject(name).AddComponent<T>(); }
+
+        public static void SetField(object target, string field, object value) { AccessTools.Field(target.GetType(), field).SetValue(target, value); }
+    }
+
+    /// <summary>Static fields of the fixes set for one test and put back on dispose, last first.</summary>
+    public sealed class Statics : IDisposable
+    {
+        readonly List<(string type, string field, object value)> saved = new List<(string, string, object)>();
+
+        public Statics Set(string type, string field, object value) { saved.Add((type, field, Fix.Get(type, field))); Fix.Set(type, field, value); return this; }
+
+        public void Dispose() { foreach (var s in Enumerable.Reverse(saved)) Fix.Set(s.type, s.field, s.value); }
+    }
+
+    /// <summary>Instruction lists for the transpiler tests (imported with using static).</summary>
+    public static class Il
+    {
+        public static CodeInstruction I(OpCode op, object operand = null) { return new CodeInstruction(op, operand); }
+
+        /// <summary>Runs a fix's instruction rewrite picked by name; returns its result as a list.</summary>
+        public static List<CodeInstruction> Run(string type, string method, params object[] args) { return ((IEnumerable<CodeInstruction>)Fix.Call(type, method, args)).ToList(); }
     }
 }
