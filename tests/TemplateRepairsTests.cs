@@ -20,8 +20,9 @@ namespace Tests
     /// </summary>
     public class TemplateRepairsTests
     {
-        /// <summary>The repaired targets are named and shaped like SideLoader: the plugin must find the
-        /// stand-in SideLoader first, so it starts before any of them is loaded.</summary>
+        /// <summary>The repaired SideLoader target holds types named as SideLoader's: the plugin must find the
+        /// stand-in's first, so it starts before the target is loaded, and the target is loaded under another
+        /// assembly name, which the plugin's lookups of SideLoader by name pass over.</summary>
         public TemplateRepairsTests() { PluginStart.Ensure(); }
 
         [Fact]
@@ -30,7 +31,9 @@ namespace Tests
             var repaired = AssemblyRepairs.Repair(SideLoaderTarget(), "sideloader-content");
             Assert.DoesNotContain(Read(repaired).AssemblyReferences, r => r.Name.Contains("Template"));
             AssemblyRepairs.Repair(repaired, "sideloader-content");
-            var loaded = Assembly.Load(repaired);
+            var renamed = Read(repaired);
+            renamed.Assembly.Name.Name = "SideLoader.Repaired";
+            var loaded = Assembly.Load(Bytes(renamed));
             object Run(string type, string method, params object[] args) { return loaded.GetType("SideLoader." + type).GetMethod(method).Invoke(null, args); }
             using (var folder = new TempFolder())
             {
