@@ -63,7 +63,7 @@ namespace UnityEngine
     {
         internal GameObject attached;
         /// <summary>A component made with new (not AddComponent) gets a game object of its own on first use.</summary>
-        public GameObject gameObject { get { if (attached == null) new GameObject(null).Attach(this); return attached; } }
+        public GameObject gameObject { get { if (ReferenceEquals(attached, null)) new GameObject(null).Attach(this); return attached; } }
         public Transform transform { get { return gameObject.transform; } }
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
