@@ -140,11 +140,14 @@ public class RecipeManager
     public static RecipeManager Instance { get; set; }
 }
 
-/// <summary>The stand-in ships no prefabs: every lookup finds none.</summary>
+/// <summary>The prefabs that the game's loading (or a test) registered, looked up by identifier.</summary>
 public class ResourcesPrefabManager
 {
     public static ResourcesPrefabManager Instance { get; set; }
-    public StatusEffect GetStatusEffectPrefab(string identifier) { return null; }
-    public Item GetItemPrefab(int itemID) { return null; }
-    public EffectPreset GetEffectPreset(int presetID) { return null; }
+    public readonly Dictionary<string, StatusEffect> StatusEffectPrefabs = new Dictionary<string, StatusEffect>();
+    public readonly Dictionary<int, Item> ItemPrefabs = new Dictionary<int, Item>();
+    public readonly Dictionary<int, EffectPreset> EffectPresets = new Dictionary<int, EffectPreset>();
+    public StatusEffect GetStatusEffectPrefab(string identifier) { StatusEffect found; return identifier != null && StatusEffectPrefabs.TryGetValue(identifier, out found) ? found : null; }
+    public Item GetItemPrefab(int itemID) { Item found; return ItemPrefabs.TryGetValue(itemID, out found) ? found : null; }
+    public EffectPreset GetEffectPreset(int presetID) { EffectPreset found; return EffectPresets.TryGetValue(presetID, out found) ? found : null; }
 }

@@ -128,12 +128,17 @@ namespace SideLoader
         public static void SetSpriteLink(Item item, Sprite sprite, bool skillTree) { }
     }
 
-    public static class CustomTags { public static Tag GetTag(string name, bool logging) { return Tag.None; } }
+    /// <summary>The tags that SL_TagDefinition.CreateTag made, by name.</summary>
+    public static class CustomTags
+    {
+        internal static readonly Dictionary<string, Tag> Created = new Dictionary<string, Tag>();
+        public static Tag GetTag(string name, bool logging) { Tag found; return name != null && Created.TryGetValue(name, out found) ? found : Tag.None; }
+    }
 
     public class SL_TagDefinition
     {
         public string TagName, OptionalTagUID;
-        public void CreateTag() { }
+        public void CreateTag() { CustomTags.Created[TagName] = new Tag { TagName = TagName, UID = new UID(string.IsNullOrEmpty(OptionalTagUID) ? Guid.NewGuid().ToString("N") : OptionalTagUID) }; }
     }
 
     public class SL_SkillTree

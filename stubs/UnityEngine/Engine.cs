@@ -21,8 +21,9 @@ namespace UnityEngine
 
     public class Resources
     {
-        /// <summary>Nothing is shipped in the stand-in's resources.</summary>
-        public static T Load<T>(string path) where T : Object { return null; }
+        /// <summary>The assets that the game ships (or a test puts in), by resource path.</summary>
+        public static readonly System.Collections.Generic.Dictionary<string, Object> Assets = new System.Collections.Generic.Dictionary<string, Object>();
+        public static T Load<T>(string path) where T : Object { Object found; return path != null && Assets.TryGetValue(path, out found) ? found as T : null; }
     }
 
     public class Texture : Object
