@@ -131,7 +131,7 @@ namespace Tests
         public void TrainerCloneGetsIdsFromItsCharacter()
         {
             var load = typeof(Resources).GetMethod("Load").MakeGenericMethod(typeof(GameObject));
-            var clone = typeof(UnityEngine.Object).GetMethod("Instantiate").MakeGenericMethod(typeof(GameObject));
+            var clone = new Func<GameObject, GameObject>(UnityEngine.Object.Instantiate).Method;
             Func<int, List<CodeInstruction>> run = paths => Transpile("TrainerIdentityFix", Enumerable.Repeat(new CodeInstruction(OpCodes.Ldstr, "editor/templates/TrainerTemplate"), paths)
                 .Concat(new[] { new CodeInstruction(OpCodes.Call, load), new CodeInstruction(OpCodes.Call, clone), new CodeInstruction(OpCodes.Stloc_0), new CodeInstruction(OpCodes.Ret) }).ToArray());
             var code = run(1);

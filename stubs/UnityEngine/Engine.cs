@@ -43,6 +43,9 @@ namespace UnityEngine
     public class AssetBundle : Object
     {
         public static AssetBundle LoadFromFile(string path) { return System.IO.File.Exists(path) ? new AssetBundle { name = System.IO.Path.GetFileNameWithoutExtension(path) } : null; }
+        /// <summary>The assets that the bundle holds, by name.</summary>
+        public readonly System.Collections.Generic.Dictionary<string, Object> Assets = new System.Collections.Generic.Dictionary<string, Object>();
+        public T LoadAsset<T>(string name) where T : Object { Object found; return name != null && Assets.TryGetValue(name, out found) ? found as T : null; }
     }
 
     public class Sprite : Object

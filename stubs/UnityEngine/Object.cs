@@ -56,6 +56,8 @@ namespace UnityEngine
             return (T)(Object)clone;
         }
 
+        public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null, false); }
+
         public static T[] FindObjectsOfType<T>() where T : Object { lock (live) return live.OfType<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy).ToArray(); }
     }
 
