@@ -111,8 +111,6 @@ namespace Tests
             finally { SideLoader.SL_DropTable.s_registeredTables.Remove("EngineerOrnsten-custom"); }
         }
 
-        class PendingRoutine { public StatusEffect _status = null; public bool MoveNext() { return false; } }
-
         [Fact]
         public void PendingStatusIsCheckedBeforeCallbackAndAliveTest()
         {
@@ -122,7 +120,8 @@ namespace Tests
                 new CodeInstruction(OpCodes.Ldloc_1), new CodeInstruction(OpCodes.Ldfld, AccessTools.Field(typeof(StatusEffectManager), "onStatusActivated")), new CodeInstruction(OpCodes.Pop),
                 new CodeInstruction(OpCodes.Ldloc_1), new CodeInstruction(OpCodes.Ldfld, character), new CodeInstruction(OpCodes.Callvirt, AccessTools.PropertyGetter(typeof(Character), "Alive")),
                 new CodeInstruction(OpCodes.Pop), new CodeInstruction(tail ? OpCodes.Ldc_I4_0 : OpCodes.Nop), new CodeInstruction(OpCodes.Ret) }.ToList(),
-                new DynamicMethod("d", typeof(void), null).GetILGenerator(), typeof(PendingRoutine).GetMethod("MoveNext"));
+                new DynamicMethod("d", typeof(void), null).GetILGenerator(),
+                AccessTools.Method(typeof(StatusEffectManager).GetNestedTypes(BindingFlags.NonPublic).Single(t => t.Name.StartsWith("<DelayedStatusActivation>")), "MoveNext"));
             var code = run(true);
             Assert.Equal(19, code.Count);
             foreach (int at in new[] { 0, 8 })
@@ -233,6 +232,7 @@ namespace Tests
         [Fact]
         public void StartupOptimizerFollowsItsConfigEntryAndRewritesTheConsoleText()
         {
+            PluginStart.Ensure();
             var config = new ConfigFile("test.cfg");
             var optimizer = new GameObject("o").AddComponent<AetherialEndeavorsFixes.StartupOptimizer>();
             using (var log = new LogCapture())
@@ -245,12 +245,13 @@ namespace Tests
                 Assert.Contains(log.Lines, l => l.Contains("Startup optimization inactive: unrecognized SideLoader build"));
             }
 
-            var ui = typeof(PluginFixesC_Runtime).GetMethod("ConstructUI", Any);
+            var console = typeof(SideLoader.UI.Modules.DebugConsole);
+            var ui = AccessTools.Method(console, "ConstructUI");
             var start = new CodeInstruction(OpCodes.Ldstr, "");
             start.labels.Add(default(Label));
             var code = Run("StartupOptimizer", "ConsoleConstructor", new CodeInstruction(OpCodes.Call, ui), new CodeInstruction(OpCodes.Nop), start,
-                new CodeInstruction(OpCodes.Stloc_0), new CodeInstruction(OpCodes.Ldsfld, typeof(PluginFixesC_Runtime).GetField("s_preInitMessages", Any)),
-                new CodeInstruction(OpCodes.Pop), new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Ldfld, typeof(PluginFixesC_Runtime).GetField("input", Any)),
+                new CodeInstruction(OpCodes.Stloc_0), new CodeInstruction(OpCodes.Ldsfld, AccessTools.Field(console, "s_preInitMessages")),
+                new CodeInstruction(OpCodes.Pop), new CodeInstruction(OpCodes.Ldarg_0), new CodeInstruction(OpCodes.Ldfld, AccessTools.Field(console, "input")),
                 new CodeInstruction(OpCodes.Ldloc_0), new CodeInstruction(OpCodes.Callvirt, AccessTools.PropertySetter(typeof(UnityEngine.UI.InputField), "text")));
             Assert.Equal(new[] { OpCodes.Call, OpCodes.Nop, OpCodes.Ldsfld, OpCodes.Call, OpCodes.Stloc_0, OpCodes.Ldarg_0, OpCodes.Ldfld, OpCodes.Ldloc_0, OpCodes.Callvirt }, code.Select(c => c.opcode));
             Assert.Single(code[2].labels);
@@ -258,9 +259,5 @@ namespace Tests
             Assert.Equal("b\r\na", AetherialEndeavorsFixes.ConsoleStartupText.Build(new List<string> { "a", "b" }));
             Assert.Equal(10000, AetherialEndeavorsFixes.ConsoleStartupText.Build(new List<string> { new string('x', 12000) }).Length);
         }
-
-        static List<string> s_preInitMessages = new List<string>();
-        UnityEngine.UI.InputField input = null;
-        static void ConstructUI(GameObject parent) { }
     }
 }

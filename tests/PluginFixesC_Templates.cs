@@ -91,18 +91,15 @@ namespace Tests
             Assert.False((bool)Fix.Call("AvatarPrerequisiteCleanup", "TryRepair", tree));
         }
 
-        static SLPack pack;
-        static SLPack GetSLPack(string name) { return name == "warlock" ? pack : null; }
-
         [Fact]
         public void WarlockTreeTakesThePackageIconWhenItsPackLacksTheSigil()
         {
-            pack = new SLPack();
+            var pack = SL.Packs["warlock"] = new SLPack { Name = "warlock" };
             var tree = new SL_SkillTree { UID = "Warlocktree", Name = "Warlock", SigilIconName = "WarlockIcon", SLPackName = "warlock" };
             using (var folder = new TempFolder())
             {
                 Fix.Set("WarlockSigilFallback", "treeType", typeof(SL_SkillTree));
-                Fix.Set("WarlockSigilFallback", "getPack", typeof(PluginFixesC_Templates).GetMethod("GetSLPack", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic));
+                Fix.Set("WarlockSigilFallback", "getPack", typeof(SL).GetMethod("GetSLPack"));
                 Fix.Set("WarlockSigilFallback", "icon", folder.File("icon.png", new byte[] { 137, 80 }));
                 try
                 {
@@ -113,7 +110,7 @@ namespace Tests
                     Assert.Equal("AEFWarlockPackageSigil", tree.Sigil.name);
                     Assert.Equal(HideFlags.DontUnloadUnusedAsset, tree.Sigil.texture.hideFlags);
                 }
-                finally { foreach (var f in new[] { "treeType", "getPack", "icon", "fallback" }) Fix.Set("WarlockSigilFallback", f, null); }
+                finally { foreach (var f in new[] { "treeType", "getPack", "icon", "fallback" }) Fix.Set("WarlockSigilFallback", f, null); SL.Packs.Remove("warlock"); }
             }
         }
 
