@@ -99,6 +99,50 @@ namespace Tests
             Assert.Equal(3, count());
         }
 
+        static SideLoader.SL_EffectTransform Group(string name, params SideLoader.SL_Effect[] effects) { return new SideLoader.SL_EffectTransform { TransformName = name, Effects = effects }; }
+
+        static SideLoader.SL_LevelAttackSkill Ninjutsu(SideLoader.SL_Effect.EffectCategories chidori)
+        {
+            var burn = new SideLoader.SL_ShootBlast { Radius = 8, BlastEffects = new[] { Group("Burn", new SideLoader.SL_AddStatusEffect { StatusEffect = "Burning", OverrideCategory = SideLoader.SL_Effect.EffectCategories.Hit }) } };
+            var fire = Group("NormalCast5_Fireball", new SideLoader.SL_ShootProjectile { ProjectileEffects = new[] { Group("Ball", new SideLoader.SL_PunctualDamageAoE { Radius = 10 }, burn) } });
+            fire.EffectConditions = new[] { new SideLoader.SL_HasStatusLevelCondition { CompareLevel = 5 } };
+            return new SideLoader.SL_LevelAttackSkill { New_ItemID = -2141, Target_ItemID = 8205422,
+                EffectTransforms = new[] { Group("Other"), Group("NormalCast1_Chidori", new SideLoader.SL_PunctualDamage { OverrideCategory = chidori }), fire } };
+        }
+
+        [Fact]
+        public void NinjutsuGetsChidoriContactAndFireballImpactDamageOnce()
+        {
+            var prefabs = ResourcesPrefabManager.Instance;
+            ResourcesPrefabManager.Instance = new ResourcesPrefabManager();
+            var trap = Fix.New<ShootBlast>("trap");
+            trap.BaseBlast = Fix.New<Blast>(); trap.BaseBlast.Radius = 3; trap.LocalCastPositionAdd = new Vector3(0, 1, 1);
+            trap.transform.SetParent((ResourcesPrefabManager.Instance.ItemPrefabs[8100020] = Fix.New<Item>()).transform, false);
+            var skill = Ninjutsu(SideLoader.SL_Effect.EffectCategories.Hit);
+            var other = Ninjutsu(SideLoader.SL_Effect.EffectCategories.Normal);
+            var kept = other.EffectTransforms;
+            try
+            {
+                Fix.With("NinjutsuAttackFix", () =>
+                {
+                    Assert.Equal(new object[] { true, false }, new[] { Fix.Call("NinjutsuAttackFix", "TryRepair", skill), Fix.Call("NinjutsuAttackFix", "TryRepair", skill) });
+                    Assert.Throws<InvalidOperationException>(() => Fix.Call("NinjutsuAttackFix", "TryRepair", other));
+                }, ("templateType", typeof(SideLoader.SL_LevelAttackSkill)), ("transformType", typeof(SideLoader.SL_EffectTransform)), ("blastType", typeof(SideLoader.SL_ShootBlast)));
+            }
+            finally { ResourcesPrefabManager.Instance = prefabs; }
+            Assert.Same(kept, other.EffectTransforms);
+            Assert.Equal(new[] { "Other", "NormalCast1_Chidori", "NormalCast5_Fireball" }, skill.EffectTransforms.Select(t => t.TransformName));
+            var contact = (SideLoader.SL_ShootBlast)skill.EffectTransforms[1].Effects.Single();
+            Assert.Equal(new object[] { "AEFNinjutsuContact", 3f, new Vector3(0, 1, 1), 1 }, new object[] { contact.TransformName, contact.Radius, contact.LocalPositionAdd, ((SideLoader.SL_HasStatusLevelCondition)skill.EffectTransforms[1].EffectConditions.Single()).CompareLevel });
+            Assert.Equal(SideLoader.SL_Effect.EffectCategories.Normal, contact.BlastEffects.Single().Effects.OfType<SideLoader.SL_PunctualDamage>().Single().OverrideCategory);
+            var impact = ((SideLoader.SL_ShootProjectile)skill.EffectTransforms[2].Effects.Single()).ProjectileEffects.Single().Effects.Cast<SideLoader.SL_ShootBlast>().ToArray();
+            Assert.Equal(new[] { 10f, 8f }, impact.Select(b => b.Radius));
+            Assert.IsType<SideLoader.SL_PunctualDamage>(impact[0].BlastEffects.Single().Effects.Single());
+            var burning = (SideLoader.SL_AddStatusEffect)impact[1].BlastEffects.Single().Effects.Single();
+            Assert.True(impact[1].HitOnShoot);
+            Assert.Equal(SideLoader.SL_Effect.EffectCategories.Normal, burning.OverrideCategory);
+        }
+
         [Fact]
         public void OrstenSourceSkipsItsUnregisteredTableOnly()
         {
@@ -258,6 +302,35 @@ namespace Tests
             Assert.Equal(typeof(AetherialEndeavorsFixes.ConsoleStartupText).GetMethod("Build"), code[3].operand);
             Assert.Equal("b\r\na", AetherialEndeavorsFixes.ConsoleStartupText.Build(new List<string> { "a", "b" }));
             Assert.Equal(10000, AetherialEndeavorsFixes.ConsoleStartupText.Build(new List<string> { new string('x', 12000) }).Length);
+        }
+
+        [Fact]
+        public void StartupWarmupPreparesAReaderPerTypeAndWithdrawsItsOwnWhenTypesChange()
+        {
+            PluginStart.Ensure();
+            var optimizer = Fix.New<AetherialEndeavorsFixes.StartupOptimizer>();
+            var cache = (Dictionary<Type, System.Xml.Serialization.XmlSerializer>)typeof(SideLoader.Serializer).GetField("xmlCache", Any).GetValue(null);
+            var registered = SideLoader.Serializer.SLTypes;
+            var types = new[] { typeof(SideLoader.SL_ShootBlast), typeof(SideLoader.SL_PunctualDamageAoE) };
+            Fix.SetField(optimizer, "Logger", Log); Fix.SetField(optimizer, "serializerType", typeof(SideLoader.Serializer));
+            Fix.SetField(optimizer, "enabledSetting", new ConfigFile("warm.cfg").Bind("Startup", "Enabled", true, ""));
+            Fix.SetField(optimizer, "currentTypes", new Func<Type[]>(() => SideLoader.Serializer.SLTypes));
+            using (new Statics().Set("StartupOptimizer", "active", optimizer))
+                try
+                {
+                    SideLoader.Serializer.SLTypes = types;
+                    var own = SideLoader.Serializer.GetXmlSerializer(types[1]);
+                    AccessTools.Method(optimizer.GetType(), "Warmup").Invoke(optimizer, null);
+                    Assert.NotNull(cache[types[0]]);
+                    Assert.Same(own, cache[types[1]]);
+                    Fix.Call("StartupOptimizer", "CheckRegisteredTypes");
+                    Assert.True(cache.ContainsKey(types[0]));
+                    SideLoader.Serializer.SLTypes = types.ToArray();
+                    Fix.Call("StartupOptimizer", "CheckRegisteredTypes");
+                    Assert.False(cache.ContainsKey(types[0]));
+                    Assert.Same(own, cache[types[1]]);
+                }
+                finally { SideLoader.Serializer.SLTypes = registered; foreach (var t in types) cache.Remove(t); }
         }
     }
 }
