@@ -115,5 +115,25 @@ namespace Tests
             Fix.Call("RunicBarrierCompatibility", "ValidateDefinition", string.Format(xml, "RunicBarrier"));
             Assert.Throws<InvalidOperationException>(() => Fix.Call("RunicBarrierCompatibility", "ValidateDefinition", string.Format(xml, "Other")));
         }
+
+        [Fact]
+        public void ShimEndsWithOneFreshRunicBarrierGroup()
+        {
+            const int Shim = 8100220;
+            var item = Fix.New<Item>("Shim");
+            item.ItemID = Shim;
+            var old = new[] { "RunicBarrier", "RunicBarrier", "Rune" }.Select(n => new GameObject(n).transform).ToArray();
+            foreach (var t in old) t.SetParent(item.transform, false);
+            var template = new SideLoader.SL_AttackSkill { Target_ItemID = Shim, New_ItemID = Shim, SLPackName = "classfixesmos" };
+            var slItem = typeof(SideLoader.SL_Item);
+            Fix.With("RunicBarrierCompatibility", () => Fix.Call("RunicBarrierCompatibility", "AfterTemplate", template, new object[] { item }),
+                ("definition", "<SL_AttackSkill><Target_ItemID>8100220</Target_ItemID><New_ItemID>8100220</New_ItemID><EffectTransforms><SL_EffectTransform><TransformName>RunicBarrier</TransformName></SL_EffectTransform></EffectTransforms></SL_AttackSkill>"),
+                ("skillType", typeof(SideLoader.SL_AttackSkill)), ("target", slItem.GetField("Target_ItemID")), ("newId", slItem.GetField("New_ItemID")), ("owner", slItem.GetField("SLPackName")),
+                ("effects", slItem.GetField("EffectTransforms")), ("getSerializer", typeof(SideLoader.Serializer).GetMethod("GetXmlSerializer")),
+                ("applyGroup", typeof(SideLoader.SL_EffectTransform).GetMethod("ApplyToTransform")), ("none", SideLoader.EditBehaviours.NONE), ("log", new ManualLogSource("rb")));
+            var children = Enumerable.Range(0, item.transform.childCount).Select(item.transform.GetChild).Where(c => c).ToArray();
+            Assert.Equal(new[] { "Rune", "RunicBarrier" }, children.Select(c => c.name));
+            Assert.DoesNotContain(children[1], old);
+        }
     }
 }
