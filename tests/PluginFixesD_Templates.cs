@@ -61,15 +61,15 @@ namespace Tests
                 ("append", EditBehaviours.NONE), ("donorXml", xml.ToString()));
         }
 
-        static string Skill(string body) => "<SL_AttackSkill><Target_ItemID>8201000</Target_ItemID>" + body + "</SL_AttackSkill>";
+        static string Skill(string body) => "<SL_AttackSkill xmlns:xsi='http://www.w3.org/2001/XMLSchema-instance'><Target_ItemID>8201000</Target_ItemID>" + body + "</SL_AttackSkill>";
         static string Group(string name, string inner = "") => "<SL_EffectTransform><TransformName>" + name + "</TransformName>" + inner + "</SL_EffectTransform>";
-        static string Jinx(string effects) => "<Effects><SL_Effect><BaseProjectile>JinxProjectile</BaseProjectile><ProjectileEffects>" + effects + "</ProjectileEffects></SL_Effect></Effects>";
+        static string Jinx(string effects) => "<Effects><SL_Effect xsi:type='SL_ShootProjectile'><BaseProjectile>JinxProjectile</BaseProjectile><ProjectileEffects>" + effects + "</ProjectileEffects></SL_Effect></Effects>";
 
         [Fact]
         public void JinxDefinitionsMergeOntoClassfixesAndKiCostGoesToTheOwner()
         {
             var mendicants = Skill("<EffectTransforms>" + Group("Effects", Jinx(Group("HitEffectsKi", "<EffectConditions><K/></EffectConditions>")))
-                + Group("NormalKiCost", "<EffectConditions><SL_EffectCondition><CheckOwner>false</CheckOwner></SL_EffectCondition></EffectConditions>") + "</EffectTransforms>");
+                + Group("NormalKiCost", "<EffectConditions><SL_EffectCondition xsi:type='SL_HasStatusLevelCondition'><CheckOwner>false</CheckOwner></SL_EffectCondition></EffectConditions>") + "</EffectTransforms>");
             var npc = Skill("<EffectTransforms>" + Group("Effects", "<Blood/>") + "</EffectTransforms>");
             var classfixes = Skill("<EffectBehaviour>Destroy</EffectBehaviour><EffectTransforms>" + Group("NormalEffects", "<EffectConditions><C/></EffectConditions>")
                 + Group("Effects", Jinx("")) + "</EffectTransforms>");
@@ -82,6 +82,25 @@ namespace Tests
             Assert.NotNull(Named("NormalAetherialBloodSpearJinx").Element("Blood"));
             Assert.Equal("HitEffectsKi", doc.Descendants("ProjectileEffects").Single().Descendants("TransformName").Single().Value);
             Assert.Throws<InvalidOperationException>(() => Fix.Call("MendicantsJinxMerge", "Build", mendicants, npc, merged));
+
+            SL_AttackSkill Template() => new SL_AttackSkill { Target_ItemID = 8201000, SLPackName = "classfixesmes", EffectTransforms = new[] { new SL_EffectTransform() } };
+            var applied = Template(); var unread = Template(); var kept = unread.EffectTransforms;
+            using (var log = new LogCapture())
+            using (var statics = new Statics().Set("MendicantsCompatibility", "costRoutingReady", true).Set("MendicantsCompatibility", "log", Log)
+                .Set("MendicantsCompatibility", "skillType", typeof(SL_AttackSkill)).Set("MendicantsCompatibility", "target", typeof(SL_Item).GetField("Target_ItemID"))
+                .Set("MendicantsCompatibility", "pack", typeof(SL_Item).GetField("SLPackName")).Set("MendicantsCompatibility", "getSerializer", typeof(Serializer).GetMethod("GetXmlSerializer"))
+                .Set("MendicantsCompatibility", "fields", new[] { "EffectBehaviour", "EffectTransforms" }.Select(typeof(SL_AttackSkill).GetField).ToArray()).Set("MendicantsCompatibility", "merged", merged))
+            {
+                Fix.Call("MendicantsCompatibility", "BeforeTemplate", applied);
+                statics.Set("MendicantsCompatibility", "merged", classfixes.Replace(" xsi:type='SL_ShootProjectile'", ""));
+                Fix.Call("MendicantsCompatibility", "BeforeTemplate", unread);
+                Assert.Single(log.Lines, l => l.Contains("Mendicants Jinx merge failed; original template retained."));
+            }
+            Assert.Equal(EditBehaviours.Destroy, applied.EffectBehaviour);
+            Assert.True(applied.EffectTransforms.Single(t => t.TransformName == "NormalAetherialKiCost").EffectConditions.Single().CheckOwner);
+            Assert.Equal(5, applied.EffectTransforms.Length);
+            Assert.Equal(EditBehaviours.NONE, unread.EffectBehaviour);
+            Assert.Same(kept, unread.EffectTransforms);
 
             var cost = new GameObject("NormalAetherialKiCost").AddComponent<ReduceStatusLevel>();
             cost.OwnerCharacter = new GameObject("owner").AddComponent<Character>();
