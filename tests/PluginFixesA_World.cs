@@ -185,7 +185,9 @@ namespace Tests
             using (var log = new LogCapture())
             try
             {
-                for (int i = 0; i < 2; i++) Call("OnMessage", "Failed to create agent because it is not close enough to the NavMesh", i == 0 ? "T" : "U", LogType.Warning);
+                // Raised as Unity's own logging raises it: the start's OnEnable subscribed the diagnostics.
+                var raise = (Application.LogCallback)typeof(Application).GetField("logMessageReceived", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                for (int i = 0; i < 2; i++) raise("Failed to create agent because it is not close enough to the NavMesh", i == 0 ? "T" : "U", LogType.Warning);
                 Call("Update");
                 Time.realtimeSinceStartup += 10f;
                 Call("Update");

@@ -68,6 +68,15 @@ namespace UnityEngine
         public T GetComponent<T>() { return gameObject.GetComponent<T>(); }
         public Component GetComponent(Type type) { return gameObject.GetComponent(type); }
         public T[] GetComponents<T>() { return gameObject.GetComponents<T>(); }
+        /// <summary>Calls the named parameterless method of the most derived type that declares one, as Unity calls its messages.</summary>
+        internal void Message(string method)
+        {
+            for (var t = GetType(); t != null && t != typeof(Object); t = t.BaseType)
+            {
+                var found = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                if (found != null) { found.Invoke(this, null); return; }
+            }
+        }
         public T GetComponentInParent<T>() { return gameObject.GetComponentInParent<T>(); }
         public T[] GetComponentsInParent<T>(bool includeInactive) { return gameObject.GetComponentsInParent<T>(includeInactive); }
         public T GetComponentInChildren<T>() { return gameObject.GetComponentInChildren<T>(false); }
@@ -79,7 +88,9 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
+        bool isEnabled = true;
+        /// <summary>A change calls OnEnable or OnDisable where the game object is active, as Unity does.</summary>
+        public bool enabled { get { return isEnabled; } set { if (isEnabled == value) return; isEnabled = value; if (gameObject.activeInHierarchy) Message(value ? "OnEnable" : "OnDisable"); } }
         public bool isActiveAndEnabled { get { return enabled && gameObject.activeInHierarchy; } }
     }
 
@@ -115,17 +126,14 @@ namespace UnityEngine
 
         internal GameObject Attach(Component c) { c.attached = this; components.Add(c); return this; }
 
-        /// <summary>Creates the component, ties it to this game object and calls its Awake.</summary>
+        /// <summary>Creates the component, ties it to this game object and calls its Awake, then its OnEnable where it is enabled on an active object.</summary>
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }
         public Component AddComponent(Type type)
         {
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
-            for (var t = type; t != null && t != typeof(Object); t = t.BaseType)
-            {
-                var awake = t.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                if (awake != null) { awake.Invoke(c, null); break; }
-            }
+            c.Message("Awake");
+            if (c is Behaviour b && b.enabled && activeInHierarchy) c.Message("OnEnable");
             return c;
         }
 
