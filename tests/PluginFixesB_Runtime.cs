@@ -34,7 +34,8 @@ namespace Tests
             {
                 stats.UpdateEquipmentStats();
                 stats.UpdateEquipmentStats();
-                Assert.Equal("AetherialFixes.Thief.Detect", Assert.Single(detect.Stacks).SourceID);
+                var stack = Assert.Single(detect.Stacks);
+                Assert.Equal(("AetherialFixes.Thief.Detect", -12f, -1f), (stack.SourceID, stack.Value, stack.Lifespan));
                 back.ActiveEnchantmentIDs.Clear();
                 stats.UpdateEquipmentStats();
                 Assert.True(detect.Stacks[0].Stopped);

@@ -73,10 +73,11 @@ public class Stat
 
 public class StatStack
 {
-    public StatStack(string sourceID, float value, float duration) { SourceID = sourceID; Value = value; Duration = duration; }
+    /// <summary>A lifespan of -1 lasts until the stack is stopped.</summary>
+    public StatStack(string sourceID, float lifespan, float value) { SourceID = sourceID; Lifespan = lifespan; Value = value; }
     public string SourceID { get; }
     public float Value { get; }
-    public float Duration { get; }
+    public float Lifespan { get; }
     public bool Stopped { get; private set; }
     public void Stop() { Stopped = true; }
 }
@@ -138,7 +139,14 @@ public class CharacterInventory : MonoBehaviour
     public CharacterEquipment Equipment { get; set; }
     public ItemContainer Pouch { get; set; }
     public Bag EquippedBag { get; set; }
-    public void TakeAllContent(ItemContainer container, bool playSound) { }
+    /// <summary>Moves every item of the container into the pouch; false when there is nothing to take.</summary>
+    public bool TakeAllContent(ItemContainer _container, bool playSound)
+    {
+        if (!_container || !Pouch || _container.Items.Count == 0) return false;
+        foreach (var item in _container.GetContainedItems()) { item.transform.SetParent(Pouch.transform, false); Pouch.Items.Add(item); }
+        _container.Items.Clear();
+        return true;
+    }
 }
 
 public class EquipmentSlot : MonoBehaviour
@@ -220,8 +228,13 @@ public class AIState : MonoBehaviour { CharacterAI m_characterAI; }
 public class AISCombatMelee : AIState
 {
     AIPositioning m_positioningModule;
-    public AIPositioning PositioningModule { get { return m_positioningModule; } }
-    public void Init(CharacterAI ai) { }
+    /// <summary>The state's configured module; Init makes the state's own instance from it.</summary>
+    public AIPositioning PositioningModule { get; set; }
+    public void Init(CharacterAI ai)
+    {
+        if (PositioningModule == null) m_positioningModule = ScriptableObject.CreateInstance<AIPositioning>();
+        else m_positioningModule = ScriptableObject.CreateInstance(PositioningModule.GetType()) as AIPositioning;
+    }
 }
 
 public class AIPositioning : ScriptableObject { }

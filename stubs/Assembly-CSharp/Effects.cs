@@ -51,7 +51,7 @@ public class Blast : MonoBehaviour
     public int MaxHitTargetCount { get; set; }
     public EffectSynchronizer SourceSynchronizer { get; set; }
     public Effect ParentEffect { get; set; }
-    protected void PerformHit() { }
+    protected void PerformHit(List<Hitbox> hitboxes, int hitCount) { }
 }
 
 public class ShootBlast : Effect

@@ -17,7 +17,7 @@ public class Item : EffectSynchronizer
     public bool IsBeingTaken { get; set; }
     public ItemVisual CurrentVisual { get; set; }
     public void CastInterrupted() { }
-    public void UpdateParentChange(bool forceUpdate) { }
+    public void UpdateParentChange(bool _updateNewParent) { }
 }
 
 public class Equipment : Item { public List<int> ActiveEnchantmentIDs { get; } = new List<int>(); }
@@ -39,7 +39,7 @@ public class DualMeleeWeapon : Weapon { }
 
 public class Throwable : Item { }
 
-public enum WaterType { Salt = 0, Pond = 1, Profane = 2, Clean = 3 }
+public enum WaterType { Clean = 0, Salt = 1, Pond = 2, Profane = 3 }
 
 public class WaterContainer : Item
 {
@@ -74,7 +74,7 @@ public class ItemContainer : MonoBehaviour, ICurrencyHolder
     public List<T> GetItemOfType<T>() { return Items.FindAll(i => i is T).ConvertAll(i => (T)(object)i); }
     public List<Item> GetContainedItems() { return new List<Item>(Items); }
     public void UpdateVersion() { m_changeVersion++; }
-    public bool TryMoveCurrency(ICurrencyHolder from, int amount) { return false; }
+    public bool TryMoveCurrency(ICurrencyHolder _from, int _quantity) { return false; }
 }
 
 public class ItemStats : MonoBehaviour { Item m_item; }

@@ -62,8 +62,8 @@ public class NetworkInstantiateManager : MonoBehaviour
     public PhotonView photonView { get; set; }
     public bool InstantiationDataReceived { get; set; }
     public void RequestInstantiationData() { }
-    void SendInstantiationData(string data, PhotonMessageInfo info) { InstantiationDataReceived = true; }
-    void SendNewPlayerHasConnected(PhotonMessageInfo info) { }
+    void SendInstantiationData(string scene, int version, string data1, string data2, string data3) { InstantiationDataReceived = true; }
+    void SendNewPlayerHasConnected(int playerID, PhotonMessageInfo info) { }
 }
 
 public class GlobalAudioManager : MonoBehaviour
@@ -128,7 +128,7 @@ public class Merchant : MonoBehaviour { }
 public class ShopMenu : MonoBehaviour
 {
     public Merchant OpenMerchant { get; set; }
-    IEnumerator DelayedFocus() { yield break; }
+    void DelayedFocus() { }
 }
 
 public class MapDisplay : MonoBehaviour
