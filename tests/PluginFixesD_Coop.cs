@@ -78,6 +78,44 @@ namespace Tests
         }
 
         [Fact]
+        public void FlaskPassedToAnotherLocalPlayerLeavesEachTheirBestOwnWaterInTheQuickSlot()
+        {
+            Character Player(out QuickSlot slot)
+            {
+                var player = Fix.New<Character>();
+                player.IsLocalPlayer = true;
+                player.Inventory = Fix.New<CharacterInventory>();
+                player.Inventory.Pouch = Fix.New<ItemContainer>();
+                player.QuickSlotMngr = Fix.New<CharacterQuickSlotManager>();
+                Fix.SetField(player.QuickSlotMngr, "m_quickSlots", new[] { slot = Fix.New<QuickSlot>() });
+                return player;
+            }
+            WaterContainer Flask(Character owner, WaterType water, int uses)
+            {
+                var flask = Fix.New<WaterContainer>();
+                flask.OwnerCharacter = owner; flask.ContainedWater = water; flask.RemainingUse = uses;
+                owner.Inventory.Pouch.Items.Add(flask);
+                return flask;
+            }
+            var giver = Player(out var given);
+            var taker = Player(out var taken);
+            var moved = Flask(giver, WaterType.Clean, 2);
+            var left = Flask(giver, WaterType.Pond, 3);
+            taken.ActiveItem = Flask(taker, WaterType.Salt, 9);
+            Flask(taker, WaterType.Clean, 1);
+            given.ActiveItem = moved;
+
+            var capture = new object[] { moved, null };
+            Fix.Call("LocalCoopOwnership", "CaptureWaterOwner", capture);
+            giver.Inventory.Pouch.Items.Remove(moved);
+            taker.Inventory.Pouch.Items.Add(moved);
+            moved.OwnerCharacter = taker;
+            Fix.Call("LocalCoopOwnership", "ReslotAfterTransfer", moved, true, capture[1]);
+            // Clean beats Salt with more uses; of two Clean flasks the one with more uses wins.
+            Assert.Equal(new Item[] { left, moved }, new[] { given.ActiveItem, taken.ActiveItem });
+        }
+
+        [Fact]
         public void HostSendsAJoiningGuestItsRecipesInBatchesThenCompletes()
         {
             PhotonNetwork.isMasterClient = PhotonNetwork.inRoom = true;
@@ -103,7 +141,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RemotePlayersExplorerLanternGetsThePoseUntilReparented()
+        public void RemotePlayersExplorerLanternIsPosedUntilReparentedThenRestored()
         {
             var slot = new GameObject("slot").AddComponent<VisualSlot>();
             slot.transform.SetParent(new GameObject("remote").AddComponent<Character>().transform, false);
@@ -117,8 +155,15 @@ namespace Tests
             Fix.Call("RemoteExplorerLanternPose", "AfterMount", slot, item);
             var pose = (Behaviour)lantern.GetComponent(Fix.Type("RemoteExplorerLanternPose"));
             Assert.True(pose.enabled);
+            // As after a correction in LateUpdate: disabling the pose puts the mounted rotation back.
+            lantern.transform.SetParent(slot.transform, false);
+            var bent = new Quaternion(0, 0, 0.5f, 0.8660254f);
+            Fix.SetField(pose, "original", Quaternion.identity);
+            Fix.SetField(pose, "adjusted", lantern.transform.localRotation = bent);
+            Fix.SetField(pose, "adjustedThisPose", true);
             Fix.Call("RemoteExplorerLanternPose", "BeforeReparent", lantern);
             Assert.False(pose.enabled);
+            Assert.Equal(Quaternion.identity, lantern.transform.localRotation);
             Assert.Equal(new[] { 0f, 0.5f, 1f }, new[] { 0.65f, 0.45f, 0.25f }.Select(a => (float)Math.Round((float)Fix.Call("RemoteExplorerLanternPose", "CorrectionWeight", a), 5)));
         }
     }
