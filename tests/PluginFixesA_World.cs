@@ -123,7 +123,7 @@ namespace Tests
         }
 
         [Fact]
-        public void HostStashRefusesSilverItCannotCover()
+        public void HostStashRefusesSilverItCannotCoverAndTakeAllWhileAnItemIsBeingTaken()
         {
             var stash = new GameObject("stash").AddComponent<ItemContainer>();
             stash.SpecialType = ItemContainer.SpecialContainerTypes.Stash;
@@ -134,6 +134,10 @@ namespace Tests
             var pouch = new GameObject("pouch").AddComponent<ItemContainer>();
             pouch.ContainedSilver = 50;
             bool[] Move(ItemContainer to, ICurrencyHolder from, int quantity) { var args = new object[] { to, from, quantity, true }; return new[] { (bool)Fix.Call("SharedStashCompatibility", "CheckCurrency", args), (bool)args[3] }; }
+            bool[] TakeAll() { var args = new object[] { stash, true }; return new[] { (bool)Fix.Call("SharedStashCompatibility", "CheckTakeAll", args), (bool)args[1] }; }
+            var item = new GameObject("item").AddComponent<Item>();
+            item.transform.SetParent(stash.transform, false);
+            stash.Items.Add(item);
 
             var previous = CharacterManager.Instance;
             CharacterManager.Instance = manager;
@@ -143,6 +147,9 @@ namespace Tests
                 Assert.Equal(new[] { true, true }, Move(stash, pouch, 50));
                 Assert.Equal(new[] { false, false }, Move(stash, stash, 0));
                 Assert.Equal(new[] { true, true }, Move(new GameObject("bag").AddComponent<ItemContainer>(), pouch, 51));
+                Assert.Equal(new[] { true, true }, TakeAll());
+                item.IsBeingTaken = true;
+                Assert.Equal(new[] { false, false }, TakeAll());
             }
             finally { CharacterManager.Instance = previous; }
         }
