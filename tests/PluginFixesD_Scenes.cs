@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using BepInEx.Logging;
 using HarmonyLib;
+using NodeCanvas.BehaviourTrees;
 using NodeCanvas.DialogueTrees;
 using NodeCanvas.Framework;
 using NodeCanvas.Tasks.Actions;
@@ -96,7 +97,7 @@ namespace Tests
         static IEnumerator Two() { yield return 1; yield return 2; }
 
         [Fact]
-        public void ReturnRoutineMarksTheReturnToMenuUntilItEndsOrANewWorldLoads()
+        public void ReturnToMenuStopsTheLeftScenesTreesUntilTheRoutineEndsOrANewWorldLoads()
         {
             bool Returning() => (bool)Fix.Type("SceneExitFix").GetProperty("ReturningToMenu", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             IEnumerator Wrap() { var a = new object[] { Two() }; Fix.Call("SceneExitFix", "TrackReturn", a); return (IEnumerator)a[0]; }
@@ -105,6 +106,15 @@ namespace Tests
             Assert.False(Returning());
             Assert.True(first.MoveNext());
             Assert.True(Returning());
+            // Leaving Berg stops the trees that run there; a tree in another scene keeps running.
+            InScene("Berg", () =>
+            {
+                var trees = new[] { SceneManager.GetActiveScene(), new Scene { name = "Other", isLoaded = true, handle = 1905 } }.Select(scene => Put<BehaviourTreeOwner>("tree", scene)).ToArray();
+                foreach (var tree in trees) { tree.graph = ScriptableObject.CreateInstance<DialogueTreeExt>(); tree.graph.isRunning = true; }
+                Fix.Call("SceneExitFix", "BeforeClearCharacters");
+                Assert.Equal(new[] { false, true }, trees.Select(tree => tree.isRunning));
+                foreach (var tree in trees) UnityEngine.Object.Destroy(tree.gameObject);
+            });
             while (first.MoveNext()) { }
             Assert.False(Returning());
             Assert.False(first.MoveNext());
