@@ -51,6 +51,7 @@ namespace Tests
                     Assert.Single(log.Lines, line => line.Contains("Skipped unavailable saved quick-slot index 5 (current count 3)"));
                 }
                 Assert.Same(slots[1], available.Invoke(null, new object[] { manager, 1 }));
+                Assert.Null(available.Invoke(null, new object[] { manager, slots.Length }));
             }
             finally { Fix.Set("QuickSlotLoadFix", "slots", null); Fix.Set("QuickSlotLoadFix", "log", null); }
         }
@@ -78,22 +79,27 @@ namespace Tests
         [Fact]
         public void PositioningMadeByCombatInitIsDestroyedWithItsAI()
         {
-            var field = AccessTools.Field(typeof(AISCombatMelee), "m_positioningModule");
-            var generic = typeof(ScriptableObject).GetMethods().Single(m => m.Name == "CreateInstance" && m.IsGenericMethod).MakeGenericMethod(typeof(AIPositioning));
-            var byType = AccessTools.Method(typeof(ScriptableObject), "CreateInstance", new[] { typeof(Type) });
-            var code = Run("SceneRetentionFix", "TrackNativeFactories", new List<CodeInstruction> {
-                I(OpCodes.Ldarg_0), I(OpCodes.Call, generic), I(OpCodes.Stfld, field),
-                I(OpCodes.Ldarg_0), I(OpCodes.Call, byType), I(OpCodes.Isinst, typeof(AIPositioning)), I(OpCodes.Stfld, field), I(OpCodes.Ret) });
-            Assert.Equal(16, code.Count);
-            Assert.All(new[] { 3, 11 }, i => Assert.Equal(new[] { OpCodes.Ldarg_0, OpCodes.Ldarg_0, OpCodes.Ldfld, OpCodes.Call }, code.Skip(i).Take(4).Select(c => c.opcode)));
-
+            var harmony = new Harmony("Tests.FixesB.Positioning");
+            harmony.Patch(AccessTools.Method(typeof(AISCombatMelee), "Init"), transpiler: new HarmonyMethod(Fix.Type("SceneRetentionFix"), "TrackNativeFactories"));
             var ai = Fix.New<CharacterAI>();
-            var state = Fix.New<AISCombatMelee>();
-            Fix.SetField(state, "m_characterAI", ai);
-            var positioning = ScriptableObject.CreateInstance<AIPositioning>();
-            ((MethodInfo)code[6].operand).Invoke(null, new object[] { state, positioning });
-            Fix.Call("SceneRetentionFix", "ReleaseDestroyedAI", ai);
-            Assert.False(positioning);
+            var configured = ScriptableObject.CreateInstance<AIPositioning>();
+            try
+            {
+                // Init stores a new module, or one of the configured module's type: each goes with the AI,
+                // and the configured module, handed in as well, is left alone.
+                var made = new[] { null, configured }.Select(module =>
+                {
+                    var state = Fix.New<AISCombatMelee>();
+                    Fix.SetField(state, "m_characterAI", ai);
+                    state.PositioningModule = module;
+                    state.Init(ai);
+                    Fix.Call("SceneRetentionFix", "OwnPositioning", state, module);
+                    return (AIPositioning)AccessTools.Field(typeof(AISCombatMelee), "m_positioningModule").GetValue(state);
+                }).ToArray();
+                Fix.Call("SceneRetentionFix", "ReleaseDestroyedAI", ai);
+                Assert.Equal(new[] { false, false, true }, made.Append(configured).Select(m => (bool)m));
+            }
+            finally { harmony.UnpatchSelf(); }
         }
 
         [Fact]
