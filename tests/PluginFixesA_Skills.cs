@@ -85,6 +85,40 @@ namespace Tests
         }
 
         [Fact]
+        public void DivineFlameAndDoomChecksPassForAWeaponImbuedWithTheirPreset()
+        {
+            ImbueEffectPreset Preset(int id) { var preset = Fix.New<ImbueEffectPreset>(); preset.PresetID = id; return preset; }
+            var wielder = Fix.New<Character>();
+            var weapon = wielder.CurrentWeapon = Fix.New<Weapon>();
+            weapon.Imbued = true;
+            bool Check(int skillId, string name, int[] presets)
+            {
+                var skill = Fix.New<Skill>();
+                skill.ItemID = skillId;
+                var condition = Fix.New<ImbueEffectORCondition>(name);
+                condition.transform.SetParent(skill.transform, false);
+                condition.ImbueEffectPresets = presets.Select(Preset).ToArray();
+                var args = new object[] { condition, wielder, false };
+                Fix.Call("ReportedInfusionFixes", "AfterImbueCheck", args);
+                return (bool)args[2];
+            }
+            var previous = ResourcesPrefabManager.Instance;
+            ResourcesPrefabManager.Instance = new ResourcesPrefabManager();
+            using (new Statics().Set("ReportedInfusionFixes", "divine", true).Set("ReportedInfusionFixes", "doom", true))
+            try
+            {
+                foreach (var (skill, name, presets, imbue) in new[] { (8200310, "NormalFire", new[] { 217, 203, 202 }, 273), (8100510, "NormalBolt", new[] { 219, 207, 206 }, 270) })
+                {
+                    ResourcesPrefabManager.Instance.EffectPresets[imbue] = Preset(imbue);
+                    Assert.False(Check(skill, name, presets));
+                    weapon.ImbuePresets.Add((ImbueEffectPreset)ResourcesPrefabManager.Instance.GetEffectPreset(imbue));
+                    Assert.True(Check(skill, name, presets));
+                }
+            }
+            finally { ResourcesPrefabManager.Instance = previous; }
+        }
+
+        [Fact]
         public void FrozenVanguardAvatarGetsItsInventoryIconInTheSkillTree()
         {
             PluginStart.Ensure();
