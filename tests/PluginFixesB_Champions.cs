@@ -87,18 +87,33 @@ namespace Tests
         public void EquivalentTagIsReusedUnlessItsDeclaredUidDiffers()
         {
             PluginStart.Ensure();
-            var getTag = Fix.Get("ReportedStartupDataFix", "getTag");
-            var existing = new Tag { TagName = "Foo", UID = new UID("u1") };
-            Func<string, string, object> create = (name, uid) => Fix.Call("ReportedStartupDataFix", "ReuseEquivalentTag", new SL_TagDefinition { TagName = name, OptionalTagUID = uid });
-            Fix.Set("ReportedStartupDataFix", "getTag", (Func<string, bool, Tag>)((name, logging) => name == existing.TagName ? existing : Tag.None));
+            var name = "Tag" + Guid.NewGuid().ToString("N");
             TagSourceManager.Instance = Fix.New<TagSourceManager>();
             try
             {
-                Assert.False((bool)create("Foo", ""));
-                Assert.True((bool)create("Foo", "u2"));
-                Assert.True((bool)create("Bar", ""));
+                new SL_TagDefinition { TagName = name }.CreateTag();
+                var made = CustomTags.GetTag(name, false);
+                new SL_TagDefinition { TagName = name }.CreateTag();
+                Assert.Same(made, CustomTags.GetTag(name, false));
+                new SL_TagDefinition { TagName = name, OptionalTagUID = "u2" }.CreateTag();
+                Assert.Equal("u2", CustomTags.GetTag(name, false).UID.Value);
             }
-            finally { Fix.Set("ReportedStartupDataFix", "getTag", getTag); TagSourceManager.Instance = null; }
+            finally { TagSourceManager.Instance = null; }
+        }
+
+        [Fact]
+        public void KaziteTreeGetsTheSpellbladeSigilOfTheCharacterProgression()
+        {
+            PluginStart.Ensure();
+            var progression = new GameObject("CharacterProgression");
+            var school = new GameObject("school").AddComponent<SkillSchool>();
+            school.transform.SetParent(progression.transform, false);
+            school.SchoolSigil = new Sprite { name = "tex_men_treeLogoSpellblade" };
+            var tree = new SL_SkillTree { UID = "KaziteBlademaster", SigilIconName = "tex_men_treeLogoSpellblade" };
+            Resources.Assets["_characters/CharacterProgression"] = progression;
+            try { tree.CreateSchool(); }
+            finally { Resources.Assets.Remove("_characters/CharacterProgression"); }
+            Assert.Same(school.SchoolSigil, tree.Sigil);
         }
 
         [Fact]
