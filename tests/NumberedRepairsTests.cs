@@ -48,20 +48,22 @@ namespace Tests
             Assert.Equal(1, type.GetField("Probes").GetValue(null));
         }
 
-        [Fact]
-        public void EffectNameNamesTheNewEffectTransformOnce()
+        [Theory]
+        [InlineData("crusader-effect-name", "MakeOnConsecrationAllyPrefab")]
+        [InlineData("relic-effect-name", "MakeCurseOfVulnrability")]
+        public void EffectNameNamesTheNewEffectTransformOnce(string key, string maker)
         {
             var m = NewModule("RelicKeeper");
             var effect = Class(m, "SideLoader.SL_EffectTransform");
             Field(effect, "TransformName", m.TypeSystem.String);
-            Method(Class(m, "RelicKeeper.EffectInitializer"), "MakeCurseOfVulnrability", effect, true, None,
+            Method(Class(m, "RelicKeeper.EffectInitializer"), maker, effect, true, None,
                 I(OpCodes.Newobj, effect.Methods[0]), I(OpCodes.Ret));
 
-            var repaired = AssemblyRepairs.Repair(Bytes(m), "relic-effect-name");
-            var made = T(Load(repaired), "RelicKeeper.EffectInitializer").GetMethod("MakeCurseOfVulnrability").Invoke(null, null);
+            var repaired = AssemblyRepairs.Repair(Bytes(m), key);
+            var made = T(Load(repaired), "RelicKeeper.EffectInitializer").GetMethod(maker).Invoke(null, null);
 
             Assert.Equal("Normal", made.GetType().GetField("TransformName").GetValue(made));
-            Assert.Equal("Effect name already supplied", Assert.Throws<InvalidOperationException>(() => AssemblyRepairs.Repair(repaired, "relic-effect-name")).Message);
+            Assert.Equal("Effect name already supplied", Assert.Throws<InvalidOperationException>(() => AssemblyRepairs.Repair(repaired, key)).Message);
         }
 
         [Fact]
