@@ -103,6 +103,10 @@ namespace Tests
                 Run("BankDialogue", "BuildGraph", graph);
                 Assert.Equal(typeof(Character), graph.localBlackboard.variables["gInstigator"].varType);
                 Assert.Equal("No bank branch in this area.", Run("BankBody", "CopyNearestLook"));
+                var spots = new List<string> { "saved" };
+                loaded.GetType("BankOfAurai.BankSpots").GetField("s_spots").SetValue(null, spots);
+                Run("BankSpots", "Load");
+                Assert.Equal(new[] { "town" }, spots);
             }
             finally { AssemblyRepairs.ReferenceDirectories = saved; }
         }
@@ -236,8 +240,9 @@ namespace Tests
             var leave = Instruction.Create(OpCodes.Leave, end);
             Method(plugin, "Update", v, false, None, OpCodes.Ldsfld, key, OpCodes.Pop, OpCodes.Nop, OpCodes.Nop, OpCodes.Nop, OpCodes.Br, leave, leave, end);
             var spots = Class(m, "BankOfAurai.BankSpots");
-            Method(spots, "Load", v, true, None, OpCodes.Ldsfld, Field(spots, "s_spots", m.R(typeof(List<string>)), true), OpCodes.Callvirt, m.R(typeof(List<string>), "Clear"), OpCodes.Ret);
-            Method(spots, "ApplyDefaults", v, true, None, OpCodes.Ret);
+            var list = Field(spots, "s_spots", m.R(typeof(List<string>)), true);
+            Method(spots, "Load", v, true, None, OpCodes.Ldsfld, list, OpCodes.Callvirt, m.R(typeof(List<string>), "Clear"), OpCodes.Ret);
+            Method(spots, "ApplyDefaults", v, true, None, OpCodes.Ldsfld, list, OpCodes.Ldstr, "town", OpCodes.Callvirt, m.R(typeof(List<string>), "Add", typeof(string)), OpCodes.Ret);
             return Bytes(m);
         }
     }
