@@ -30,7 +30,7 @@ namespace Tests
         {
             var repaired = AssemblyRepairs.Repair(SideLoaderTarget(), "sideloader-content");
             Assert.DoesNotContain(Read(repaired).AssemblyReferences, r => r.Name.Contains("Template"));
-            AssemblyRepairs.Repair(repaired, "sideloader-content");
+            Assert.Equal(repaired, AssemblyRepairs.Repair(repaired, "sideloader-content"));
             var renamed = Read(repaired);
             renamed.Assembly.Name.Name = "SideLoader.Repaired";
             var loaded = Assembly.Load(Bytes(renamed));
@@ -70,6 +70,15 @@ namespace Tests
             var trainer = Activator.CreateInstance(loaded.GetType("SideLoader.SL_CharacterTrainer"));
             Assert.Null(trainer.GetType().GetMethod("ApplyToCharacter").Invoke(trainer, new object[] { graph }));
             Assert.Equal(typeof(Character), graph.localBlackboard.variables["gInstigator"].varType);
+
+            var status = Activator.CreateInstance(loaded.GetType("SideLoader.SL_StatusEffect"));
+            foreach (var (field, value) in new[] { ("StatusIdentifier", "Burn"), ("TargetStatusIdentifier", "Fire"), ("ReferenceFamilyUID", "Heat") })
+                status.GetType().GetField(field).SetValue(status, value);
+            Assert.Equal("Exception applying status 'Burn', source 'Fire', family: Heat",
+                Run("SLPacks.SLPackManager", "InvokeLateApplyListener", Delegate.CreateDelegate(typeof(Action), status, "OnLateApply")));
+            var error = new InvalidOperationException("outer", new ArgumentException("inner"));
+            Run("SL", "LogInnerException", error);
+            Assert.Equal(error.ToString(), loaded.GetType("SideLoader.SL").GetField("Warning").GetValue(null));
         }
 
         [Fact]
@@ -121,7 +130,7 @@ namespace Tests
             Field(pack, "Texture2D", m.R(typeof(Dictionary<string, Texture2D>)));
             Method(sl, "GetSLPack", pack, true, new[] { s }, OpCodes.Ldsfld, Field(sl, "Pack", pack, true), OpCodes.Ret);
             var log = Method(sl, "Log", v, true, new[] { s }, OpCodes.Ret);
-            Method(sl, "LogWarning", v, true, new[] { s }, OpCodes.Ret);
+            Method(sl, "LogWarning", v, true, new[] { s }, OpCodes.Ldarg_0, OpCodes.Stsfld, Field(sl, "Warning", s, true), OpCodes.Ret);
             Method(sl, "LogInnerException", v, true, new[] { m.R(typeof(Exception)) }, OpCodes.Ret);
             var loadBundle = Method(pack, "LoadAssetBundle", m.R(typeof(AssetBundle)), false, new[] { s },
                 OpCodes.Ldarg_1, OpCodes.Call, m.R(typeof(AssetBundle), "LoadFromFile", typeof(string)), OpCodes.Ret);
@@ -176,6 +185,7 @@ namespace Tests
             var status = Class(m, "SideLoader.SL_StatusEffect");
             Field(status, "StatusIdentifier", s);
             Field(status, "ReferenceFamilyUID", s);
+            Method(status, "OnLateApply", v, false, None, OpCodes.Ret);
             Method(status, "Internal_DoesTargetExist", m.R(typeof(StatusEffect)), false, None, OpCodes.Call, instance, OpCodes.Ldarg_0, OpCodes.Ldfld, Field(status, "TargetStatusIdentifier", s),
                 OpCodes.Callvirt, m.R(prefabs, "GetStatusEffectPrefab", typeof(string)), OpCodes.Ret);
             var blade = Class(m, "SideLoader.SL_RunicBlade");
