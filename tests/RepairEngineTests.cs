@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Xml;
+using HarmonyLib;
 using LorriMex;
 using Xunit;
 
@@ -32,6 +33,75 @@ namespace Tests
                 Assert.Contains("ABSENT warlock-frayed-description (optional target not installed)", log);
                 Assert.False(Directory.Exists(state));
             }
+        }
+
+        [Fact]
+        public void RunRepairsARecognisedFileOnceWithItsBackupAndJournalLine()
+        {
+            using (var game = new TempFolder())
+            {
+                var before = Encoding.UTF8.GetBytes("<a><old/></a>");
+                var after = Encoding.UTF8.GetBytes("<a><new/></a>");
+                var file = game.File("plugins/pack/Probe.xml", before);
+                var state = Path.Combine(game.Path, "state");
+                var relative = Path.Combine("pack", "Probe.xml");
+                var rule = Rule(before, after);
+
+                Assert.Contains("WOULD REPAIR test-rule | " + relative, RunWith(rule, game, true));
+                Assert.Equal(before, File.ReadAllBytes(file));
+                Assert.False(Directory.Exists(state));
+
+                Assert.Contains("REPAIRED test-rule | " + relative, RunWith(rule, game, false));
+                Assert.Equal(after, File.ReadAllBytes(file));
+                Assert.Equal(before, File.ReadAllBytes(Path.Combine(state, rule.OriginalHash + ".original")));
+                Assert.Equal("test-rule\t" + rule.OriginalHash + "\t" + rule.RepairedHash + "\t" + Convert.ToBase64String(Encoding.UTF8.GetBytes(relative)) + "\n",
+                    File.ReadAllText(Path.Combine(state, "repairs.tsv")));
+
+                Assert.Contains("ALREADY FIXED test-rule | " + relative, RunWith(rule, game, false));
+                Assert.Equal(after, File.ReadAllBytes(file));
+            }
+        }
+
+        [Fact]
+        public void RunTouchesNothingWhenTheOutputHashDiffers()
+        {
+            using (var game = new TempFolder())
+            {
+                var before = Encoding.UTF8.GetBytes("<a><old/></a>");
+                var file = game.File("plugins/pack/Probe.xml", before);
+
+                var log = RunWith(Rule(before, Encoding.UTF8.GetBytes("<a><other/></a>")), game, false);
+
+                Assert.Contains("FAILED test-rule | InvalidOperationException: Repair output hash did not match the tested build.", log);
+                Assert.Equal(before, File.ReadAllBytes(file));
+                Assert.False(Directory.Exists(Path.Combine(game.Path, "state")));
+            }
+        }
+
+        /// <summary>The test's own rule: it recognises input and expects output, replacing &lt;old/&gt; with &lt;new/&gt;.</summary>
+        static RepairRule Rule(byte[] input, byte[] output)
+        {
+            return new RepairRule { Id = "test-rule", FileName = "Probe.xml", OriginalHash = RepairEngine.Hash(input), RepairedHash = RepairEngine.Hash(output),
+                Transform = bytes => RepairEngine.RepairXml(bytes, "<old/>", "<new/>") };
+        }
+
+        static RepairRule extra;
+
+        static void AddRule(ref RepairRule[] __result) { if (extra != null) __result = __result.Concat(new[] { extra }).ToArray(); }
+
+        /// <summary>Runs the engine on the game's plugins with the rule added to the catalogue while it runs; returns the log.</summary>
+        static List<string> RunWith(RepairRule rule, TempFolder game, bool dryRun)
+        {
+            var harmony = new Harmony("Tests.RepairEngine.Rule");
+            var log = new List<string>();
+            extra = rule;
+            try
+            {
+                harmony.Patch(AccessTools.Method(typeof(KnownRepairs), "Create"), postfix: new HarmonyMethod(typeof(RepairEngineTests), nameof(AddRule)));
+                RepairEngine.Run(Path.Combine(game.Path, "plugins"), Path.Combine(game.Path, "state"), dryRun, log.Add);
+            }
+            finally { extra = null; harmony.UnpatchAll(harmony.Id); }
+            return log;
         }
 
         [Fact]
