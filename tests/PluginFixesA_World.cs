@@ -175,6 +175,18 @@ namespace Tests
                 Assert.Equal(50, Fix.Call("LocalCoopOverlays", "PlayerLabelEnd", 50, 0));
                 SplitScreenManager.Instance.LocalPlayers.Add(new SplitPlayer());
                 Assert.Equal(new object[] { 32, 50 }, new[] { Fix.Call("LocalCoopOverlays", "PlayerLabelEnd", 50, 0), Fix.Call("LocalCoopOverlays", "PlayerLabelEnd", 50, 1) });
+
+                // A canvas plane edge-on to the camera misses the projection, and the label keeps its screen point.
+                var hud = Fix.New<Canvas>("HUD");
+                hud.renderMode = RenderMode.ScreenSpaceCamera;
+                hud.worldCamera = Fix.New<Camera>();
+                var plane = new GameObject("plane", typeof(RectTransform)).transform;
+                plane.SetParent(hud.transform, false);
+                plane.rotation = new Quaternion(0, 0.70710678f, 0, 0.70710678f);
+                var label = new GameObject("label").transform;
+                label.SetParent(plane, false);
+                Fix.Call("LocalCoopOverlays", "SetScreenPosition", label, new Vector3(5, 7, 0));
+                Assert.Equal(new Vector3(5, 7, 0), label.position);
             }
             finally { SplitScreenManager.Instance = previous; }
         }

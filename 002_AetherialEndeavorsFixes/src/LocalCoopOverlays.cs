@@ -298,16 +298,17 @@ namespace AetherialEndeavorsFixes
                     ? SecondaryPlayerOverlay.CanvasCamera(canvas.rootCanvas)
                     : null;
                 // On the second player's HUD the screen point is converted into the parent's plane
-                // through the canvas camera. Without a parent or camera the point is assigned as
-                // is.
+                // through the canvas camera. Without a parent or camera, or when the projection
+                // misses the plane, the point is assigned as is.
+                Vector3 world;
                 if (parent && camera && RectTransformUtility
                     .ScreenPointToWorldPointInRectangle(
                         parent,
                         point,
                         camera,
-                        out point))
+                        out world))
                 {
-                    view.position = point;
+                    view.position = world;
                     return;
                 }
             }

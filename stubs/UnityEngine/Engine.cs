@@ -83,7 +83,16 @@ namespace UnityEngine
     public class RectTransformUtility
     {
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) { return worldPoint; }
-        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint) { worldPoint = screenPoint; return true; }
+        // The ray runs from the screen point along the camera's forward axis to the rect's plane; a ray parallel to the plane misses, and the point is left at zero.
+        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
+        {
+            worldPoint = Vector3.zero;
+            Vector3 origin = screenPoint, forward = new Vector3(0, 0, 1), direction = cam ? cam.transform.rotation * forward : forward, normal = rect.rotation * forward;
+            float facing = Vector3.Dot(direction, normal);
+            if (Math.Abs(facing) < 1e-5f) return false;
+            worldPoint = origin + direction * (Vector3.Dot(rect.position - origin, normal) / facing);
+            return true;
+        }
     }
 
     public class Light : Behaviour { }

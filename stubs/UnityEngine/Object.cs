@@ -117,8 +117,15 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         bool active = true;
 
-        public GameObject(string name) { this.name = name; transform = (Transform)AddComponent(typeof(Transform)); scene = SceneManager.GetActiveScene(); }
-        public GameObject(string name, params Type[] components) : this(name) { foreach (var type in components) AddComponent(type); }
+        public GameObject(string name) : this(name, new Type[0]) { }
+        /// <summary>A transform type among the components (RectTransform) becomes the object's transform, as in Unity.</summary>
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            transform = (Transform)AddComponent(components.FirstOrDefault(typeof(Transform).IsAssignableFrom) ?? typeof(Transform));
+            scene = SceneManager.GetActiveScene();
+            foreach (var type in components.Where(t => !typeof(Transform).IsAssignableFrom(t))) AddComponent(type);
+        }
 
         public Transform transform { get; }
         public Scene scene { get; set; }
