@@ -174,6 +174,9 @@ namespace Tests
                 update();
                 Assert.Equal("HUD - Player 2", view.parent.name);
                 Assert.Equal(1, view.parent.GetComponent<Canvas>().targetDisplay);
+                camera.targetDisplay = 2;
+                update();
+                Assert.Equal(2, view.parent.GetComponent<Canvas>().targetDisplay);
                 split.LocalPlayers.RemoveAt(1);
                 update();
                 Assert.Same(root.transform, view.parent);

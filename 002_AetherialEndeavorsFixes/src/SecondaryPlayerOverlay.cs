@@ -124,6 +124,10 @@ namespace AetherialEndeavorsFixes
             if (display != target)
             {
                 display = target;
+                if (secondary)
+                {
+                    secondary.targetDisplay = display;
+                }
                 foreach (KeyValuePair<Transform, Placement> view in views)
                 {
                     Place(view.Key, view.Value);
