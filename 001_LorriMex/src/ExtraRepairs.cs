@@ -20,19 +20,19 @@ namespace LorriMex
         public static void VendavelAfterLoad(ModuleDefinition module)
         {
             var method = module.Types.Single(t => t.FullName == "QuestsOfAurai.Vendavel.VendavelQuest").Methods.Single(m => m.Name == "AfterLoad");
-            var implicit_ = module.GetMemberReferences().OfType<MethodReference>().First(m => m.DeclaringType.FullName == "UnityEngine.Object" && m.Name == "op_Implicit");
+            var objectImplicit = module.GetMemberReferences().OfType<MethodReference>().First(m => m.DeclaringType.FullName == "UnityEngine.Object" && m.Name == "op_Implicit");
             // Takes a snapshot, because the loop inserts into the list it walks.
             var instructions = method.Body.Instructions.ToArray();
             foreach (var instruction in instructions)
             {
                 var operand = instruction.Operand as MethodReference;
-                bool uses_character_manager = false;
-                bool changed = false;
-                if (instruction.OpCode == OpCodes.Ldsfld && ((FieldReference)instruction.Operand).DeclaringType.Name == "CharacterManager") { changed = true; uses_character_manager = true; }
-                if (operand != null && (operand.Name == "GetWorldHostCharacter" || operand.Name == "GetComponent")) { changed = true; uses_character_manager = true; }
-                if (operand != null && (operand.Name == "get_Inventory" || operand.Name == "get_QuestKnowledge")) { changed = true; }
-                if (instruction.OpCode == OpCodes.Isinst && ((TypeReference)instruction.Operand).Name == "Quest") { changed = true; uses_character_manager = true; }
-                if (!changed) continue;
+                bool isUnityObject = false;
+                bool checkResult = false;
+                if (instruction.OpCode == OpCodes.Ldsfld && ((FieldReference)instruction.Operand).DeclaringType.Name == "CharacterManager") { checkResult = true; isUnityObject = true; }
+                if (operand != null && (operand.Name == "GetWorldHostCharacter" || operand.Name == "GetComponent")) { checkResult = true; isUnityObject = true; }
+                if (operand != null && (operand.Name == "get_Inventory" || operand.Name == "get_QuestKnowledge")) { checkResult = true; }
+                if (instruction.OpCode == OpCodes.Isinst && ((TypeReference)instruction.Operand).Name == "Quest") { checkResult = true; isUnityObject = true; }
+                if (!checkResult) continue;
                 // Captured before inserting, so the branch lands on the original next instruction.
                 var skip = instruction.Next;
                 var il = method.Body.GetILProcessor();
@@ -45,7 +45,7 @@ namespace LorriMex
                 var added = new List<Instruction> { Instruction.Create(OpCodes.Dup) };
                 // op_Implicit makes a destroyed Unity object count as missing too. The other
                 // results get a plain null test.
-                if (uses_character_manager) added.Add(Instruction.Create(OpCodes.Call, implicit_));
+                if (isUnityObject) added.Add(Instruction.Create(OpCodes.Call, objectImplicit));
                 added.Add(Instruction.Create(OpCodes.Brtrue, skip));
                 added.Add(Instruction.Create(OpCodes.Pop));
                 added.Add(Instruction.Create(OpCodes.Ret));
@@ -348,9 +348,9 @@ namespace LorriMex
             // The jump rejoins the original body two instructions before the NoDealer load.
             var originalBranch = apply.Body.Instructions.Single(i => i.OpCode == OpCodes.Ldfld && ((FieldReference)i.Operand).FullName.Contains("::NoDealer")).Previous.Previous;
             var addStatusLocal = apply.Body.Variables.Single(v => v.VariableType.FullName == "AddStatusEffect");
-            var il = apply.Body;
-            var first = il.Instructions[0];
-            var processor = il.GetILProcessor();
+            var body = apply.Body;
+            var first = body.Instructions[0];
+            var processor = body.GetILProcessor();
             // A random effect with an empty StatusEffect gets the component, boxed because the
             // parameter is generic, cast to AddStatusEffect. That value is stored in the local the
             // original code uses, then execution jumps ahead. Anything else branches to the old
@@ -379,7 +379,7 @@ namespace LorriMex
         {
             var utility = module.Types.Single(t => t.FullName == "SideLoader.SL");
             var logInner = utility.Methods.Single(m => m.Name == "LogInnerException");
-            var logWarning = utility.Methods.Single(m => m.Name == "LogWarning" && ((MethodReference)m).Parameters[0].ParameterType.FullName == "System.String");
+            var logWarning = utility.Methods.Single(m => m.Name == "LogWarning" && m.Parameters[0].ParameterType.FullName == "System.String");
             // The whole body is replaced, so running this again changes nothing. A null exception
             // logs nothing. Otherwise Exception.ToString, which includes inner exceptions and
             // stack traces, goes to LogWarning.
