@@ -210,13 +210,13 @@ namespace LorriMex
                 // Instance is null; skip if its leech event is null. Otherwise it invokes the
                 // event with (parent player, enemy, amount). Each null path pops its dup so the
                 // stack is empty at "end".
-                Instruction end = Instruction.Create(OpCodes.Nop), checkOwn = Instruction.Create(OpCodes.Ldfld, leechField), checkScene = Instruction.Create(OpCodes.Ldarg_0);
+                Instruction end = Instruction.Create(OpCodes.Nop), loadEvent = Instruction.Create(OpCodes.Ldfld, leechField), invoke = Instruction.Create(OpCodes.Ldarg_0);
                 Instruction[] sequence = new Instruction[]
                 {
                     Instruction.Create(OpCodes.Ldloc, bridge.Body.Variables[1]), Instruction.Create(OpCodes.Ldc_R4, 0.0f), Instruction.Create(OpCodes.Ble_Un, end),
-                    Instruction.Create(OpCodes.Ldsfld, instanceField), Instruction.Create(OpCodes.Dup), Instruction.Create(OpCodes.Brtrue, checkOwn), Instruction.Create(OpCodes.Pop), Instruction.Create(OpCodes.Br, end),
-                    checkOwn, Instruction.Create(OpCodes.Dup), Instruction.Create(OpCodes.Brtrue, checkScene), Instruction.Create(OpCodes.Pop), Instruction.Create(OpCodes.Br, end),
-                    checkScene, Instruction.Create(OpCodes.Call, getParent), Instruction.Create(OpCodes.Ldarg_2), Instruction.Create(OpCodes.Ldloc, bridge.Body.Variables[1]), Instruction.Create(OpCodes.Callvirt, invocations[0]), end
+                    Instruction.Create(OpCodes.Ldsfld, instanceField), Instruction.Create(OpCodes.Dup), Instruction.Create(OpCodes.Brtrue, loadEvent), Instruction.Create(OpCodes.Pop), Instruction.Create(OpCodes.Br, end),
+                    loadEvent, Instruction.Create(OpCodes.Dup), Instruction.Create(OpCodes.Brtrue, invoke), Instruction.Create(OpCodes.Pop), Instruction.Create(OpCodes.Br, end),
+                    invoke, Instruction.Create(OpCodes.Call, getParent), Instruction.Create(OpCodes.Ldarg_2), Instruction.Create(OpCodes.Ldloc, bridge.Body.Variables[1]), Instruction.Create(OpCodes.Callvirt, invocations[0]), end
                 };
                 // The chain goes directly after each recovery call, so the event fires after
                 // stamina or mana is restored.
