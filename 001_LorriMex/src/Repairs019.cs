@@ -24,19 +24,19 @@ namespace LorriMex
 
         public static void BaseDamage(ModuleDefinition module)
         {
-            TypeDefinition static_damage = module.Types.Single(t => t.FullName == "BaseDamageModifiers.BaseDamageModifiers");
-            TypeReference weapon = module.GetTypeReferences().First(t => t.FullName == "Weapon"); TypeDefinition unity_object = weapon.Resolve();
+            TypeDefinition modifiers = module.Types.Single(t => t.FullName == "BaseDamageModifiers.BaseDamageModifiers");
+            TypeReference weapon = module.GetTypeReferences().First(t => t.FullName == "Weapon"); TypeDefinition unityObject = weapon.Resolve();
             // Walks up from Weapon to UnityEngine.Object, the declaring type of the
             // op_Implicit(Object) to bool referenced below.
-            while (unity_object.FullName != "UnityEngine.Object") { unity_object = unity_object.BaseType.Resolve(); }
-            TypeReference unity_object_ref = module.ImportReference(unity_object);
+            while (unityObject.FullName != "UnityEngine.Object") { unityObject = unityObject.BaseType.Resolve(); }
+            TypeReference unityObjectReference = module.ImportReference(unityObject);
             // Unity's implicit bool is false for null and for destroyed objects, so a destroyed
             // weapon is treated like a non-weapon.
-            MethodReference implicit_exists = new MethodReference("op_Implicit", module.TypeSystem.Boolean, unity_object_ref) { HasThis = false };
-            implicit_exists.Parameters.Add(new ParameterDefinition(unity_object_ref));
+            MethodReference objectImplicit = new MethodReference("op_Implicit", module.TypeSystem.Boolean, unityObjectReference) { HasThis = false };
+            objectImplicit.Parameters.Add(new ParameterDefinition(unityObjectReference));
             foreach (string name in new[] { "WeaponStats_GetAttackDamage", "WeaponStats_GetAttackImpact" })
             {
-                MethodDefinition method = static_damage.NestedTypes.Single(t => t.Name == name).Methods.Single(m => m.Name == "Postfix");
+                MethodDefinition method = modifiers.NestedTypes.Single(t => t.Name == name).Methods.Single(m => m.Name == "Postfix");
                 // Argument 3 must be the Item and the method must return void, because the
                 // prologue loads arg 3 and returns with an empty stack.
                 AssemblyRepairs.Require(method.Parameters.Count == 4 && method.Parameters[3].ParameterType.FullName == "Item" && method.ReturnType.FullName == "System.Void", "Unexpected base-damage postfix signature");
@@ -46,7 +46,7 @@ namespace LorriMex
                 foreach (Instruction insert in new[]
                 {
                     Instruction.Create(OpCodes.Ldarg_3), Instruction.Create(OpCodes.Isinst, weapon),
-                    Instruction.Create(OpCodes.Call, implicit_exists), Instruction.Create(OpCodes.Brtrue, entry),
+                    Instruction.Create(OpCodes.Call, objectImplicit), Instruction.Create(OpCodes.Brtrue, entry),
                     Instruction.Create(OpCodes.Ret)
                 })
                 {

@@ -10,8 +10,8 @@ namespace LorriMex
         internal static void ChampionsVigil(ModuleDefinition module)
         {
             TypeDefinition library = module.Types.Single(type => type.FullName == "Champions_of_Elatt.SceneFXLibrary");
-            MethodDefinition static_constructor = library.Methods.Single(method => method.Name == ".cctor");
-            Mono.Collections.Generic.Collection<Instruction> instructions = static_constructor.Body.Instructions;
+            MethodDefinition staticConstructor = library.Methods.Single(method => method.Name == ".cctor");
+            Mono.Collections.Generic.Collection<Instruction> instructions = staticConstructor.Body.Instructions;
             Instruction alias = instructions.Single(instruction => instruction.OpCode == OpCodes.Ldstr
                  && (string)instruction.Operand == "VigilCorruption (1)");
             int index = instructions.IndexOf(alias);
@@ -33,7 +33,7 @@ namespace LorriMex
 
             // The array length goes from 1 to 3 so the two extra names fit at indices 1 and 2.
             instructions[index + 2].OpCode = OpCodes.Ldc_I4_3;
-            ILProcessor processor = static_constructor.Body.GetILProcessor();
+            ILProcessor processor = staticConstructor.Body.GetILProcessor();
             string[] aliases = { "Particle System (VigilCorruption) (1)", "Particle System (VigilCorruption)" };
             for (int offset = 0; offset < aliases.Length; offset++)
             {
