@@ -1,9 +1,5 @@
-#nullable disable
-#pragma warning disable CS0103, CS0105, CS0108, CS0109, CS0162, CS0169, CS0219, CS0414, CS0436, CS0618
-
 using System;
 using System.Linq;
-using BepInEx;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 
@@ -26,11 +22,11 @@ internal static class Repairs021
     {
         var bank = module.Types.Single(t => t.FullName == "BankOfAurai.BankDialogue");
         var attach = bank.Methods.Single(m => m.Name == "Attach");
-        var add = attach.Body.Instructions.Single(i => i.Operand is GenericInstanceMethod && ((MethodReference)i.Operand).Name == "AddComponent" && ((TypeReference)((GenericInstanceMethod)i.Operand).GenericArguments[0]).FullName == "NodeCanvas.DialogueTrees.DialogueTreeController");
+        var add = attach.Body.Instructions.Single(i => i.Operand is GenericInstanceMethod && ((MethodReference)i.Operand).Name == "AddComponent" && ((GenericInstanceMethod)i.Operand).GenericArguments[0].FullName == "NodeCanvas.DialogueTrees.DialogueTreeController");
         // GraphOwner, Graph and Character are looked up in the assembly that defines
         // DialogueTreeController.
         var controller = ((GenericInstanceMethod)add.Operand).GenericArguments[0].Resolve();
-        var controllerModule = ((MemberReference)controller).Module;
+        var controllerModule = controller.Module;
         var graphOwner = controllerModule.Types.Single(t => t.FullName == "NodeCanvas.Framework.GraphOwner");
         var enableAction = graphOwner.Fields.Single(f => f.Name == "enableAction");
         var doNothing = enableAction.FieldType.Resolve().Fields.Single(f => f.Name == "DoNothing");
@@ -66,7 +62,7 @@ internal static class Repairs021
             il.InsertBefore(anchor, next);
         AssemblyRepairs.WidenBranches(build);
         var onActivate = module.Types.Single(t => t.FullName == "BankOfAurai.BankTalkInteraction").Methods.Single(m => m.Name == "OnActivate");
-        var starts = onActivate.Body.Instructions.Where(i => i.Operand is MethodReference && ((MemberReference)((MethodReference)i.Operand).DeclaringType).FullName == "DialogueStarter" && ((MethodReference)i.Operand).Name == "StartDialogue").ToArray();
+        var starts = onActivate.Body.Instructions.Where(i => i.Operand is MethodReference && ((MethodReference)i.Operand).DeclaringType.FullName == "DialogueStarter" && ((MethodReference)i.Operand).Name == "StartDialogue").ToArray();
         // Only the first of the three StartDialogue calls is used; any other count stops the
         // patch.
         AssemblyRepairs.Require(starts.Length == 3, "Unexpected bank conversation sequence");
@@ -109,15 +105,15 @@ internal static class Repairs021
         load.OpCode = OpCodes.Br;
         load.Operand = exitTarget;
         var spots = module.Types.Single(t => t.FullName == "BankOfAurai.BankSpots");
-        var apply = spots.Methods.Single(m => m.Name == "Load");
+        var loadSpots = spots.Methods.Single(m => m.Name == "Load");
         var field = spots.Fields.Single(f => f.Name == "s_spots");
-        var clear = apply.Body.Instructions.Single(i => i.Operand is MethodReference && ((MethodReference)i.Operand).Name == "Clear");
+        var clear = loadSpots.Body.Instructions.Single(i => i.Operand is MethodReference && ((MethodReference)i.Operand).Name == "Clear");
         var spotClear = (MethodReference)clear.Operand;
         var defaults = spots.Methods.Single(m => m.Name == "ApplyDefaults");
         // Load is reduced to clearing s_spots and applying the defaults, so saved spots are never
         // read.
-        apply.Body = new MethodBody(apply);
-        var at = apply.Body.GetILProcessor();
+        loadSpots.Body = new MethodBody(loadSpots);
+        var at = loadSpots.Body.GetILProcessor();
         at.Emit(OpCodes.Ldsfld, field);
         at.Emit(OpCodes.Callvirt, spotClear);
         at.Emit(OpCodes.Call, defaults);
