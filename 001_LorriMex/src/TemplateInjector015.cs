@@ -16,7 +16,7 @@ namespace LorriMex
             // For duplicate full names, the scope of the first reference wins.
             var known = target.GetTypeReferences()
                 .GroupBy(t => t.FullName)
-                .ToDictionary(g => g.Key, g => (IMetadataScope)g.First().Scope);
+                .ToDictionary(g => g.Key, g => g.First().Scope);
             // Types defined in the target, nested ones included, override any referenced scope.
             foreach (var t in Types(target.Types))
                 known[t.FullName] = target;

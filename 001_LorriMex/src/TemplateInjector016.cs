@@ -38,8 +38,7 @@ public static class TemplateInjector016
             known["AddStatusEffectRandom"] = known["AddStatusEffect"];
         }
 
-        Stream? stream = typeof(TemplateInjector016).Assembly.GetManifestResourceStream(resource + ".dll");
-        using Stream template = stream!;
+        using Stream template = typeof(TemplateInjector016).Assembly.GetManifestResourceStream(resource + ".dll");
         using AssemblyDefinition templateAssembly = AssemblyDefinition.ReadAssembly(template);
         // Single throws unless exactly one template type has this full name.
         TypeDefinition oldType = templateAssembly.MainModule.Types.Single(t => t.FullName == typeName);
@@ -91,7 +90,7 @@ public static class TemplateInjector016
 
             foreach (Instruction instruction in oldMethod.Body.Instructions)
             {
-                object? operand = instruction.Operand;
+                object operand = instruction.Operand;
                 if (operand is Instruction jump) operand = instructions[jump];
                 else if (operand is Instruction[] jumps) operand = jumps.Select(x => instructions[x]).ToArray();
                 else if (operand is VariableDefinition variable) operand = variables[variable];
@@ -118,7 +117,7 @@ public static class TemplateInjector016
         }
 
         // Declared before it is assigned so the lambda can call itself.
-        Action<TypeReference?> map = null!;
+        Action<TypeReference> map = null;
         map = t =>
         {
             // Definitions and generic parameters carry no scope to rewrite.
@@ -137,7 +136,7 @@ public static class TemplateInjector016
             }
 
             if (t.DeclaringType != null) map(t.DeclaringType);
-            if (known.TryGetValue(t.FullName, out IMetadataScope? scope))
+            if (known.TryGetValue(t.FullName, out IMetadataScope scope))
             {
                 t.Scope = scope;
             }
