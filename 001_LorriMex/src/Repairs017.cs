@@ -24,9 +24,9 @@ namespace LorriMex
             bundle.Operand = loader.Methods.Single(m => m.Name == "Bundle");
 
             MethodDefinition effect = module.Types.Single(t => t.FullName == "SideLoader.SL_StatusEffect").Methods.Single(m => m.Name == "Internal_DoesTargetExist");
-            bundle = effect.Body.Instructions.Single(i => i.Operand is MethodReference && ((MethodReference)i.Operand).Name == "GetStatusEffectPrefab");
-            bundle.OpCode = OpCodes.Call;
-            bundle.Operand = loader.Methods.Single(m => m.Name == "Probe");
+            Instruction probe = effect.Body.Instructions.Single(i => i.Operand is MethodReference && ((MethodReference)i.Operand).Name == "GetStatusEffectPrefab");
+            probe.OpCode = OpCodes.Call;
+            probe.Operand = loader.Methods.Single(m => m.Name == "Probe");
 
             MethodDefinition tags = module.Types.Single(t => t.FullName == "SideLoader.CustomTags").Methods.Single(m => m.Name == "GetTag");
             Instruction crossbow = tags.Body.Instructions.Single(i => i.Operand is MethodReference && ((MethodReference)i.Operand).Name == "CrossbowTag");

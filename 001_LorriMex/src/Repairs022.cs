@@ -46,7 +46,7 @@ internal static class Repairs022
         var insertionPoint = instructions[0];
         // Argument 1 is the skill, tested before its owner is read, since reading a missing
         // skill's owner would fail.
-        var controlState = new[]
+        var guard = new[]
         {
             Instruction.Create(OpCodes.Ldarg_1),
             Instruction.Create(OpCodes.Call, toBool),
@@ -57,7 +57,7 @@ internal static class Repairs022
             Instruction.Create(OpCodes.Brfalse, fallback)
         };
         // Each goes before the same original first instruction, so they keep array order.
-        foreach (var instruction in controlState)
+        foreach (var instruction in guard)
             processor.InsertBefore(insertionPoint, instruction);
         // The added code can push short branch offsets past their one-byte range.
         AssemblyRepairs.WidenBranches(method);
