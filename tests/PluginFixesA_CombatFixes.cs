@@ -10,7 +10,7 @@ using static Tests.Il;
 
 namespace Tests
 {
-    public class PluginFixesA_Decompiled
+    public class PluginFixesA_CombatFixes
     {
         static ILGenerator Generator() { return new DynamicMethod("t", typeof(void), new[] { typeof(StatusEffect) }).GetILGenerator(); }
 
