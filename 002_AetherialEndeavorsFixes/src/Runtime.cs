@@ -283,10 +283,10 @@ namespace AetherialEndeavorsFixes
         {
             // Target 0 broadcasts to all other players. Any other value addresses that single
             // actor.
-            var target_options = new RaiseEventOptions { Receivers = ReceiverGroup.Others };
-            if (target != 0) target_options.TargetActors = new[] { target };
+            var options = new RaiseEventOptions { Receivers = ReceiverGroup.Others };
+            if (target != 0) options.TargetActors = new[] { target };
             return PhotonNetwork.RaiseEvent(EventCode,
-                new object[] { Protocol, kind, ids }, true, target_options);
+                new object[] { Protocol, kind, ids }, true, options);
         }
 
         private static IEnumerator Synchronize()
@@ -416,21 +416,21 @@ namespace AetherialEndeavorsFixes
         private static void AfterMount(VisualSlot __instance, Item ___m_currentItem)
         {
             if (!___m_currentItem || ___m_currentItem.ItemID != ExplorerLanternId) return;
-            var instance = __instance.CurrentVisual as ItemLanternVisual;
+            var visual = __instance.CurrentVisual as ItemLanternVisual;
             // Needs the light to be a child of the visual, because its offset is measured in the
             // visual's own space.
-            if (!instance || !instance.LanternLight ||
-                !instance.LanternLight.transform.IsChildOf(instance.transform)) return;
+            if (!visual || !visual.LanternLight ||
+                !visual.LanternLight.transform.IsChildOf(visual.transform)) return;
             Character character = __instance.GetComponentInParent<Character>();
             // Only remote human players are corrected. Local players and AI are left as they are.
             if (!character || character.IsAI || character.IsLocalPlayer) return;
-            RemoteExplorerLanternPose pose = instance.GetComponent<RemoteExplorerLanternPose>();
+            RemoteExplorerLanternPose pose = visual.GetComponent<RemoteExplorerLanternPose>();
             // The component is reused when the same visual is mounted again, and its state is
             // reset.
-            if (!pose) pose = instance.gameObject.AddComponent<RemoteExplorerLanternPose>();
+            if (!pose) pose = visual.gameObject.AddComponent<RemoteExplorerLanternPose>();
             pose.holder = character;
             pose.item = ___m_currentItem;
-            pose.lantern = instance;
+            pose.lantern = visual;
             pose.socket = __instance.transform;
             pose.adjustedThisPose = false;
             pose.enabled = true;
