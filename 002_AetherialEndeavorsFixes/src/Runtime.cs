@@ -501,7 +501,7 @@ namespace AetherialEndeavorsFixes
         /// </summary>
         internal static float CorrectionWeight(float downAlignment)
         {
-            return Mathf.Clamp01((0.65f - downAlignment) / 0.39999998f);
+            return Mathf.Clamp01((0.65f - downAlignment) / (0.65f - 0.25f));
         }
 
         private void OnDisable()
