@@ -88,12 +88,12 @@ namespace AetherialEndeavorsFixes
                 // start stamp), or Time.time followed by loading that field, subtracting, and
                 // comparing with 30f (the elapsed check). && binds tighter than ||, so each shape
                 // is tested whole.
-                bool subtract = start != null && start.Name == "<requestTime>5__4" && code[i + 1].opcode == OpCodes.Stfld
+                bool clockSite = start != null && start.Name == "<requestTime>5__4" && code[i + 1].opcode == OpCodes.Stfld
                     || elapsed != null && elapsed.Name == "<requestTime>5__4" &&
                     code[i + 2].opcode == OpCodes.Ldfld && i + 4 < code.Count &&
                     code[i + 3].opcode == OpCodes.Sub && code[i + 4].opcode == OpCodes.Ldc_R4 &&
                     Equals(code[i + 4].operand, 30f);
-                if (subtract) sites.Add(i);
+                if (clockSite) sites.Add(i);
             }
             // Both sites must be swapped together. With only one swapped, the start and the
             // elapsed check would read different clocks. Throwing here makes Harmony's Patch fail,
