@@ -86,7 +86,7 @@ internal static class ChampionsSplitAudioPoolFix {
             if(!source||!isSplit(source)||source.RealSoundsPerListener==null)continue;
             // Only per-listener sources on other GameObjects are destroyed. One on the pooled
             // source's own GameObject would take the pooled source with it.
-            foreach(var per in source.RealSoundsPerListener.Values){if(per&&per.gameObject!=source.gameObject)UnityEngine.Object.Destroy(per.gameObject);}
+            foreach(var listenerSource in source.RealSoundsPerListener.Values){if(listenerSource&&listenerSource.gameObject!=source.gameObject)UnityEngine.Object.Destroy(listenerSource.gameObject);}
         }
     }
     static void EndGuestAudio(SplitScreenManager __instance,SplitPlayer __0){
@@ -206,10 +206,10 @@ internal static class BunshinLifetimeFix {
     /// </summary>
     static IEnumerable<CodeInstruction> Melee(IEnumerable<CodeInstruction> code){return Replace(code,1);}
     internal static IEnumerable<CodeInstruction> Replace(IEnumerable<CodeInstruction> input,int expected){
-        var code=input.ToList();MethodInfo damage=nativeDamage;MethodInfo expire=typeof(BunshinLifetimeFix).GetMethod(nameof(Expire),BindingFlags.Static|BindingFlags.NonPublic);int count=0;
+        var code=input.ToList();MethodInfo expire=typeof(BunshinLifetimeFix).GetMethod(nameof(Expire),BindingFlags.Static|BindingFlags.NonPublic);int count=0;
         // Each native damage call becomes a static Expire call. The clone that was the receiver
         // becomes Expire's first argument.
-        foreach(var instruction in code)if(instruction.Calls(damage)){instruction.opcode=OpCodes.Call;instruction.operand=expire;count++;}
+        foreach(var instruction in code)if(instruction.Calls(nativeDamage)){instruction.opcode=OpCodes.Call;instruction.operand=expire;count++;}
         if(count!=expected)throw new InvalidOperationException("Unexpected Shinobi clone expiration calls.");return code;
     }
     static void Expire(Character clone,float damage,Vector3 hit,bool syncIfClient){
