@@ -17,8 +17,8 @@ namespace AetherialEndeavorsFixes
         const string Owner = "Torletra.AetherialEndeavorsFixes.ChampionsTextureSlots";
         internal static void Install(string managed, ManualLogSource logger)
         {
-            var h = new Harmony(Owner);
-            h.UnpatchSelf();
+            var harmony = new Harmony(Owner);
+            harmony.UnpatchSelf();
             try
             {
                 Assembly champions = AppDomain.CurrentDomain.GetAssemblies()
@@ -36,19 +36,19 @@ namespace AetherialEndeavorsFixes
                     || !DonorSceneFixes.SupportedGame(managed))
                     throw new InvalidOperationException("Unsupported Champions or native game build.");
 
-                Type runtime = champions.GetType("Champions_of_Elatt.TextureHotReload", true);
+                Type hotReload = champions.GetType("Champions_of_Elatt.TextureHotReload", true);
                 // The body of CollectMaterials runs inside this nested enumerator, so its MoveNext
                 // is patched. Single throws on zero or several matches, which the catch turns into
                 // a warning.
-                Type enumerator = runtime.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic)
+                Type enumerator = hotReload.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic)
                     .Single(t => t.Name.StartsWith("<CollectMaterials>", StringComparison.Ordinal));
-                h.Patch(AccessTools.Method(enumerator, "MoveNext"),
+                harmony.Patch(AccessTools.Method(enumerator, "MoveNext"),
                     transpiler: new HarmonyMethod(typeof(ChampionsTextureSlotFix), "Transpile"));
                 logger.LogInfo("Champions texture reload slot guard ready: only existing equipment slots are queried.");
             }
             catch (Exception ex)
             {
-                h.UnpatchSelf();
+                harmony.UnpatchSelf();
                 logger.LogWarning("Champions texture reload slot guard inactive; original behavior retained. " + ex);
             }
         }
