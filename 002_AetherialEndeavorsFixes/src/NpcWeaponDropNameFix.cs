@@ -29,10 +29,10 @@ namespace AetherialEndeavorsFixes
 
         internal static void Install(string managed, ManualLogSource logger)
         {
-            var h = new Harmony(Owner);
+            var harmony = new Harmony(Owner);
             // Removes this owner's earlier patches so a repeated Install does not stack the
             // transpiler.
-            h.UnpatchSelf();
+            harmony.UnpatchSelf();
             try
             {
                 Assembly module = AppDomain.CurrentDomain.GetAssemblies()
@@ -63,14 +63,14 @@ namespace AetherialEndeavorsFixes
                     applies[0].GetParameters().Length != 1)
                     throw new InvalidOperationException("Unexpected NPC Weapons drop matcher signature.");
 
-                h.Patch(applies[0], transpiler: new HarmonyMethod(
+                harmony.Patch(applies[0], transpiler: new HarmonyMethod(
                     typeof(NpcWeaponDropNameFix), "Transpile"));
                 logger.LogInfo(
                     "NPC Weapons localized Guardian drops ready: stable boss identity used for internal drop matching.");
             }
             catch (Exception ex)
             {
-                h.UnpatchSelf();
+                harmony.UnpatchSelf();
                 logger.LogWarning(
                     "NPC Weapons localized Guardian drops inactive; original behavior retained. " + ex);
             }

@@ -33,7 +33,7 @@ namespace AetherialEndeavorsFixes
         }
         internal static void Install(string plugins, string managed, ManualLogSource log)
         {
-            Harmony h = null;
+            Harmony harmony = null;
             try
             {
                 if (!DonorSceneFixes.SupportedGame(managed)) throw new InvalidOperationException("Unsupported game build.");
@@ -46,16 +46,16 @@ namespace AetherialEndeavorsFixes
                 // A missing SideLoader, or more than one loaded copy, fails here the same way an
                 // unknown build does.
                 if (sideHash != "5da977a019f2158e9217a0e86c4be05a039ea0cd1a1ba6a78a759aa2931d9052" && sideHash != "d56a937169c353096818b9a73c8c2aecce65eb2c4eb291dd79d4b717494c14ec") throw new InvalidOperationException("Unsupported SideLoader build.");
-                h = new Harmony("Torletra.AetherialEndeavorsFixes.ReportedInfusions");
-                if (shield) h.Patch(AccessTools.Method(typeof(ImbueWeapon), "TryTriggerConditions"), prefix: new HarmonyMethod(typeof(ReportedInfusionFixes), nameof(BeforeShieldInfusion)));
-                if (divine || doom) h.Patch(AccessTools.Method(typeof(ImbueEffectORCondition), "CheckIsValid", new[] { typeof(Character) }), postfix: new HarmonyMethod(typeof(ReportedInfusionFixes), nameof(AfterImbueCheck)));
+                harmony = new Harmony("Torletra.AetherialEndeavorsFixes.ReportedInfusions");
+                if (shield) harmony.Patch(AccessTools.Method(typeof(ImbueWeapon), "TryTriggerConditions"), prefix: new HarmonyMethod(typeof(ReportedInfusionFixes), nameof(BeforeShieldInfusion)));
+                if (divine || doom) harmony.Patch(AccessTools.Method(typeof(ImbueEffectORCondition), "CheckIsValid", new[] { typeof(Character) }), postfix: new HarmonyMethod(typeof(ReportedInfusionFixes), nameof(AfterImbueCheck)));
                 log.LogInfo("Infusion compatibility ready: Roaring Flames shield restriction=" + shield + ", Divine Flame dispatch=" + divine + ", Infuse Doom Dispersion=" + doom + ".");
             }
             catch (Exception exception)
             {
                 // A partial install, such as the shield prefix patched before the second Patch
                 // threw, is undone under this Harmony id.
-                if (h != null) h.UnpatchSelf();
+                if (harmony != null) harmony.UnpatchSelf();
                 shield = divine = doom = false;
                 log.LogWarning("Reported infusion compatibility inactive; original behavior retained. " + exception);
             }

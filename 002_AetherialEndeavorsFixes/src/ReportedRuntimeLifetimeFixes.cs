@@ -23,8 +23,8 @@ namespace AetherialEndeavorsFixes
 
         internal static void Install(string managed, ManualLogSource logger)
         {
-            var h = new Harmony(Owner);
-            h.UnpatchSelf();
+            var harmony = new Harmony(Owner);
+            harmony.UnpatchSelf();
             try
             {
                 // Checked first so an unsupported game gets no patches at all.
@@ -38,17 +38,17 @@ namespace AetherialEndeavorsFixes
                     throw new InvalidOperationException("Native pending-status fields differ from the verified build.");
                 Type pending = typeof(StatusEffectManager).GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic)
                     .Single(t => t.Name.StartsWith("<DelayedStatusActivation>", StringComparison.Ordinal));
-                h.Patch(AccessTools.Method(pending, "MoveNext"),
+                harmony.Patch(AccessTools.Method(pending, "MoveNext"),
                     transpiler: new HarmonyMethod(typeof(ReportedRuntimeLifetimeFixes), "PendingStatus"));
-                h.Patch(AccessTools.Method(typeof(VFXFadeLight), "FadeRoutine"),
+                harmony.Patch(AccessTools.Method(typeof(VFXFadeLight), "FadeRoutine"),
                     postfix: new HarmonyMethod(typeof(ReportedRuntimeLifetimeFixes), "GuardFade"));
-                h.Patch(AccessTools.Method(typeof(WeaponTrail), "UpdateTrail"),
+                harmony.Patch(AccessTools.Method(typeof(WeaponTrail), "UpdateTrail"),
                     prefix: new HarmonyMethod(typeof(ReportedRuntimeLifetimeFixes), "EnsureTrailMesh"));
                 logger.LogInfo("Reported runtime lifetime guards ready: missing fade lights, removed pending statuses, and uninitialized weapon trail meshes.");
             }
             catch (Exception ex)
             {
-                h.UnpatchSelf();
+                harmony.UnpatchSelf();
                 logger.LogWarning("Reported runtime lifetime guards inactive; original behavior retained. " + ex);
             }
         }

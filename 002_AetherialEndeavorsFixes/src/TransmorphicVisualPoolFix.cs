@@ -28,10 +28,10 @@ namespace AetherialEndeavorsFixes
 
         internal static void Install(string managed, ManualLogSource log)
         {
-            var h = new Harmony(Owner);
+            var harmony = new Harmony(Owner);
             // Clears patches left under this owner by an earlier Install, so a repeated call never
             // stacks a second postfix or prefix.
-            h.UnpatchSelf();
+            harmony.UnpatchSelf();
             try
             {
                 Assembly transmorphic = AppDomain.CurrentDomain.GetAssemblies()
@@ -68,12 +68,12 @@ namespace AetherialEndeavorsFixes
                     // so only a static single-Item factory returning Transform is accepted.
                     if (factory == null || !factory.IsStatic || factory.ReturnType != typeof(Transform))
                         throw new InvalidOperationException("Unexpected native visual factory: " + factoryName);
-                    h.Patch(factory, postfix: new HarmonyMethod(typeof(TransmorphicVisualPoolFix),
+                    harmony.Patch(factory, postfix: new HarmonyMethod(typeof(TransmorphicVisualPoolFix),
                         "RememberSource"));
                 }
 
                 // Keep the foreign patch's return value so its compatibility handling still runs.
-                h.Patch(put, prefix: new HarmonyMethod(
+                harmony.Patch(put, prefix: new HarmonyMethod(
                     typeof(TransmorphicVisualPoolFix), "BeforeReturn") { priority = Priority.Last, after = owners });
                 log.LogInfo("Transmorphic visual pool compatibility ready: retextured models retain their source item identity.");
             }
@@ -81,7 +81,7 @@ namespace AetherialEndeavorsFixes
             {
                 // Removes anything patched before the failure, such as one factory postfix, so the
                 // fix is either whole or absent.
-                h.UnpatchSelf();
+                harmony.UnpatchSelf();
                 log.LogWarning("Transmorphic visual pool compatibility inactive; original recycling retained. " + ex);
             }
         }
