@@ -48,7 +48,7 @@ namespace AetherialEndeavorsFixes
                 // GetType with true throws when the nested patch type is absent.
                 MethodInfo foreign = AccessTools.Method(effects.GetType("SideLoader_ExtendedEffects.Patches.ItemVisualPatches+ItemVisualAddImbueVFXPatch", true), "Prefix");
                 var info = Harmony.GetPatchInfo(target);
-                if (info == null || !info.Prefixes.Any(delegate(Patch p) { return (MethodInfo)p.PatchMethod == foreign; }))
+                if (info == null || !info.Prefixes.Any(delegate(Patch p) { return p.PatchMethod == foreign; }))
                     throw new InvalidOperationException("Expected Extended Effects infusion patch is not registered.");
                 // Runs after other postfixes, so the binding it sets is the final one.
                 harmony.Patch(target, postfix: new HarmonyMethod(typeof(InfusionParticleBindingFix), "AfterAttach") { priority = Priority.Last });

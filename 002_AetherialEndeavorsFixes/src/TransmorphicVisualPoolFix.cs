@@ -55,7 +55,7 @@ namespace AetherialEndeavorsFixes
                 // Collects the Harmony owners of the foreign prefix so the new prefix can be
                 // ordered after it. No such prefix means the layout this fix depends on is absent.
                 string[] owners = recorded == null ? new string[0] : recorded.Prefixes
-                    .Where(p => (MethodInfo)p.PatchMethod == foreign)
+                    .Where(p => p.PatchMethod == foreign)
                     .Select(p => p.owner).Distinct().ToArray();
                 if (owners.Length == 0)
                     throw new InvalidOperationException("Expected Transmorphic visual-return patch is not registered.");
