@@ -106,22 +106,22 @@ namespace AetherialEndeavorsFixes
             foreach (ParticleSystem target in instance.GetComponentsInChildren<ParticleSystem>(true))
             {
                 Transform sourceTarget = SourceTransform(target.transform, instance, source);
-                var owner = sourceTarget ? sourceTarget.GetComponent<ParticleSystem>() : null;
-                if (!owner) continue;
-                var donor = owner.shape;
+                var sourceSystem = sourceTarget ? sourceTarget.GetComponent<ParticleSystem>() : null;
+                if (!sourceSystem) continue;
+                var donor = sourceSystem.shape;
                 var shape = target.shape;
                 // Only renderer-shaped donors are redirected to the body's renderer type. Any
                 // other shape type is copied as is.
-                bool skinnedDonor = donor.shapeType == ParticleSystemShapeType.MeshRenderer || donor.shapeType == ParticleSystemShapeType.SkinnedMeshRenderer;
-                var wantedShape = skinnedDonor ? (body is SkinnedMeshRenderer ? ParticleSystemShapeType.SkinnedMeshRenderer : ParticleSystemShapeType.MeshRenderer) : donor.shapeType;
+                bool rendererDonor = donor.shapeType == ParticleSystemShapeType.MeshRenderer || donor.shapeType == ParticleSystemShapeType.SkinnedMeshRenderer;
+                var wantedShape = rendererDonor ? (body is SkinnedMeshRenderer ? ParticleSystemShapeType.SkinnedMeshRenderer : ParticleSystemShapeType.MeshRenderer) : donor.shapeType;
                 // Skipping already-correct emitters avoids clearing and restarting them.
-                if (shape.shapeType == wantedShape && (!skinnedDonor
+                if (shape.shapeType == wantedShape && (!rendererDonor
                     || (wantedShape == ParticleSystemShapeType.MeshRenderer ? (UnityEngine.Object)shape.meshRenderer : shape.skinnedMeshRenderer) == body)) continue;
                 bool restart = target.isPlaying;
                 target.Stop(false, ParticleSystemStopBehavior.StopEmittingAndClear);
                 // Both references are cleared so a renderer of the other type never lingers.
                 shape.meshRenderer = null; shape.skinnedMeshRenderer = null; shape.shapeType = wantedShape;
-                if (skinnedDonor) { if (body is MeshRenderer) shape.meshRenderer = (MeshRenderer)body; else shape.skinnedMeshRenderer = (SkinnedMeshRenderer)body; }
+                if (rendererDonor) { if (body is MeshRenderer) shape.meshRenderer = (MeshRenderer)body; else shape.skinnedMeshRenderer = (SkinnedMeshRenderer)body; }
                 // Only emitters that were playing are restarted.
                 if (restart) target.Play(false);
             }
@@ -139,8 +139,8 @@ namespace AetherialEndeavorsFixes
                 // exists.
                 if (__1 is DualMeleeWeapon && __0.FXDuplicate)
                 {
-                    Transform duplicate = __0.FXDuplicate.parent;
-                    MeshRenderer second = duplicate ? duplicate.GetComponent<MeshRenderer>() : null;
+                    Transform duplicateParent = __0.FXDuplicate.parent;
+                    MeshRenderer second = duplicateParent ? duplicateParent.GetComponent<MeshRenderer>() : null;
                     if (second) Bind(__0.FXDuplicate, source, second);
                 }
             }
