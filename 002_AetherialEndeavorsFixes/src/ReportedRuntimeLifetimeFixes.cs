@@ -98,8 +98,8 @@ namespace AetherialEndeavorsFixes
         static bool PendingStillRegistered(StatusEffectManager manager, StatusEffect status)
         {
             if (!manager || !status) return false;
-            Character characterState = (Character)characterField.GetValue(manager);
-            if (!characterState || !characterState.Stats) return false;
+            Character character = (Character)characterField.GetValue(manager);
+            if (!character || !character.Stats) return false;
             var statuses = (DictionaryExt<UID, StatusEffect>)statusesField.GetValue(manager);
             StatusEffect registered;
             return statuses != null && statuses.TryGetValue(status.UID, out registered) && registered == status;
