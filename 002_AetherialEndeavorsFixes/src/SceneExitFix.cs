@@ -26,18 +26,18 @@ namespace AetherialEndeavorsFixes {
             try {
                 if (!DonorSceneFixes.SupportedGame(managed)) return;
                 log = logger;
-                var baseLoad = typeof(NetworkLevelLoader).GetMethod("FinalizeRestart",
+                var finalizeRestart = typeof(NetworkLevelLoader).GetMethod("FinalizeRestart",
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
                 var clear = typeof(CharacterManager).GetMethod("ClearAllCharacters", Type.EmptyTypes);
-                var normal = typeof(NetworkLevelLoader).GetMethod("BaseLoadLevel",
+                var baseLoadLevel = typeof(NetworkLevelLoader).GetMethod("BaseLoadLevel",
                     System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic,
                     null, new[] { typeof(int), typeof(float), typeof(bool) }, null);
-                if (baseLoad == null || baseLoad.ReturnType != typeof(IEnumerator) || clear == null || normal == null)
+                if (finalizeRestart == null || finalizeRestart.ReturnType != typeof(IEnumerator) || clear == null || baseLoadLevel == null)
                     throw new InvalidOperationException("Scene exit API differs from the verified game build.");
                 harmony = new Harmony("Torletra.AetherialEndeavorsFixes.SceneExit");
-                harmony.Patch(baseLoad, postfix: new HarmonyMethod(typeof(SceneExitFix), "TrackReturn"));
+                harmony.Patch(finalizeRestart, postfix: new HarmonyMethod(typeof(SceneExitFix), "TrackReturn"));
                 harmony.Patch(clear, prefix: new HarmonyMethod(typeof(SceneExitFix), "BeforeClearCharacters"));
-                harmony.Patch(normal, prefix: new HarmonyMethod(typeof(SceneExitFix), "NewWorldLoad"));
+                harmony.Patch(baseLoadLevel, prefix: new HarmonyMethod(typeof(SceneExitFix), "NewWorldLoad"));
                 logger.LogInfo("Scene exit guards ready: stop departing NPC behavior before character destruction; track the complete return-to-menu audio transition.");
             } catch (Exception e) { if (harmony != null) harmony.UnpatchSelf(); logger.LogWarning("Scene exit guards inactive; original cleanup retained. " + e.ToString()); }
         }
