@@ -109,8 +109,8 @@ namespace AetherialEndeavorsFixes
         static IEnumerable<CodeInstruction> ReplaceLookup(IEnumerable<CodeInstruction> code)
         {
             // This must be the field's exact closed type, or Calls never matches.
-            Type list = typeof(Dictionary<,>).MakeGenericType(typeof(string), faction);
-            MethodInfo indexGet = AccessTools.PropertyGetter(list, "Item");
+            Type dictionary = typeof(Dictionary<,>).MakeGenericType(typeof(string), faction);
+            MethodInfo indexGet = AccessTools.PropertyGetter(dictionary, "Item");
             MethodInfo resolve = AccessTools.DeclaredMethod(typeof(CrusaderTrainerFactionFix), "ResolveFaction")
                 .MakeGenericMethod(faction);
             int replaced = 0;
