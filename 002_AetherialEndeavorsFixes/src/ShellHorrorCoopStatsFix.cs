@@ -68,15 +68,15 @@ namespace AetherialEndeavorsFixes
             // so the stack is empty at ret.
             var applyLabel = generator.DefineLabel();
             var finishLabel = generator.DefineLabel();
-            var load = new CodeInstruction(OpCodes.Dup);
+            var duplicate = new CodeInstruction(OpCodes.Dup);
             // Jumps that used to target the call now reach the dup, which still finds the instance
             // already loaded.
-            load.labels.AddRange(call.labels);
+            duplicate.labels.AddRange(call.labels);
             call.labels.Clear();
             call.labels.Add(applyLabel);
             code[index + 1].labels.Add(finishLabel);
             code.InsertRange(index, new[] {
-                load,
+                duplicate,
                 new CodeInstruction(OpCodes.Call, AccessTools.DeclaredMethod(typeof(ShellHorrorCoopStatsFix), nameof(ShouldApply))),
                 new CodeInstruction(OpCodes.Brtrue_S, applyLabel),
                 new CodeInstruction(OpCodes.Pop),
