@@ -23,9 +23,8 @@ namespace AetherialEndeavorsFixes
                 MethodInfo stringOverload = AccessTools.DeclaredMethod(
                     typeof(StatusEffectManager), "AddStatusEffect",
                     new[] { typeof(string), typeof(string[]) });
-                HarmonyMethod direct = new HarmonyMethod(typeof(SerializedStatusLookupFix),
-                    "GuardResolvedStatus");
-                harmony.Patch(stringOverload, transpiler: direct);
+                harmony.Patch(stringOverload, transpiler: new HarmonyMethod(typeof(SerializedStatusLookupFix),
+                    "GuardResolvedStatus"));
                 log.LogInfo("Serialized status lookup guard ready for saves and network status data.");
             }
             catch (Exception error)
