@@ -50,7 +50,7 @@ namespace AetherialEndeavorsFixes
         private static object Get(object instance, string name)
         { return instance.GetType().GetField(name).GetValue(instance); }
         private static object[] Values(object instance, string name)
-        { return ((System.Collections.IEnumerable)(Array)Get(instance, name)).Cast<object>().ToArray(); }
+        { return ((Array)Get(instance, name)).Cast<object>().ToArray(); }
         internal static bool TryRepair(object template)
         {
             // A shape mismatch returns false instead of throwing, which leaves the template
