@@ -26,11 +26,11 @@ namespace AetherialEndeavorsFixes
 
         static void Install(Assembly assembly, Harmony harmony)
         {
-            Type source = assembly.GetType("Minimap.MinimapScript", true);
-            Type sl = AccessTools.TypeByName("SideLoader.SL");
-            gameplayResumed = sl == null ? null : sl.GetEvent("OnGameplayResumedAfterLoading",
+            Type minimapScript = assembly.GetType("Minimap.MinimapScript", true);
+            Type sideLoader = AccessTools.TypeByName("SideLoader.SL");
+            gameplayResumed = sideLoader == null ? null : sideLoader.GetEvent("OnGameplayResumedAfterLoading",
                 BindingFlags.Public | BindingFlags.Static);
-            onSceneLoaded = AccessTools.DeclaredMethod(source, "SL_OnSceneLoaded", Type.EmptyTypes);
+            onSceneLoaded = AccessTools.DeclaredMethod(minimapScript, "SL_OnSceneLoaded", Type.EmptyTypes);
             // SL_OnSceneLoaded must be a parameterless void method to be bound to the event below,
             // so any change fails at install.
             if (gameplayResumed == null || onSceneLoaded == null || onSceneLoaded.ReturnType != typeof(void))
@@ -38,7 +38,7 @@ namespace AetherialEndeavorsFixes
                 throw new InvalidOperationException("Minimap scene hook changed.");
             }
 
-            MethodInfo init = AccessTools.DeclaredMethod(source, "Init", new[] { typeof(Character) });
+            MethodInfo init = AccessTools.DeclaredMethod(minimapScript, "Init", new[] { typeof(Character) });
             harmony.Patch(init, new HarmonyMethod(typeof(MinimapSceneLifetimeFix), "Attach"));
             harmony.Patch(onSceneLoaded, new HarmonyMethod(typeof(MinimapSceneLifetimeFix), "MapStillExists"));
         }
