@@ -133,16 +133,16 @@ namespace AetherialEndeavorsFixes
         private static void Report(ManualLogSource logger, object message)
         {
             // If reading the loader throws, the decision falls back to the quitting flag alone.
-            bool quitting = Quitting;
+            bool teardown = Quitting;
             try
             {
                 NetworkLevelLoader loader = NetworkLevelLoader.Instance;
-                quitting = ExpectedTeardown(
-                    quitting || SceneExitFix.ReturningToMenu, loader != null,
+                teardown = ExpectedTeardown(
+                    teardown || SceneExitFix.ReturningToMenu, loader != null,
                     loader != null && loader.InLoading);
             }
             catch { }
-            if (quitting)
+            if (teardown)
                 logger.LogInfo("[Audio] Audio manager released during loading or application exit; the next scene supplies its own manager.");
             else
                 logger.LogError(message);
