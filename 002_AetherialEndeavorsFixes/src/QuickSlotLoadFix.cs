@@ -47,14 +47,14 @@ namespace AetherialEndeavorsFixes {
         private static QuickSlot AvailableSlot(CharacterQuickSlotManager manager, int index) {
             // The Unity null check also treats a destroyed manager as absent.
             if (!manager) return null;
-            var array = slots.GetValue(manager) as QuickSlot[];
+            var quickSlots = slots.GetValue(manager) as QuickSlot[];
             // An in-range index still goes through the game's own GetQuickSlot. An uninitialized
             // array or an out-of-range index returns null.
-            if (array != null && index >= 0 && index < array.Length) return manager.GetQuickSlot(index);
-            string key = index + "/" + (array == null ? "uninitialized" : array.Length.ToString());
+            if (quickSlots != null && index >= 0 && index < quickSlots.Length) return manager.GetQuickSlot(index);
+            string key = index + "/" + (quickSlots == null ? "uninitialized" : quickSlots.Length.ToString());
             // Warnings are deduplicated per index and count pair, and at most 16 distinct pairs
             // are ever logged.
-            if (log != null && reported.Count < 16 && reported.Add(key)) log.LogWarning("Skipped unavailable saved quick-slot index " + index + " (current count " + (array == null ? "uninitialized" : array.Length.ToString()) + "). Other assignments continue; the saved record was not edited.");
+            if (log != null && reported.Count < 16 && reported.Add(key)) log.LogWarning("Skipped unavailable saved quick-slot index " + index + " (current count " + (quickSlots == null ? "uninitialized" : quickSlots.Length.ToString()) + "). Other assignments continue; the saved record was not edited.");
             return null;
         }
 
