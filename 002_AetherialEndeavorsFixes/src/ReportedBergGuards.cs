@@ -131,8 +131,7 @@ namespace AetherialEndeavorsFixes {
 				h=new Harmony("Torletra.AetherialEndeavorsFixes.ChampionsAudioLifetime");
 				// First priority registers a manager before other postfixes on Awake can run a
 				// search.
-				var ordered=new HarmonyMethod(typeof(ChampionsAudioLifetimeFix),"AwakePostfix"){priority=Priority.First};
-				h.Patch(awake,postfix:ordered);
+				h.Patch(awake,postfix:new HarmonyMethod(typeof(ChampionsAudioLifetimeFix),"AwakePostfix"){priority=Priority.First});
 				h.Patch(destroy,prefix:new HarmonyMethod(typeof(ChampionsAudioLifetimeFix),"DestroyPrefix"){priority=Priority.First});
 				h.Patch(choose,transpiler:new HarmonyMethod(typeof(ChampionsAudioLifetimeFix),"Transpile"));
 				harmony=h;
