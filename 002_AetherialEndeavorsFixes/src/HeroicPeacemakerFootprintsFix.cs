@@ -27,11 +27,11 @@ namespace AetherialEndeavorsFixes
             try
             {
                 // Requires this exact signature so the prefix's __result is a Status.
-                var node = AccessTools.DeclaredMethod(typeof(ConditionNode), "OnExecute",
+                var onExecute = AccessTools.DeclaredMethod(typeof(ConditionNode), "OnExecute",
                     new[] { typeof(Component), typeof(IBlackboard) });
-                if (node == null || node.ReturnType != typeof(Status))
+                if (onExecute == null || onExecute.ReturnType != typeof(Status))
                     throw new MissingMethodException(typeof(ConditionNode).FullName, "OnExecute");
-                harmony.Patch(node, prefix: new HarmonyMethod(typeof(HeroicPeacemakerFootprintsFix), nameof(FinishFootprintClue)));
+                harmony.Patch(onExecute, prefix: new HarmonyMethod(typeof(HeroicPeacemakerFootprintsFix), nameof(FinishFootprintClue)));
                 log.LogInfo("Heroic Peacemaker footprint dialogue ending repair ready.");
             }
             catch (Exception ex)
