@@ -39,12 +39,12 @@ namespace AetherialEndeavorsFixes
                         hash != "2a50e742d0eee9aeec686ac768b3ca1ea2828376477d7e9dd83e84739a03d895")
                         return;
                 }
-                var type = assembly.GetType("Champions_of_Elatt.NPCs.RitualEnemySpawner", true);
-                var spawn = AccessTools.DeclaredMethod(type, "BuildOne",
+                var spawner = assembly.GetType("Champions_of_Elatt.NPCs.RitualEnemySpawner", true);
+                var spawn = AccessTools.DeclaredMethod(spawner, "BuildOne",
                     new[] { typeof(string), typeof(string), typeof(string), typeof(string), typeof(string), typeof(int[]),
                         typeof(Vector3), typeof(Vector3), typeof(bool) });
                 // The postfix binds __result as Character, so any other return type is refused.
-                if (spawn == null || spawn.ReturnType != typeof(Character)) throw new MissingMethodException(type.FullName, "BuildOne");
+                if (spawn == null || spawn.ReturnType != typeof(Character)) throw new MissingMethodException(spawner.FullName, "BuildOne");
                 // Assigned only on the success path, and the postfix runs only once patched, so
                 // log is set whenever it is used.
                 log = logger;

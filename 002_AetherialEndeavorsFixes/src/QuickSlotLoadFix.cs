@@ -20,8 +20,8 @@ namespace AetherialEndeavorsFixes {
             try {
                 if (!DonorSceneFixes.SupportedGame(managed)) { logger.LogWarning("Quick-slot loading fix inactive: unsupported game build."); return; }
                 slots = typeof(CharacterQuickSlotManager).GetField("m_quickSlots", BindingFlags.Instance | BindingFlags.NonPublic);
-                var type = typeof(Character).GetNestedType("<ApplyQuickSlotsCoroutine>d__595", BindingFlags.NonPublic);
-                var next = type == null ? null : type.GetMethod("MoveNext", BindingFlags.Instance | BindingFlags.NonPublic);
+                var coroutine = typeof(Character).GetNestedType("<ApplyQuickSlotsCoroutine>d__595", BindingFlags.NonPublic);
+                var next = coroutine == null ? null : coroutine.GetMethod("MoveNext", BindingFlags.Instance | BindingFlags.NonPublic);
                 if (slots == null || slots.FieldType != typeof(QuickSlot[]) || next == null || next.ReturnType != typeof(bool))
                     throw new InvalidOperationException("Quick-slot save-loading layout differs from the tested build.");
                 log = logger;

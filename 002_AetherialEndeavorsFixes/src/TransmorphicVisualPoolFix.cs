@@ -46,9 +46,9 @@ namespace AetherialEndeavorsFixes
                         "01acb2e4bf1026868f021233bbd923f50a4d971e24582412879cca955f7adfa7")
                     throw new InvalidOperationException("Unrecognized Transmorphic or game assembly.");
 
-                Type type = transmorphic.GetType(
+                Type itemManagerPatches = transmorphic.GetType(
                     "ModifAmorphic.Outward.Modules.Items.Patches.ItemManagerPatches", true);
-                MethodInfo foreign = AccessTools.Method(type, "PutBackVisualItemIDFix");
+                MethodInfo foreign = AccessTools.Method(itemManagerPatches, "PutBackVisualItemIDFix");
                 MethodInfo put = AccessTools.Method(
                     typeof(ItemManager), "PutBackVisual", new Type[] { typeof(int), typeof(ItemVisual) });
                 Patches recorded = Harmony.GetPatchInfo(put);
