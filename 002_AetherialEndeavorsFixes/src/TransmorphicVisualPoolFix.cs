@@ -28,10 +28,10 @@ namespace AetherialEndeavorsFixes
 
         internal static void Install(string managed, ManualLogSource log)
         {
-            var h = new Harmony(Owner);
+            var harmony = new Harmony(Owner);
             // Clears patches left under this owner by an earlier Install, so a repeated call never
             // stacks a second postfix or prefix.
-            h.UnpatchSelf();
+            harmony.UnpatchSelf();
             try
             {
                 Assembly transmorphic = AppDomain.CurrentDomain.GetAssemblies()
@@ -46,16 +46,16 @@ namespace AetherialEndeavorsFixes
                         "01acb2e4bf1026868f021233bbd923f50a4d971e24582412879cca955f7adfa7")
                     throw new InvalidOperationException("Unrecognized Transmorphic or game assembly.");
 
-                Type type = transmorphic.GetType(
+                Type itemManagerPatches = transmorphic.GetType(
                     "ModifAmorphic.Outward.Modules.Items.Patches.ItemManagerPatches", true);
-                MethodInfo foreign = AccessTools.Method(type, "PutBackVisualItemIDFix");
+                MethodInfo foreign = AccessTools.Method(itemManagerPatches, "PutBackVisualItemIDFix");
                 MethodInfo put = AccessTools.Method(
                     typeof(ItemManager), "PutBackVisual", new Type[] { typeof(int), typeof(ItemVisual) });
                 Patches recorded = Harmony.GetPatchInfo(put);
                 // Collects the Harmony owners of the foreign prefix so the new prefix can be
                 // ordered after it. No such prefix means the layout this fix depends on is absent.
                 string[] owners = recorded == null ? new string[0] : recorded.Prefixes
-                    .Where(p => (MethodInfo)p.PatchMethod == foreign)
+                    .Where(p => p.PatchMethod == foreign)
                     .Select(p => p.owner).Distinct().ToArray();
                 if (owners.Length == 0)
                     throw new InvalidOperationException("Expected Transmorphic visual-return patch is not registered.");
@@ -68,12 +68,12 @@ namespace AetherialEndeavorsFixes
                     // so only a static single-Item factory returning Transform is accepted.
                     if (factory == null || !factory.IsStatic || factory.ReturnType != typeof(Transform))
                         throw new InvalidOperationException("Unexpected native visual factory: " + factoryName);
-                    h.Patch(factory, postfix: new HarmonyMethod(typeof(TransmorphicVisualPoolFix),
+                    harmony.Patch(factory, postfix: new HarmonyMethod(typeof(TransmorphicVisualPoolFix),
                         "RememberSource"));
                 }
 
                 // Keep the foreign patch's return value so its compatibility handling still runs.
-                h.Patch(put, prefix: new HarmonyMethod(
+                harmony.Patch(put, prefix: new HarmonyMethod(
                     typeof(TransmorphicVisualPoolFix), "BeforeReturn") { priority = Priority.Last, after = owners });
                 log.LogInfo("Transmorphic visual pool compatibility ready: retextured models retain their source item identity.");
             }
@@ -81,7 +81,7 @@ namespace AetherialEndeavorsFixes
             {
                 // Removes anything patched before the failure, such as one factory postfix, so the
                 // fix is either whole or absent.
-                h.UnpatchSelf();
+                harmony.UnpatchSelf();
                 log.LogWarning("Transmorphic visual pool compatibility inactive; original recycling retained. " + ex);
             }
         }
