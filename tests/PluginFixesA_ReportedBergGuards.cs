@@ -10,7 +10,7 @@ using static Tests.Il;
 
 namespace Tests
 {
-    public class PluginFixesA_Extensions
+    public class PluginFixesA_ReportedBergGuards
     {
         [Fact]
         public void ReportedBergGuardsSkipMissingStatusAndMerchant()
