@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>RuntimePlugin's Thief patch and the fixes of RuntimeBootstrap.cs.</summary>
+    /// <summary>RuntimePlugin's Thief patch and the fixes of BergTrainerIdentityFix.cs.</summary>
     public class PluginFixesB_Runtime
     {
         [Fact]
