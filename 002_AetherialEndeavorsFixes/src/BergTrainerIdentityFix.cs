@@ -23,7 +23,7 @@ namespace AetherialEndeavorsFixes
         internal static void Install(string managed, ManualLogSource log)
         {
             if (!DonorSceneFixes.SupportedGame(managed)) return;
-            Harmony patch = new Harmony("Torletra.AetherialEndeavorsFixes.BergTrainerIdentity");
+            Harmony harmony = new Harmony("Torletra.AetherialEndeavorsFixes.BergTrainerIdentity");
             try
             {
                 // Checks that every private field exists with the expected type before patching. A
@@ -31,11 +31,11 @@ namespace AetherialEndeavorsFixes
                 if (ActivatorUid == null || ActivatorUid.FieldType != typeof(UID) || TriggerUid == null || TriggerUid.FieldType != typeof(UID) || ActivatorRegistered == null || ActivatorRegistered.FieldType != typeof(bool) || TriggerRegistered == null || TriggerRegistered.FieldType != typeof(bool))
                     throw new InvalidOperationException("Trainer interaction registration fields changed.");
                 // Runs as a prefix, so the UID is swapped before RegisterUID records it.
-                patch.Patch(AccessTools.DeclaredMethod(typeof(EventActivator), "RegisterUID", Type.EmptyTypes), new HarmonyMethod(typeof(BergTrainerIdentityFix), "AssignActivator"));
-                patch.Patch(AccessTools.DeclaredMethod(typeof(InteractionTriggerBase), "RegisterUID", Type.EmptyTypes), new HarmonyMethod(typeof(BergTrainerIdentityFix), "AssignTrigger"));
+                harmony.Patch(AccessTools.DeclaredMethod(typeof(EventActivator), "RegisterUID", Type.EmptyTypes), new HarmonyMethod(typeof(BergTrainerIdentityFix), "AssignActivator"));
+                harmony.Patch(AccessTools.DeclaredMethod(typeof(InteractionTriggerBase), "RegisterUID", Type.EmptyTypes), new HarmonyMethod(typeof(BergTrainerIdentityFix), "AssignTrigger"));
                 log.LogInfo("Berg trainer identity fix ready for Laura and the Juggernaut.");
             }
-            catch (Exception e) { patch.UnpatchSelf(); log.LogWarning("Berg trainer identity fix could not start. " + e); }
+            catch (Exception e) { harmony.UnpatchSelf(); log.LogWarning("Berg trainer identity fix could not start. " + e); }
         }
         private static Character TemplateOwner(Component interaction, Transform template)
         {
