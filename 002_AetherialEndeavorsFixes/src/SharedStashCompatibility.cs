@@ -48,7 +48,7 @@ namespace AetherialEndeavorsFixes
                 Patch(harmony, typeof(ItemGroupDisplay), "OnConfirmTakeItems", new[] { typeof(int) }, "CheckTake");
                 Patch(harmony, typeof(CharacterInventory), "TakeAllContent", new[] { typeof(ItemContainer), typeof(bool) }, "CheckTakeAll");
                 Patch(harmony, typeof(ItemContainer), "TryMoveCurrency", new[] { typeof(ICurrencyHolder), typeof(int) }, "CheckCurrency");
-                harmony.Patch((MethodBase)AccessTools.DeclaredMethod(typeof(ItemContainer), "UpdateVersion"), postfix: new HarmonyMethod(typeof(SharedStashCompatibility), nameof(PublishStashVersion)));
+                harmony.Patch(AccessTools.DeclaredMethod(typeof(ItemContainer), "UpdateVersion"), postfix: new HarmonyMethod(typeof(SharedStashCompatibility), nameof(PublishStashVersion)));
                 // This runs after every patch is in place, so a missing callback still reaches the
                 // catch and removes all of them.
                 RemoveClassicCallback(plugin, log);
