@@ -104,10 +104,10 @@ namespace AetherialEndeavorsFixes
             string uid = Field(__instance, "UID") as string;
             int result;
             if (uid == null || !missingBrews.TryGetValue(uid, out result)) return true;
-            var list = Field(__instance, "Results") as System.Collections.IList;
+            var recipeResults = Field(__instance, "Results") as System.Collections.IList;
             // Equals on the boxed field values compares by value. A field of any type other than
             // int never matches, so the recipe is kept.
-            if (list == null || list.Count != 1 || list[0] == null || !Equals(Field(list[0], "ItemID"), result) || !Equals(Field(list[0], "Quantity"), 1)) return true;
+            if (recipeResults == null || recipeResults.Count != 1 || recipeResults[0] == null || !Equals(Field(recipeResults[0], "ItemID"), result) || !Equals(Field(recipeResults[0], "Quantity"), 1)) return true;
 
             // Without a prefab manager, absence cannot be established, so the recipe is kept.
             if (ResourcesPrefabManager.Instance == null || ResourcesPrefabManager.Instance.GetItemPrefab(result)) return true;
@@ -152,16 +152,16 @@ namespace AetherialEndeavorsFixes
 
         private static IEnumerable<CodeInstruction> NullSafeTags(IEnumerable<CodeInstruction> instructions)
         {
-            List<CodeInstruction> list = instructions.ToList();
+            List<CodeInstruction> code = instructions.ToList();
             MethodInfo original = typeof(UidSelector<Tag>).GetMethods(BindingFlags.Public | BindingFlags.Static).Single(m => m.Name == "op_Implicit" && m.ReturnType == typeof(Tag));
             // Any count other than four throws during patching, and InstallTransmorphic's catch
             // keeps the original method.
-            if (list.Count(i => i.Calls(original)) != 4) throw new InvalidOperationException("Expected four trinket tag conversions.");
+            if (code.Count(i => i.Calls(original)) != 4) throw new InvalidOperationException("Expected four trinket tag conversions.");
             MethodInfo replacement = AccessTools.Method(typeof(ReportedRecipeCompatibility), "ResolveTag");
             // ResolveTag takes and returns the same types as the operator, so the stack stays
             // balanced. It is static, hence a plain call.
-            foreach (CodeInstruction instruction in list) if (instruction.Calls(original)) { instruction.opcode = OpCodes.Call; instruction.operand = replacement; }
-            return list;
+            foreach (CodeInstruction instruction in code) if (instruction.Calls(original)) { instruction.opcode = OpCodes.Call; instruction.operand = replacement; }
+            return code;
         }
 
         /// <summary>
