@@ -80,8 +80,8 @@ namespace AetherialEndeavorsFixes
             var inputPatch = Harmony.GetPatchInfo(aim);
             var weaponPatch = Harmony.GetPatchInfo(weapon);
             // Both add-on patches must be present before they are replaced.
-            if (!inputPatch.Prefixes.Any(p => p.owner == AimPlugin && (MethodInfo)p.PatchMethod == oldPrefix) ||
-                !weaponPatch.Postfixes.Any(p => p.owner == AimPlugin && (MethodInfo)p.PatchMethod == oldPostfix))
+            if (!inputPatch.Prefixes.Any(p => p.owner == AimPlugin && p.PatchMethod == oldPrefix) ||
+                !weaponPatch.Postfixes.Any(p => p.owner == AimPlugin && p.PatchMethod == oldPostfix))
                 throw new InvalidOperationException("Original aim patches were not found.");
             playerInputs = (Dictionary<int, RewiredInputs>)AccessTools.Field(typeof(ControlsInput), "m_playerInputManager").GetValue(null);
             if (playerInputs == null) throw new InvalidOperationException("Native player input table is unavailable.");
